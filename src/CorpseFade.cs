@@ -122,6 +122,84 @@ namespace SelroTra.GTFOKillFeed
             }
 
             /// <summary>
+            /// Arms the borrowed instance the game's way: Initialize with the corpse renderer, then
+            /// m_targetRenderer is read back. Nothing is destroyed here; the coordinator releases a
+            /// refused or failed arm.
+            /// </summary>
+            public CorpseFadeArm Ready(object handle, object? renderer)
+            {
+                var component = (Decay)handle;
+                _source = renderer as Renderer;
+                if (!FadeRendererCast.TryResolve(_source, out var skinned, out var mesh))
+                    return CorpseFadeArm.Refused;
+                // The copy held before arming is kept as a pointer. If it cannot be read, a new
+                // copy is never proven distinct from it.
+                try
+                {
+                    var previous = component.m_decayRenderer;
+                    _previousCopy = previous == null ? IntPtr.Zero : previous.Pointer;
+                    _previousKnown = true;
+                }
+                catch (Exception error) { Warn(error); }
+                string overload = skinned != null ? "skinned" : "mesh";
+                int serial = ++ArmSerial;
+                BeginArm(_source, overload, serial);
+                bool threw = false, targetBound = false, copyPresent = false, copyLive = false, playing = false;
+                long copyPointer = 0L;
+                try
+                {
+                    var features = new Il2CppSystem.Collections.Generic.List<IRF.InstancedRenderFeature>();
+                    if (skinned != null) { SkinnedCalls++; component.Initialize(skinned, features); }
+                    else { MeshCalls++; component.Initialize(mesh, features); }
+                    // Pointers are compared, so a wrapper of the other renderer type still counts
+                    // as the same native renderer.
+                    var target = component.m_targetRenderer;
+                    targetBound = target != null && target.Pointer == _source.Pointer;
+                    var copy = component.m_decayRenderer;
+                    copyPresent = copy != null && copy.Pointer != IntPtr.Zero;
+                    copyPointer = copyPresent ? copy.Pointer.ToInt64() : 0L;
+                    copyLive = FadeRendererCast.HasLiveCopy(copy);
+                    playing = component.m_playing;
+                }
+                catch (Exception error) { threw = true; Warn(error); }
+                bool bound = _previousKnown && CorpseFadePolicy.ArmComplete(targetBound, copyLive,
+                    copyPointer, _source.Pointer.ToInt64(), _previousCopy.ToInt64(), playing);
+                EndArm(_source, overload, serial, threw, targetBound, copyPresent, copyLive, playing, bound);
+                return CorpseFadePolicy.ArmVerdict(threw, bound);
+            }
+
+            /// <summary>
+            /// True only for this attempt's borrow, still alive and idle, on the used-list node
+            /// TryBorrow recorded in the same pool, and not yet in the free list.
+            /// </summary>
+            public bool OwnsIdleBorrow(object handle)
+            {
+                var component = handle as Decay;
+                // Unity's overloaded == treats a destroyed instance as absent.
+                bool alive = component != null;
+                var pool = Decay.pool;
+                var go = alive ? component.gameObject : null;
+                return CorpseFadePolicy.MayReturn(
+                    ReferenceEquals(handle, _borrowedHandle),
+                    alive,
+                    Probe(handle),
+                    go != null && pool != null && pool.Pointer == _borrowedPool
+                        && (pool.m_usedInstances.Find(go)?.Pointer ?? IntPtr.Zero) == _usedNode,
+                    go != null && pool != null && pool.m_freeInstances.Contains(go));
+            }
+
+            /// <summary>
+            /// Undoes the arm with the game's own Decay.Cleanup. True once the instance is idle and
+            /// holds no copy.
+            /// </summary>
+            public bool Cleanup(object handle)
+            {
+                var component = (Decay)handle;
+                component.Cleanup();
+                return !component.m_playing && component.m_decayRenderer == null;
+            }
+
+            /// <summary>
             /// Returns true only when the same pool is still current after the return and the
             /// object has moved from the used list to the free list. The borrowed handle is cleared
             /// before pool.Return so it is not kept even if the return throws.
@@ -479,6 +557,44 @@ namespace SelroTra.GTFOKillFeed
                 if (Diagnostics.ClaimTerminal(scheduleId))
                     Plugin.Instance?.Log.LogInfo(
                         $"[CORPSE] fade=begun;path=game-coroutine;seconds={0.5f:0.00};delay={GameCoroutineDelay:0.00};scheduleId={scheduleId};note=game-owned-decaydelayed-no-patch");
+            }
+            catch (Exception error) { Warn(error); }
+            return true;
+        }
+
+        /// <summary>
+        /// Game-owned fade already running: adopts the corpse's own playing Decay instead of
+        /// starting a second fade. A fade with more than 0.5 s left is shortened to end in 0.5 s.
+        /// </summary>
+        internal static bool ReuseGameFade(Decay native, int scheduleId)
+        {
+            if (Plugin.CorpseFade?.Value != true) return false;
+            if (Plugin.CorpseEffects?.Value == false) return false;
+            if (Paused()) return false;
+            float duration, shortened;
+            bool retimed;
+            try
+            {
+                if (native == null || !native.m_playing) return false;
+                duration = native.m_duration;
+                // A non-finite or out-of-range duration or progress keeps the fade as it is.
+                retimed = CorpseFadePolicy.TryGameDuration(duration, native.m_progress, out shortened)
+                    && shortened != duration;
+                if (retimed) native.m_duration = shortened;
+            }
+            catch (Exception error)
+            {
+                Warn(error);
+                return false;
+            }
+            // Counting and logging sit in their own try, as in StartGameCoroutine.
+            try
+            {
+                _gameReused++;
+                if (retimed) _gameRetimed++;
+                if (Diagnostics.ClaimTerminal(scheduleId))
+                    Plugin.Instance?.Log.LogInfo(
+                        $"[CORPSE] fade=begun;path=game-reuse;duration={duration:0.00};applied={shortened:0.00};retimed={retimed};scheduleId={scheduleId};note=game-own-decay-already-playing");
             }
             catch (Exception error) { Warn(error); }
             return true;

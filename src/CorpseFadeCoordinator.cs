@@ -521,3 +521,18 @@ internal sealed class CorpseFadeDiagnostics {
         _warnings = 0;
     }
 }
+
+/// <summary>
+/// A pooled fade instance as the coordinator drives it. Any member may throw; the coordinator
+/// catches, and a Probe that throws reads as Unknown.
+/// </summary>
+internal interface ICorpseFadeTarget
+{
+    CorpseFadeBorrow TryBorrow(out object handle);
+    CorpseFadeState Probe(object handle);
+    CorpseFadeArm Ready(object handle, object? renderer);
+    void Play(object handle, float seconds);
+    bool OwnsIdleBorrow(object handle);
+    bool Cleanup(object handle);
+    bool Return(object handle);
+}

@@ -471,3 +471,25 @@ internal static class CorpseFadePolicy {
     internal static bool SiblingScanTruncated(int children, int scanned) =>
         children > scanned;
 }
+
+internal enum CorpseFadeAttempt { Started, Finished, Retry, AtDeadline }
+
+internal enum CorpseFadeBackoffStep { None, Starved, Recovered, CooldownExpired }
+
+internal enum CorpseFadeArm { Armed, Refused, Failed }
+
+/// <summary>Ok is the name DecayFadeTarget returns; the coordinator tests Borrowed.</summary>
+internal enum CorpseFadeBorrow { PoolMissing, NoFreeInstance, Borrowed, Ok = Borrowed }
+
+/// <summary>Playing is the name DecayFadeTarget returns; the coordinator tests Active.</summary>
+internal enum CorpseFadeState { Unknown, Gone, Idle, Active, Playing = Active }
+
+internal enum CorpseFadePoolState { Missing, ZeroInstances, Exhausted, Ready }
+
+internal enum CorpseFadeHazard { None, DecayCopy, ClonePresent, ShadowRegistered, ShadowRegisteredSubtree, DecayOwnerArmed, HierarchyUnproven }
+
+internal enum CorpseFadeSkip { None, Disabled, CorpseEffectsOff, OffLevel, Paused, PatchedByThirdParty, PrefabUnsafe, PoolMissing, ZeroInstances, NoFreeInstance, PoolStarved, NoRenderer, OffScene, HazardousInput, ConcurrencyCap }
+
+internal enum CorpseFadeNativePath { Started, Disabled, CorpseEffectsOff, OffLevel, Paused, NoRenderer, OffScene, PatchedByThirdParty, NoComponent, UnsafeComponent, AlreadyPlaying }
+
+internal enum CorpseFadeOutcome { Started, StartedProbeUnknown, TargetMissing, ConcurrencyCap, InstanceBusy, InstanceTracked, InstanceGone, PoolMissing, NoFreeInstance, BorrowError, ProbeUnknown, PoolUnverifiable, PoolArmFailed, PlayThrew, PlayNotObserved, Unexpected }

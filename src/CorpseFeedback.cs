@@ -889,6 +889,32 @@ internal static partial class CorpseFeedback
         return lease;
     }
 
+    /// <summary>
+    /// Accepts the host only when its lease has rigidbodies. A lease without bodies has its
+    /// captured state restored at once, so nothing is left half-modified.
+    /// </summary>
+    private static bool AcceptRagdoll(Corpse item, GameObject host, bool atDeath)
+    {
+        try
+        {
+            var lease = Lease(host);
+            if (lease.BodyCount > 0)
+            {
+                item.Ragdoll = lease;
+                item.RagdollGeneration = lease.Generation;
+                item.LadderHit = item.Ladder;
+                item.RagdollSource = (atDeath ? "at-death:" : "late-lookup:") + item.Ladder;
+                item.RagdollInactive = false;
+                item.RagdollWaitStart = -1f;
+                return true;
+            }
+            lease.RestoreState();
+            item.RagdollSource = "no-rigidbody";
+        }
+        catch (Exception error) { Warn(error); item.RagdollSource = "capture-failed"; }
+        return false;
+    }
+
     private static void CaptureRagdoll(Corpse item, EnemyAgent enemy)
     {
         ResolveRagdoll(item, enemy, true);
@@ -1515,6 +1541,22 @@ internal static partial class CorpseFeedback
         return null;
     }
 
+    private static bool TryReuseGameFade(Corpse item)
+    {
+        return CorpseFade.ReuseGameFade(NativeDecay(item), item.Sequence);
+    }
+
+    /// <summary>
+    /// The game's own delayed decay, started on the enemy from its dead state.
+    /// </summary>
+    private static bool TryGameCoroutine(Corpse item)
+    {
+        ES_Dead dead;
+        try { dead = item.Enemy?.Locomotion?.Dead; }
+        catch (Exception error) { Warn(error); return false; }
+        return CorpseFade.StartGameCoroutine(dead, item.Enemy, item.Sequence);
+    }
+
     /// <summary>
     /// Reuses the ragdoll lease when the main model's existing lease component is that same object.
     /// A second generation is then never tracked for one component. A model leased after an
@@ -1933,6 +1975,27 @@ internal static partial class CorpseFeedback
             // again for a later death. A despawned wrapper stays locked.
             if (dying) DeathLedger.Unlock(key);
         }
+    }
+
+    /// <summary>
+    /// Drops the corpse of a restored enemy, whether it is still active, hidden, or both. A
+    /// despawn keeps an active corpse whose usable lease still waits for its first launch.
+    /// </summary>
+    private static void CleanupRestored(nint identity, string reason)
+    {
+        var now = Time.unscaledTime;
+        for (var index = Active.Count - 1; index >= 0; index--)
+        {
+            var item = Active[index];
+            if (item.Identity != identity || FeedbackPolicy.ShouldKeepCorpseForPendingLaunch(
+                    LeaseState(item), item.LaunchApplications, reason)) continue;
+            RemoveQueued(item, reason, now);
+            Active.RemoveAt(index);
+        }
+        // RemoveQueued already took a removed corpse out of Hidden, and a kept one is still in
+        // Active, so each corpse is released at most once.
+        if (Hidden.TryGetValue(identity, out var hidden) && !Active.Contains(hidden))
+            Release(hidden, true);
     }
 
     internal static void EnterLevel()

@@ -140,6 +140,59 @@ namespace SelroTra.GTFOKillFeed
             ReleaseVoices();
         }
 
+        private static void ReleaseVoices()
+        {
+            for (int index = 0; index < VoiceCount; index++)
+            {
+                Voice voice = Voices[index];
+                if (voice == null)
+                {
+                    continue;
+                }
+                if (voice.Handle != 0)
+                {
+                    try
+                    {
+                        waveOutReset(voice.Handle);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    try
+                    {
+                        waveOutUnprepareHeader(voice.Handle, voice.Header, _headerSize);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    try
+                    {
+                        waveOutClose(voice.Handle);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                try
+                {
+                    if (voice.Header != 0)
+                    {
+                        Marshal.FreeHGlobal(voice.Header);
+                    }
+                    if (voice.Data != 0)
+                    {
+                        Marshal.FreeHGlobal(voice.Data);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                voice.Ready = false;
+                Voices[index] = null;
+            }
+            _nextVoice = 0;
+        }
+
         /// <summary>
         /// Returns false, with no sound, on null or empty input, an unavailable device, no ready
         /// voice or a failed write. Count is clamped to both MaxCueSamples and the array length.

@@ -456,4 +456,6 @@ namespace SelroTra.GTFOKillFeed
             return tier == DamageTier.None ? 0f : TierOutlineAlpha;
         }
     }
+
+    internal enum DamageTier { None, White, Silver, Gold, Diamond }
 }

@@ -83,7 +83,7 @@ namespace SelroTra.GTFOKillFeed
             bool shotgunFeedback = Plugin.ShowShotgunDamageNumbers?.Value ?? true;
             int frame = Time.frameCount;
             bool nested = ShotgunDamageNumberCapture.IsNestedPelletHit();
-            DamageNumberRouterState slot = ShotgunDamageNumberCapture.VolleyState;
+            ShotgunVolleyState slot = ShotgunDamageNumberCapture.VolleyState;
             DamageNumberDecision route = DamageNumberRouter.Decide(
                 numbersOn, shotgunFeedback, preview, origin, gearCategoryId,
                 ShotgunDamageNumberCapture.IsShotgunCategory(gearCategoryId),

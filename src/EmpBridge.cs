@@ -128,7 +128,7 @@ namespace SelroTra.GTFOKillFeed
             }
             IsEmped = emped;
             _failures = 0;
-            _nextProbeAt = TeammateMarkPolicy.NextProbeAt(now, succeeded: true);
+            _nextProbeAt = TeammateMarkPolicy.NextProbeAt(now, bound: true);
         }
 
         // Shared failure handler: clears the verdict, reports, backs off, and after repeated failures

@@ -880,6 +880,68 @@ namespace SelroTra.GTFOKillFeed
         }
 
         /// <summary>
+        /// The stagger line's values: per body group the largest fixed break limit among intact
+        /// destructible parts whose break is a Micro, Light or Heavy hitreact, and the normal
+        /// hitreact budget. Any failure reads as None.
+        /// </summary>
+        private static BarPolicy.StaggerValues ReadStagger(EnemyAgent enemy)
+        {
+            try
+            {
+                var damage = enemy.Damage;
+                if (damage == null)
+                {
+                    return BarPolicy.StaggerValues.None;
+                }
+                var limbGroup = new BarPolicy.StaggerGroupBuilder();
+                var torsoGroup = new BarPolicy.StaggerGroupBuilder();
+                var limbs = damage.DamageLimbs;
+                for (var i = 0; limbs != null && i < limbs.Length; i++)
+                {
+                    var limb = limbs[i];
+                    var destruction = limb?.m_destruction;
+                    if (limb == null || limb.IsDestroyed || destruction == null || !destruction.HasDestruction())
+                    {
+                        continue;
+                    }
+                    var part = (int)destruction.m_bodyPart;
+                    var hitreact = (int)limb.HitreactOnLimbDestruction;
+                    // A part whose break is no Micro, Light or Heavy hitreact joins neither group.
+                    var group = BarPolicy.LimbBreakIsHitreact(hitreact) ? BarPolicy.BodyGroup(part) : BarPolicy.StaggerBodyGroup.Unknown;
+                    if (group == BarPolicy.StaggerBodyGroup.Limbs)
+                    {
+                        limbGroup.Add(limb.m_healthMax);
+                    }
+                    else if (group == BarPolicy.StaggerBodyGroup.Torso)
+                    {
+                        torsoGroup.Add(limb.m_healthMax);
+                    }
+                    if (LogStaggerPartBudget.TryUse(24))
+                    {
+                        Plugin.Instance?.Log.LogInfo($"[BAR] stagger=part;enemyId={SafeDataId(enemy)};limb={i};bodyPart={part};hitreact={hitreact};group={group};healthMax={limb.m_healthMax}");
+                    }
+                }
+
+                var threshold = damage.DamageUntilHitreact;
+                var hasNormal = BarPolicy.IsUsableThreshold(threshold);
+                var values = new BarPolicy.StaggerValues(limbGroup.Build(), torsoGroup.Build(), hasNormal, hasNormal ? threshold : 0f);
+                if (LogStaggerBudget.TryUse(8))
+                {
+                    Plugin.Instance?.Log.LogInfo($"[BAR] stagger=read;enemyId={SafeDataId(enemy)};line={BarPolicy.StaggerLine(values, "en")};damageUntilHitreact={threshold}");
+                }
+                return values;
+            }
+            catch (Exception exception)
+            {
+                if (LogStaggerBudget.TryUse(8))
+                {
+                    Plugin.Instance?.Log.LogInfo($"[BAR] stagger=none;reason={exception.Message}");
+                }
+                return BarPolicy.StaggerValues.None;
+            }
+        }
+
+        /// <summary>
         /// int.MinValue marks an unreadable id; the retarget test in Tick treats it as unknown
         /// rather than as a different enemy.
         /// </summary>

@@ -196,6 +196,15 @@ internal static partial class FadeRendererCast
         return go != null && go.GetComponent<ShadowEnemyRenderer>() != null;
     }
 
+    /// <summary>
+    /// An armed Decay has a bound target or is playing. A read that throws reaches Observe's catch.
+    /// </summary>
+    private static bool OwnsDissolve(Transform owner)
+    {
+        var decay = owner.GetComponent<Decay>();
+        return decay != null && (decay.m_playing || HasTarget(decay));
+    }
+
     private static void ScanForRegistrations(Transform? node, int depth, ref int visited,
         ref bool found, ref bool truncated, ref bool clonePresent)
     {
@@ -301,6 +310,12 @@ internal static partial class FadeRendererCast
             CorpseFade.Warn(ex);
             return false;
         }
+    }
+
+    internal static bool HasTarget(Decay native)
+    {
+        var target = native.m_targetRenderer;
+        return target != null && target.Pointer != IntPtr.Zero;
     }
 
     /// <summary>

@@ -228,6 +228,8 @@ namespace SelroTra.GTFOKillFeed
             RagdollInstanceVerdict.Unreadable => "instance-unreadable",
             _ => "instance-accepted"
         };
+        internal static bool IsSameLaunchLease(nint launchLease, int launchLeaseGeneration, nint currentLease, int currentGeneration)
+            => launchLease != 0 && launchLease == currentLease && IsLeaseCurrent(launchLeaseGeneration, currentGeneration);
         /// <summary>
         /// A second application is allowed only onto a different lease, and only before the
         /// deadline plus slack. The total is capped at MaxLaunchApplications, so one body is never
@@ -691,4 +693,12 @@ namespace SelroTra.GTFOKillFeed
             return value + card.EnemyName;
         }
     }
+
+    /// <summary>
+    /// Other and Unknown are one value: the tracker passes Other where ResolveOrigin lets a root inherit
+    /// the enclosing Fire or Push origin from Unknown.
+    /// </summary>
+    internal enum DamageOrigin { Unknown, Bullet, Melee, Fire, Push, Other = Unknown }
+
+    internal enum LaunchHeadingSource { Damage, CameraYaw, WorldForward }
 }

@@ -124,3 +124,5 @@ internal static class GlueGunWield
         }
     }
 }
+
+internal enum FocusOutlineKind { None, Back, Weakspot, Prismatic }

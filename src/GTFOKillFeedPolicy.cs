@@ -486,4 +486,12 @@ namespace SelroTra.GTFOKillFeed
             box = new ScreenBox(left, bottom, right, top); return true;
         }
     }
+
+    internal enum KillDisplayLegacy { Head, Card }
+
+    internal enum ViewMode { Unknown, Explicit, Legacy }
+
+    internal enum SwitchOrigin { Default, Configured, Legacy, DefaultMalformed }
+
+    internal enum PlacementReason { Clear, Lifted, HiddenInvalidIcon, HiddenNoRoom, HiddenUnstable }
 }

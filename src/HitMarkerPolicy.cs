@@ -461,4 +461,17 @@ namespace SelroTra.GTFOKillFeed
             _count--;
         }
     }
+
+    internal enum HitMarkerKind { None, Normal, Weakspot, Armor, Kill }
+
+    internal enum HitMarkerAction { Dropped, Added, Merged, Upgraded }
+
+    internal struct ImpactScope
+    {
+        internal int Id;
+        internal float X, Y, Z;
+        internal HitKind Kind;
+        internal int Frame;
+        internal bool Claimed;
+    }
 }

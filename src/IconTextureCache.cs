@@ -179,3 +179,15 @@ internal sealed class UnityIconSink : IIconSink {
         if (texture is UnityEngine.Texture2D t && t != null) UnityEngine.Object.Destroy(t);
     }
 }
+
+internal interface IIconIo
+{
+    bool TryProbe(string path, out DateTime writeUtc, out long length, out string error);
+    byte[] TryRead(string path, long maximumBytes, out string error);
+}
+
+internal interface IIconSink
+{
+    object Create(byte[] bytes);
+    void Release(object texture);
+}

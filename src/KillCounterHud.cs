@@ -62,6 +62,50 @@ internal static class KillCounterHud {
         } catch (Exception ex) { Note("anchor-read-error:" + ex.GetType().Name); }
     }
 
+    /// <summary>
+    /// Icons come in Tiers order; a null texture draws the Fallback numeral. Switching the counter
+    /// off only hides it, counting continues.
+    /// </summary>
+    internal static void Draw(Texture2D? minorIcon, Texture2D? eliteIcon, Texture2D? bossIcon) {
+        if (!Plugin.KillCounterEnabled.Value || !_measured) return;
+        // GUI.skin exists only inside OnGUI, so the styles are built on the first draw.
+        _style ??= new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleLeft, clipping = TextClipping.Overflow, richText = false };
+        _fallbackStyle ??= new GUIStyle(GUI.skin.label) { fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter, clipping = TextClipping.Overflow, richText = false };
+        // Text is measured at the unscaled font; the layout scales the whole row.
+        _style.fontSize = (int)KillCounterPolicy.Font;
+        float width = 2 * KillCounterPolicy.GroupGap;
+        for (int i = 0; i < Tiers.Length; i++) {
+            int count = KillTracker.Counters.Get(Tiers[i], out bool estimated);
+            // An estimate confirmed later keeps the count but drops the "~", so both are compared.
+            if (count != LastCounts[i] || estimated != Texts[i].StartsWith('~')) {
+                LastCounts[i] = count; Texts[i] = KillCounterTotals.Format(count, estimated);
+                Contents[i] = new(Texts[i]); Widths[i] = _style.CalcSize(Contents[i]).x;
+            }
+            width += KillCounterPolicy.GroupWidth(Widths[i]);
+        }
+        if (!KillCounterPolicy.TryLayout(_right, _bottom, _scale, width, Screen.width, Screen.height, out KillCounterLayout layout)) return;
+        if (_placedSource != _cameraSource) {
+            _placedSource = _cameraSource;
+            Plugin.Instance?.Log.LogInfo("[KILLCOUNTER] placed;source=" + _cameraSource + ";x=" + layout.X.ToString("0.#") + ";y=" + layout.Y.ToString("0.#")
+                + ";scale=" + layout.Scale.ToString("0.##") + (_scaleEvidence == null ? "" : ";evidence=" + _scaleEvidence));
+        }
+        float s = layout.Scale, x = layout.X;
+        _style.fontSize = _fallbackStyle.fontSize = Mathf.RoundToInt(KillCounterPolicy.Font * s);
+        Color previous = GUI.color;
+        try {
+            for (int i = 0; i < Tiers.Length; i++) {
+                Rect icon = new(x, layout.Y, KillCounterPolicy.Icon * s, layout.Height);
+                Texture2D? texture = i == 0 ? minorIcon : i == 1 ? eliteIcon : bossIcon;
+                GUI.color = texture != null ? Color.white : Tones[i];
+                if (texture != null) GUI.DrawTexture(icon, texture, ScaleMode.ScaleToFit, true);
+                else GUI.Label(icon, Fallback[i], _fallbackStyle);
+                GUI.color = Tones[i];
+                GUI.Label(new Rect(icon.xMax + KillCounterPolicy.IconGap * s, layout.Y, Math.Max(KillCounterPolicy.Font, Widths[i]) * s, layout.Height), Contents[i], _style);
+                x += (KillCounterPolicy.GroupWidth(Widths[i]) + KillCounterPolicy.GroupGap) * s;
+            }
+        } finally { GUI.color = previous; }
+    }
+
     private static void MeasureHealth(SpriteRenderer health, Camera camera) {
         float width = _status.m_healthWidth;
         if (!KillPolicy.IsFinite(width) || width <= 0) { Note("health-width-unavailable"); return; }

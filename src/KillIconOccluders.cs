@@ -299,6 +299,18 @@ namespace SelroTra.GTFOKillFeed
             return slot != null && IsAlive(slot.Agent);
         }
 
+        private static bool IsAlive(Enemies.EnemyAgent agent)
+        {
+            try
+            {
+                return agent != null && agent.Pointer != IntPtr.Zero && agent.Alive;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         /// <summary>
         /// Skips null, disabled, inactive, throwing or non-finite colliders. The first usable
         /// bounds seed the union, because encapsulating into a default Bounds would pull in the

@@ -296,4 +296,10 @@ namespace SelroTra.GTFOKillFeed
             return !iconPresent;
         }
     }
+
+    internal enum KillFlight { None = 0, Flying = 1, ArmoredFlying = 2 }
+
+    internal enum FlightMark { None, Wings, ArmorPlate }
+
+    internal enum KillIconDisplay { Head, Card }
 }

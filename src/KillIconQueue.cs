@@ -140,3 +140,14 @@ internal sealed class KillIconQueue
         RemoveRealAt(oldest);
     }
 }
+
+internal struct KillIconSlot
+{
+    internal IntPtr Pointer;
+    internal float X, Y, Z, Clearance;
+    internal KillTier Tier;
+    internal KillFlight Flight;
+    internal float At;
+    internal bool Preview;
+    internal int Token;
+}

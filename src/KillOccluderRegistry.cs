@@ -101,4 +101,19 @@ internal sealed partial class KillOccluderRegistry<T> where T : class
     }
 
     internal void Clear() => _entries.Clear();
+
+    // Equal non-zero keys match; only a zero key falls back to the wrapper reference.
+    private static bool Same(Entry entry, object identity, nint key)
+    {
+        if (entry.Key != 0 && key != 0) return entry.Key == key;
+        return ReferenceEquals(entry.Identity, identity);
+    }
+}
+
+internal enum OccluderRegisterResult { Added, Duplicate, Rejected }
+
+internal struct OccluderRetry
+{
+    internal int Failures;
+    internal float RetryAt;
 }

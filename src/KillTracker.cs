@@ -2,6 +2,7 @@ using BepInEx.Logging;
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using GameData;
 using Enemies;
 using Agents;
@@ -325,7 +326,7 @@ namespace SelroTra.GTFOKillFeed
             // Armor hits still produce a number, a sound and a log line when they deal 0 damage.
             if (number > 0f || root.Kind == HitKind.Armor)
             {
-                var route = DamageNumbers.Add(root.Position, number, root.Kind, melee: false,
+                var route = DamageNumbers.Add(root.Position, number, root.Kind, preview: false,
                     root.GearCategoryId, root.Origin, root.PlayerLookup, staggerDamage: stagger);
                 if (number > 0f) DamageFx.NoteDamage(number);
                 HitSound.OnLocalHit(root.Kind);
@@ -342,6 +343,50 @@ namespace SelroTra.GTFOKillFeed
         private static KillTierBoundaries CounterTierBoundaries() => KillPolicy.ResolveTierBoundaries(
             Plugin.KillMinorHealthThreshold?.Value ?? 120f,
             Plugin.KillHeavyHealthThreshold?.Value ?? 1000f);
+
+        /// <summary>
+        /// Runs for every completion of a root (nested calls, death postfixes, the finalizer), so
+        /// RecordHit, root.Credited and the ledger keep each effect to once per root and enemy.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Complete(Dam_EnemyDamageBase? enemy, DamageScope? scope)
+        {
+            var root = scope?.Root;
+            if (enemy == null || root == null || root.EnemyPointer != enemy.Pointer) return;
+            RecordHit(enemy, root);
+            var decision = KillPolicy.ClassifyLethalHit(root.LocalSource, root.HealthBefore, enemy.Health,
+                root.LimbObserved, root.Weakspot);
+            long identity = enemy.Pointer.ToInt64();
+            if (!decision.Credited || root.Credited || !Ledger.TryCredit(identity)) return;
+            root.Credited = true;
+            var owner = enemy.Owner;
+            var presentation = KillPresentationPolicy.Build(decision.Kind, enemy.HealthMax,
+                CounterTierBoundaries(), IsFlyer(owner), HasArmorLimb(enemy));
+            long agentPtr = owner != null ? owner.Pointer.ToInt64() : 0;
+            Counters.Add(presentation.Tier, agentPtr);
+            if (agentPtr != 0) _identityByAgent[agentPtr] = identity;
+            float now = UnityEngine.Time.unscaledTime;
+            // Same switch rules as AddPreview: the head icon needs its entry present and on, a
+            // missing card entry counts as enabled.
+            int token = Plugin.KillIconHeadEnabled != null && Plugin.KillIconHeadEnabled.Value
+                ? SnapshotKillIcon(owner, presentation, now, root.Position) : 0;
+            var camera = CameraManager.GetCurrentCamera();
+            float distance = camera != null
+                ? UnityEngine.Vector3.Distance(camera.transform.position, enemy.transform.position) : -1f;
+            if (Plugin.KillCardEnabled == null || Plugin.KillCardEnabled.Value)
+            {
+                Cards.Enqueue(new KillCard(decision.Kind, presentation.Tier, ResolveEnemyName(owner!),
+                    distance, enemy.HealthMax, now, Plugin.MaxDistance?.Value ?? 999f, owner?.EnemyDataID ?? 0,
+                    presentation.Flight, token, token > 0
+                        ? now + KillIconPolicy.Lifetime(Plugin.KillIconLifetime?.Value ?? 2.2f) : 0f),
+                    now, Plugin.CardLifetime.Value, Plugin.FadeSeconds.Value, ClampCards(Plugin.MaxCards.Value));
+            }
+            // General/Enabled off promises no kill sound.
+            if (Plugin.Enabled.Value) HitSound.OnLocalKill(presentation.Tier, presentation.Flight);
+            string line = $"[KILLFEED] kill=credited;kind={decision.Kind};tier={presentation.Tier};" +
+                $"flight={presentation.Flight};enemyId={owner?.EnemyDataID ?? 0};distance={distance:0.0};icon={token}";
+            if (KillLogBudget.TryLog(line)) Plugin.Instance?.Log.LogInfo(line);
+        }
 
         internal static void CompleteFromAgent(EnemyAgent agent)
         {
@@ -419,6 +464,28 @@ namespace SelroTra.GTFOKillFeed
                 if (ReferenceEquals(_active, scope)) _active = scope?.Previous;
             }
             return error;
+        }
+
+        /// <summary>
+        /// Its callers sit in finally blocks, so it never throws. Schedule itself lets one death
+        /// per agent through.
+        /// </summary>
+        private static void ScheduleCorpseForDeath(EnemyAgent? agent, string source)
+        {
+            if (agent == null) return;
+            try
+            {
+                var enemy = agent.Damage;
+                float burst = enemy != null ? Bursts.Sum(enemy.Pointer.ToInt64(), UnityEngine.Time.unscaledTime) : 0f;
+                float strength = burst > 0f ? FeedbackPolicy.Strength(burst) : FeedbackPolicy.DefaultDeathStrength;
+                // The open root's direction only counts for this enemy. Zero lets Schedule face
+                // the camera.
+                var root = _active?.Root;
+                var direction = enemy != null && root != null && root.EnemyPointer == enemy.Pointer
+                    ? root.Direction : UnityEngine.Vector3.zero;
+                CorpseFeedback.Schedule(agent, direction, strength, source);
+            }
+            catch (Exception ex) { Note("corpse scheduling skipped: " + ex.GetType().Name); }
         }
 
         internal static VisibleKillCard[] Snapshot(float now) =>
@@ -587,6 +654,31 @@ namespace SelroTra.GTFOKillFeed
             // Client hit observation only runs when the original method ran and did not throw.
             if (ranOriginal && error == null) ObserveClientHit(enemy, scope?.Root);
             return result;
+        }
+
+        private static void ObserveClientHit(Dam_EnemyDamageBase? enemy, DamageRoot? root)
+        {
+            try
+            {
+                // Same test as ConfirmClientDeath: only a non-master in a level estimates, and each
+                // local root is observed once.
+                if (enemy == null || root == null || !root.LocalSource || root.ClientHitSeen ||
+                    SNetwork.SNet.IsMaster || GameStateManager.CurrentStateName != eGameStateName.InLevel) return;
+                root.ClientHitSeen = true;
+                var agent = enemy.Owner;
+                if (agent == null) return;
+                // A client's local health may not move, so the predicted damage comes first.
+                float dealt = root.HasValue ? root.Damage : Math.Max(0f, root.HealthBefore - enemy.Health);
+                // The volley object lets the pellets of one shot add up.
+                if (Counters.ObserveClientHit(agent.Pointer.ToInt64(), enemy.Pointer.ToInt64(), agent.GlobalID,
+                        Environment.TickCount64, root.HealthBefore, dealt,
+                        ShotgunDamageNumberCapture.CurrentLocalVolley(root.PlayerLookup))
+                    && Interlocked.Increment(ref _clientCandidateLogs) <= 3)
+                    Plugin.Instance?.Log.LogInfo(
+                        $"[KILLCOUNTER] client=candidate;lethal=true;enemyId={agent.EnemyDataID};dealt={dealt:0.##}");
+            }
+            catch (Exception ex) { if (Interlocked.Increment(ref _clientCandidateLogs) <= 3)
+                    Plugin.Instance?.Log.LogInfo("[KILLCOUNTER] client=observation-unavailable;error=" + ex.GetType().Name); }
         }
 
         private static bool ConfirmClientDeath(EnemyAgent agent, Dam_EnemyDamageBase enemy, DamageRoot? active)

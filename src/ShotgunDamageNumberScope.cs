@@ -162,3 +162,5 @@ internal sealed class ShotgunDamageTargetScopeStack
         _current = previous;
     }
 }
+
+internal enum VolleyEntry { Shotgun, ShotgunSynced, BulletWeapon, BulletWeaponSynced }

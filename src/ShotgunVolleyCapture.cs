@@ -106,3 +106,9 @@ internal static class PelletCaptureReceipt
         _ => "unknown",
     };
 }
+
+internal enum PelletDecision { Immediate = 0, Merged, Suppressed }
+
+internal enum PelletRefusal { None = 0, NoVolley, Window, Origin, Category, Target, Value, NotMerging, Hidden, Shooter, NotClassified }
+
+internal enum PelletShooter { Unknown, Same, Foreign }

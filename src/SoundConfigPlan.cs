@@ -227,3 +227,5 @@ internal sealed class SoundConfigPlan
         KeyKillVolume
     };
 }
+
+internal enum SoundConfigMode { BlockAbsent, LegacyPresent, ChannelsPresent, Unreadable }

@@ -86,6 +86,23 @@ internal static class StaggerHitCapture
         }
     }
 
+    /// <summary>
+    /// Notes the hitreact the game decided on the open damage root, when that root belongs to this
+    /// agent. Decide reads it back as the stagger receipt.
+    /// </summary>
+    internal static void NoteDecided(EnemyAgent agent, ES_HitreactType hitreact)
+    {
+        DamageRoot? root = KillTracker.ActiveRoot;
+        Dam_EnemyDamageBase? damage = agent != null ? agent.Damage : null;
+        if (root == null || damage == null || root.EnemyPointer != damage.Pointer)
+        {
+            return;
+        }
+
+        root.StaggerSeen = true;
+        root.StaggerDecidedType = (int)hitreact;
+    }
+
     /// <summary>One receipt line per distinct verdict signature, for green and refused verdicts alike.</summary>
     internal static void Report(in StaggerHitVerdict verdict, float damage, int frame)
     {

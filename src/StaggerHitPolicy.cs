@@ -324,3 +324,5 @@ internal static class StaggerHitPolicy
         }
     }
 }
+
+internal enum StaggerHitRefusal { None, Ownership, ZeroDamage, Lethal, NoReceipt, DecidedType, Forbidden, Value, NoThreshold, Unreadable, BusyState }

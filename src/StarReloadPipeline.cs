@@ -325,3 +325,8 @@ internal sealed class IconPipeline
         internal int Generation;
     }
 }
+
+internal interface IIconJobRunner
+{
+    void Run(Action job);
+}

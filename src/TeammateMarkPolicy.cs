@@ -479,3 +479,5 @@ internal sealed class TeammateMarkLedger
         _entries.Clear();
     }
 }
+
+internal enum TeammateMarkIcon { Cai, Ruo, Si, Sha }

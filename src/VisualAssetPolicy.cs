@@ -160,3 +160,5 @@ internal sealed class HexColorCache
         _red = _green = _blue = _alpha = 1f;
     }
 }
+
+internal enum AssetReloadAction { Wait, Reload }
