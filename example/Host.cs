@@ -29,6 +29,8 @@ public sealed class Host
         // The plugin assembly sits in the plugin folder with Assets/icons next to it.
         IconDirectory = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location)!, "Assets", "icons");
         BasePlugin.ConfigDirectory = configDir;
+        // BepInEx loads every plugin in the folder, the optional EMP mod among them.
+        Assembly.Load("Inas07.EOSExt.EMP");
         Plugin = new Plugin();
         Plugin.Attach(new ConfigFile(ConfigPath, true), new ManualLogSource("KillFeed"));
     }

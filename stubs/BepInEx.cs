@@ -217,6 +217,8 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
+        /// <summary>Every bound entry, in bind order (the tests reset them to their defaults).</summary>
+        public IReadOnlyList<ConfigEntryBase> Entries { get { lock (_lock) return _entries.ToArray(); } }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
