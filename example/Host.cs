@@ -14,6 +14,12 @@ namespace KillFeed.Example;
 public sealed class Host
 {
     public const float FrameSeconds = 1f / 60f;
+    /// <summary>
+    /// The least wall-clock time a frame takes. An engine frame takes real time, and the plugin's
+    /// icon files are read on worker threads between frames.
+    /// </summary>
+    public static readonly TimeSpan RealFrameTime = TimeSpan.FromMilliseconds(2);
+    private readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
 
     public string ConfigPath { get; }
     public string IconDirectory { get; }
@@ -32,7 +38,7 @@ public sealed class Host
         // BepInEx loads every plugin in the folder, the optional EMP mod among them.
         Assembly.Load("Inas07.EOSExt.EMP");
         Plugin = new Plugin();
-        Plugin.Attach(new ConfigFile(ConfigPath, true), new ManualLogSource("KillFeed"));
+        Plugin.Attach(new ConfigFile(ConfigPath, false), new ManualLogSource("KillFeed"));
     }
 
     public void Load() => Plugin.Load();
@@ -42,6 +48,8 @@ public sealed class Host
     /// <summary>One engine frame: the clocks advance, the game moves, then Update and OnGUI run on every component.</summary>
     public void Frame()
     {
+        while (_clock.Elapsed < RealFrameTime) Thread.Sleep(1);
+        _clock.Restart();
         Time.Advance(FrameSeconds);
         Stubs.World.Step(FrameSeconds);
         var components = BasePlugin.Components.ToArray();

@@ -55,8 +55,10 @@ public sealed class Script
             case "spawn": Spawn(a); break;
             case "despawn": World.Despawn(_enemies[a[1]]); break;
             case "setup": _enemies[a[1]].Setup(); break;
+            case "unarm": World.UnarmDecay(_enemies[a[1]]); break;
             case "wall": World.SpawnWall(Vec(a[1]), Vec(a[2])); break;
             case "aim": World.AimAt(_enemies.TryGetValue(a[1], out var e) ? e.transform.position + Vector3.up * Num(Opt(a, "up", "1")) : Vec(a[1])); break;
+            case "turn": World.TurnAround(_enemies[a[1]]); break;
             case "shoot": World.Shoot(_enemies[a[1]], Limb(a[1], a[2]), Num(a[3]), By(a)); break;
             case "melee": World.Melee(_enemies[a[1]], Limb(a[1], a[2]), Num(a[3]), By(a)); break;
             case "shotgun": World.ShotgunVolley(_enemies[a[1]], int.Parse(a[2]), Num(a[3]), 0, By(a)); break;

@@ -133,10 +133,10 @@ internal static class BarPolicy
             red = yellow;
 
         // With the default thresholds, a fraction of 0.5 reads Yellow and 0.2 reads Red.
-        float percent = FeedbackPolicy.Clamp(fraction, 0f, 1f, 0f) * 100f;
-        if (percent <= red)
+        float clamped = FeedbackPolicy.Clamp(fraction, 0f, 1f, 0f);
+        if (clamped <= red / 100f)
             return HealthBand.Red;
-        if (percent <= yellow)
+        if (clamped <= yellow / 100f)
             return HealthBand.Yellow;
         return HealthBand.Base;
     }

@@ -31,18 +31,18 @@ internal static class FocusOutlinePolicy
     internal static bool ShouldDraw(bool enabled, FocusOutlineKind kind) =>
         enabled && kind != FocusOutlineKind.None;
 
-    // True when the hit lies behind the camera: the dot of camera forward and the
-    // unit camera-to-hit direction is negative.
+    // True when the hit lies on the enemy's back hemisphere: the dot of the enemy's forward
+    // and the unit enemy-to-hit direction is negative.
     internal static bool IsBehind(float dot) => !float.IsNaN(dot) && !float.IsInfinity(dot) && dot < 0f;
 
-    // Normalizes the camera-to-hit vector before comparing with camera forward.
+    // Normalizes the enemy-to-hit vector before comparing with the enemy's forward.
     internal static float DirectionDot(
         float forwardX, float forwardY, float forwardZ,
         float toHitX, float toHitY, float toHitZ)
     {
         float length = (float)Math.Sqrt(
             toHitX * toHitX + toHitY * toHitY + toHitZ * toHitZ);
-        // A hit at the camera has no direction; NaN makes IsBehind report false.
+        // A hit at the enemy's position has no direction; NaN makes IsBehind report false.
         if (float.IsNaN(length) || float.IsInfinity(length) || length <= 0.0001f) return float.NaN;
         float dot = (forwardX * toHitX + forwardY * toHitY + forwardZ * toHitZ) / length;
         return float.IsNaN(dot) || float.IsInfinity(dot) ? float.NaN : dot;

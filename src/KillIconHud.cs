@@ -50,6 +50,7 @@ namespace SelroTra.GTFOKillFeed
         private static bool _occludersComplete;
         private static int _occluderCount;
         private static int _hiddenCount;
+        private static readonly Dictionary<int, PlacementReason> Placements = new Dictionary<int, PlacementReason>();
 
         internal static int ActiveCount
         {
@@ -77,6 +78,7 @@ namespace SelroTra.GTFOKillFeed
         internal static void Reset(string reason)
         {
             Queue.Clear();
+            Placements.Clear();
             var plugin = Plugin.Instance;
             if (plugin != null)
             {
@@ -482,6 +484,7 @@ namespace SelroTra.GTFOKillFeed
                 _occluderCount,
                 0f,
                 Screen.height);
+            LogPlacement(slot, placement);
             if (placement.Hidden)
             {
                 Hide(slot.Token);
@@ -613,6 +616,24 @@ namespace SelroTra.GTFOKillFeed
         private static void ResetHidden()
         {
             _hiddenCount = 0;
+        }
+
+        /// <summary>
+        /// Says once per kill icon and outcome whether it was placed clear, lifted above a body or
+        /// hidden.
+        /// </summary>
+        private static void LogPlacement(KillIconSlot slot, IconPlacement placement)
+        {
+            if (slot.Preview || (Placements.TryGetValue(slot.Token, out var last) && last == placement.Reason))
+            {
+                return;
+            }
+            Placements[slot.Token] = placement.Reason;
+            Plugin.Instance?.Log.LogInfo(
+                "[KILLICON] placement=" + placement.Reason +
+                ";token=" + slot.Token +
+                ";lift=" + placement.LiftPx.ToString("0") +
+                "px;occluders=" + placement.Occluders);
         }
 
         private static void Hide(int token)

@@ -89,6 +89,7 @@ namespace SelroTra.GTFOKillFeed
             if (enemy == null) return;
             Ledger.Forget(enemy.Pointer.ToInt64());
 			Bursts.Remove(enemy.Pointer.ToInt64());
+            if (enemy.Owner != null) _identityByAgent[enemy.Owner.Pointer.ToInt64()] = enemy.Pointer.ToInt64();
         }
 
         internal static void Despawned(EnemyAgent agent)
@@ -364,7 +365,6 @@ namespace SelroTra.GTFOKillFeed
                 CounterTierBoundaries(), IsFlyer(owner), HasArmorLimb(enemy));
             long agentPtr = owner != null ? owner.Pointer.ToInt64() : 0;
             Counters.Add(presentation.Tier, agentPtr);
-            if (agentPtr != 0) _identityByAgent[agentPtr] = identity;
             float now = UnityEngine.Time.unscaledTime;
             // Same switch rules as AddPreview: the head icon needs its entry present and on, a
             // missing card entry counts as enabled.

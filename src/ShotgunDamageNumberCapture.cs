@@ -99,7 +99,6 @@ namespace SelroTra.GTFOKillFeed
             try
             {
                 uint gearCategoryId = ReadCategoryId(weapon);
-                RegisterCategory(gearCategoryId);
                 ulong shooter = ReadShooterLookup(weapon);
                 int frame = UnityEngine.Time.frameCount;
                 float now = UnityEngine.Time.unscaledTime;
@@ -108,6 +107,7 @@ namespace SelroTra.GTFOKillFeed
                 // the settle reason passed to DrawSettled.
                 bool foreign = Volley.IsForeignShot(owner);
                 bool eligible = !requireMultiPellet || ReadShotgunBulletCount(weapon) > 1;
+                if (eligible) RegisterCategory(gearCategoryId);
                 // [ThreadStatic] fields have no initializer, so each thread builds its own stack
                 // on first use.
                 _scopeStack ??= new ShotgunDamageNumberScopeStack();

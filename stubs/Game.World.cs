@@ -21,6 +21,7 @@ namespace Stubs
 
         public const uint RifleCategoryId = 101, ShotgunCategoryId = 102, MeleeCategoryId = 103, GlueCategoryId = 104;
         private const int UiLayer = 5, EnemyDeadLayer = 11, EnemyDamagableLayer = 13;
+        private const float FloorFriction = 0.6f;
 
         private static readonly List<GameObject> Roots = new();
         private static readonly List<EnemyAgent> _enemies = new();
@@ -263,6 +264,12 @@ namespace Stubs
         /// <summary>Turns the local camera toward a point.</summary>
         public static void AimAt(Vector3 point) => Aim(LocalPlayer, point);
 
+        /// <summary>Turns an enemy round on the spot, so that it faces away from where it faced.</summary>
+        public static void TurnAround(EnemyAgent enemy) => enemy.transform.rotation = Quaternion.LookRotation(enemy.transform.forward * -1f);
+
+        /// <summary>Unarms the enemy's own Decay (the game's Cleanup), so its corpse can only fade through a pooled one.</summary>
+        public static void UnarmDecay(EnemyAgent enemy) => enemy.Locomotion.Dead.m_decay?.Cleanup();
+
         public static void Sleep(EnemyAgent enemy) => enemy.Locomotion.CurrentStateEnum = ES_StateEnum.Sleeping;
 
         /// <summary>A bullet straight into one limb (its BulletDamage), by the local player unless a teammate is given.</summary>
@@ -338,7 +345,7 @@ namespace Stubs
 
         /// <summary>
         /// Advances the game by dt seconds: the master's health reaches clients, hitreacts wear off, Decay fades
-        /// advance, coroutines step once, and live rigidbodies move (floor at y = 0).
+        /// advance, coroutines step once, and live rigidbodies move (floor at y = 0, with friction).
         /// </summary>
         public static void Step(float dt)
         {
@@ -369,6 +376,9 @@ namespace Stubs
                 body.position = position;
                 var velocity = body.velocity;
                 velocity.y = 0f;
+                // Sliding on the floor loses speed to friction (Unity's default dynamic friction, 0.6).
+                float speed = velocity.magnitude;
+                if (speed > 0f) velocity *= MathF.Max(0f, speed - FloorFriction * -Physics.gravity.y * dt) / speed;
                 body.velocity = velocity;
             }
         }

@@ -86,7 +86,13 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !IsDestroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => _activeSelf = value;
+        /// <summary>As in Unity, deactivating calls OnDisable on every enabled MonoBehaviour that was active in the subtree.</summary>
+        public void SetActive(bool value)
+        {
+            var disabled = !value && activeInHierarchy ? Descendants(false).SelectMany(g => g.Components).OfType<MonoBehaviour>().Where(b => !b.IsDestroyed && b.enabled).ToArray() : null;
+            _activeSelf = value;
+            foreach (var behaviour in disabled ?? Array.Empty<MonoBehaviour>()) MonoBehaviour.SendOnDisable(behaviour);
+        }
 
         public T AddComponent<T>() where T : Component
         {
@@ -125,6 +131,7 @@ namespace UnityEngine
 
         protected override void OnDestroyed()
         {
+            SetActive(false);
             foreach (var child in transform.Children.ToArray()) Destroy(child.gameObject);
             foreach (var c in Components.ToArray()) Destroy(c);
             transform.SetParent(null);
@@ -171,6 +178,16 @@ namespace UnityEngine
     {
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr pointer) : base(pointer) { }
+
+        /// <summary>Calls the behaviour's own OnDisable (often private) by reflection, as the engine does.</summary>
+        internal static void SendOnDisable(MonoBehaviour behaviour) =>
+            behaviour.GetType().GetMethod("OnDisable", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(behaviour, null);
+
+        /// <summary>Destroying an enabled behaviour on an active object disables it first.</summary>
+        protected override void OnDestroyed()
+        {
+            if (enabled && gameObject.activeInHierarchy) SendOnDisable(this);
+        }
 
         /// <summary>Coroutines started by the game's code; the host steps them once per frame.</summary>
         public static readonly List<System.Collections.IEnumerator> Coroutines = new();
