@@ -52,6 +52,7 @@ public sealed class Script
         {
             case "level": if (a[1] == "enter") World.EnterLevel(); else World.LeaveLevel(); break;
             case "master": SNetwork.SNet.IsMaster = a[1] == "on"; break;
+            case "reset": World.Reset(); Trace.Clear(); TakeDevice(); break;
             case "spawn": Spawn(a); break;
             case "despawn": World.Despawn(_enemies[a[1]]); break;
             case "setup": _enemies[a[1]].Setup(); break;
@@ -73,6 +74,7 @@ public sealed class Script
             case "key": Input.Press(Enum.Parse<KeyCode>(a[1])); break;
             case "cfg": WriteConfig(a[1], a[2], string.Join(' ', a.Skip(3))); break;
             case "icon": WritePng(Path.Combine(_host.IconDirectory, a[1]), int.Parse(a[2])); break;
+            case "defaults": foreach (var entry in _host.Plugin.Config.Entries) entry.BoxedValue = entry.DefaultValue; break;
             case "file": File.WriteAllText(Path.Combine(Path.GetDirectoryName(_host.ConfigPath)!, a[1]), string.Join(' ', a.Skip(2))); break;
             case "wait": _host.Frames(a.Length > 1 ? int.Parse(a[1]) : 1); break;
             case "draw": Print("draw", _host.LastDraws); break;
@@ -135,9 +137,14 @@ public sealed class Script
         File.WriteAllLines(_host.ConfigPath, lines);
     }
 
-    /// <summary>A blank square PNG of the given size, as a replaced icon.</summary>
+    /// <summary>A blank square PNG of the given size, as a replaced icon; size 0 deletes the file.</summary>
     public static void WritePng(string path, int size)
     {
+        if (size <= 0)
+        {
+            File.Delete(path);
+            return;
+        }
         var raw = new byte[size * (size * 4 + 1)];
         using var png = new MemoryStream();
         png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });

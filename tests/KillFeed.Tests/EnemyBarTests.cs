@@ -19,14 +19,14 @@ public sealed class EnemyBarTests : GameTest
     // Full-colour bar rects ("x,y,w,h") drawn in one colour.
     private IEnumerable<string> Rects(string rgb) => Drawn
         .Where(l => l.StartsWith("texture whiteTexture") && l.Contains("color=(" + rgb + ","))
-        .Select(l => l[(l.IndexOf("rect=(") + 6)..l.IndexOf(')')]);
+        .Select(l => Inside(l, "rect"));
 
     // Colours of the focus outline's strips: the only bar rects drawn at the full 0.55 opacity.
     private List<string> Outline() => Drawn
         .Where(l => l.StartsWith("texture whiteTexture") && l.Contains(",0.55) "))
-        .Select(l => l[(l.IndexOf("color=(") + 7)..l.LastIndexOf(',')]).ToList();
+        .Select(l => Inside(l, "color")).Select(rgba => rgba[..rgba.LastIndexOf(',')]).ToList();
 
-    private bool Shows(string text) => Labels.Any(l => l.Contains("\"" + text + "\""));
+    private bool Shows(string text) => LabelsOf(text).Any();
 
     [Fact]
     public void AimedEnemyGetsNameNumbersBandColoursAndAGhostAfterAHit()

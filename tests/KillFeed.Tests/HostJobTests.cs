@@ -1,4 +1,4 @@
-using System.Globalization;
+using System.Reflection;
 using SelroTra.GTFOKillFeed;
 using Stubs;
 using UnityEngine;
@@ -18,7 +18,7 @@ public sealed class HostJobTests : GameTest
     public void F9PreviewDrawsTwoCardsNineHeadIconsAndThreeNumbers()
     {
         Plugin.KillIconHeadEnabled.Value = true;
-        Settle();
+        Until(IconsLoaded);
         Play("key F9", "wait 10");
         Assert.Contains(Labels, l => l.Contains("小白"));
         Assert.Contains(Labels, l => l.Contains("大壮"));
@@ -30,7 +30,7 @@ public sealed class HostJobTests : GameTest
     [Fact]
     public void F7HidesCardsNumbersBarAndCounterButNotHitMarkers()
     {
-        Settle();
+        Until(IconsLoaded);
         Play(Striker, "aim a", "wait 2");
         Assert.Contains(Labels, l => l.Contains("\"Striker\""));
         try
@@ -68,7 +68,8 @@ public sealed class HostJobTests : GameTest
             old.Add(section == "[KillIcon]" && key == "Display" ? "Display = Head" : line);
         }
         File.WriteAllLines(Host.ConfigPath, old);
-        Settle(60);
+        Until(IconsLoaded);
+        Play("wait 60");
         Assert.Contains(Log, l => l.Contains("[KILLVIEW] head=True;card=False;mode=Legacy;modeToken=Legacy:Head;headSource=Legacy;cardSource=Legacy;legacyKey=True;legacyDisplay=Head"));
         Play(Striker, "shoot a head 500", "wait 10");
         Assert.Single(Drawn, l => l.StartsWith("texture ") && l.Contains(",46,46) color=(1,1,1,0."));
@@ -78,7 +79,7 @@ public sealed class HostJobTests : GameTest
     [Fact]
     public void HitMarkersAreDrawnWhereTheGameReportedEachHitInsteadOfTheVanillaIndicator()
     {
-        Settle();
+        Until(IconsLoaded);
         Play(Striker, "shoot a body 5", "shoot a head 5", "shoot a plate 5", "wait 1");
         var limbs = World.Enemies[0].Damage.DamageLimbs;
         AssertMarkerAt(Normal, limbs[0].transform.position);
@@ -93,7 +94,7 @@ public sealed class HostJobTests : GameTest
     [Fact]
     public void VanillaIndicatorStaysForAFriendlyHitAndWhenTheIconIsNotLoaded()
     {
-        Settle();
+        Until(IconsLoaded);
         Play(Striker, "aim a", "wait 1");
         GuiManager.CrosshairLayer!.ShowHitIndicator(World.Enemies[0].Damage.DamageLimbs[0].transform.position, false, true, false);
         Play("wait 1");
@@ -115,7 +116,7 @@ public sealed class HostJobTests : GameTest
     [Fact]
     public void AnIconFileReplacedOnDiskIsDrawnAnew()
     {
-        Settle();
+        Until(IconsLoaded);
         string path = Path.Combine(Host.IconDirectory, "kill-normal.png");
         byte[] original = File.ReadAllBytes(path);
         Func<string, bool> counterIcon = size => Drawn.Any(l => l.StartsWith("texture " + size + "#") && l.Contains("rect=(222,1014,"));
@@ -123,12 +124,12 @@ public sealed class HostJobTests : GameTest
         try
         {
             Play("icon kill-normal.png 32");
-            Assert.True(Settle(0, () => counterIcon("32x32")));
+            Assert.True(Until(() => counterIcon("32x32")));
         }
         finally
         {
             File.WriteAllBytes(path, original);
-            Settle(0, () => counterIcon("64x64"));
+            Until(() => counterIcon("64x64"));
         }
     }
 
@@ -136,7 +137,7 @@ public sealed class HostJobTests : GameTest
     public void LeavingTheLevelClearsCountsCardsNumbersIconsAndMarkers()
     {
         Plugin.KillIconHeadEnabled.Value = true;
-        Settle();
+        Until(IconsLoaded);
         Play(Striker, "shoot a head 20", "shoot a body 500", "wait 5");
         Assert.Contains(Labels, l => l.Contains("200 HP"));
         Assert.Contains(Labels, l => l.Contains("label \"40!\""));
@@ -164,27 +165,7 @@ public sealed class HostJobTests : GameTest
         });
     }
 
-    private static float[] Rect(string line)
-    {
-        int at = line.IndexOf("rect=(") + 6;
-        return line[at..line.IndexOf(')', at)].Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-    }
-
-    /// <summary>
-    /// Frames at the engine's pace, so the icon files the plugin reads on the thread pool land:
-    /// until ready (by default: the kill counter draws its three icons), then a few more.
-    /// </summary>
-    private bool Settle(int more = 30, Func<bool>? ready = null)
-    {
-        ready ??= () => Drawn.Count(l => l.StartsWith("texture ") && l.Contains(",1014,20,20)")) == 3;
-        for (int i = 0; i < 3000 && !ready(); i++) Step();
-        for (int i = 0; i < more; i++) Step();
-        return ready();
-
-        void Step()
-        {
-            Host.Frame();
-            Thread.Sleep(2);
-        }
-    }
+    /// <summary>The icons these jobs draw have landed: the kill counter draws its three, the hit markers hold their four.</summary>
+    private bool IconsLoaded() => Drawn.Count(l => l.StartsWith("texture ") && l.Contains(",1014,20,20)")) == 3
+        && new[] { "_normal", "_weak", "_armor", "_kill" }.All(icon => typeof(HitMarkerHud).GetField(icon, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(HitMarkerHud.Instance) != null);
 }

@@ -15,23 +15,8 @@ public sealed class KillCreditTests : GameTest
         $"spawn {id} Striker data=1 health={health.ToString(CultureInfo.InvariantCulture)} at={x.ToString(CultureInfo.InvariantCulture)},0,10 " +
         "limb=body:normal:Chest:1 limb=head:weakspot:Head:1.6 limb=plate:armor:Chest:1.2";
 
-    private static string Text(string line) => Regex.Match(line, "^label \"([^\"]*)\"").Groups[1].Value;
-
-    private static float[] Color(string line) =>
-        Regex.Match(line, @"color=\(([^)]*)\)").Groups[1].Value.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-
-    private static float Size(string line) => float.Parse(Regex.Match(line, @"size=(\d+)").Groups[1].Value, CultureInfo.InvariantCulture);
-
-    private IEnumerable<string> LabelsOf(string text) => Labels.Where(l => Text(l) == text);
-
     /// <summary>The counter's three count labels, minor/elite/boss.</summary>
     private string[] Counter() => Labels.Where(l => l.Contains("size=14 align=MiddleLeft")).Select(Text).ToArray();
-
-    /// <summary>Runs up to 5 s of frames until the condition holds: icon files load on pool threads, which a busy test host starts late.</summary>
-    private void Until(Func<bool> condition)
-    {
-        for (int i = 0; i < 300 && !condition(); i++) { Thread.Sleep(10); Host.Frame(); }
-    }
 
     private int Credited => Log.Count(l => l.Contains("[KILLFEED] kill=credited"));
 

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.RegularExpressions;
 using SelroTra.GTFOKillFeed;
 using Xunit;
@@ -14,15 +13,14 @@ public sealed class ShotgunAndIconPlacementTests : GameTest
 
     /// <summary>The body pass of every damage number drawn this frame (outline passes and HUD counters left out).</summary>
     private IEnumerable<string> Numbers => Labels
-        .Select(l => Regex.Match(l, "^label \"([0-9]+!?)\" rect=\\([^)]*\\) color=\\(([^)]*)\\) size=([0-9]+)"))
-        .Where(m => m.Success && !m.Groups[2].Value.StartsWith("0.035,0.04,0.045") && int.Parse(m.Groups[3].Value) >= 20)
-        .Select(m => m.Groups[1].Value);
+        .Where(l => Regex.IsMatch(Text(l), "^[0-9]+!?$") && !Inside(l, "color").StartsWith("0.035,0.04,0.045") && Size(l) >= 20)
+        .Select(Text);
 
     /// <summary>Top edges of the head kill icons drawn this frame (cards are off in those tests, counters are 20 px).</summary>
     private IEnumerable<float> IconTops => Drawn
-        .Select(l => Regex.Match(l, "^texture \\S+ rect=\\([0-9.]+,([0-9.-]+),46,46\\)"))
-        .Where(m => m.Success)
-        .Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture));
+        .Where(l => l.StartsWith("texture ")).Select(Rect)
+        .Where(r => r[2] == 46f && r[3] == 46f)
+        .Select(r => r[1]);
 
     /// <summary>
     /// Head icons on, cards off. The tier icons load on a worker thread the first time, so the F9 preview
@@ -33,11 +31,7 @@ public sealed class ShotgunAndIconPlacementTests : GameTest
         Plugin.KillIconHeadEnabled.Value = true;
         Plugin.KillCardEnabled.Value = false;
         Play("key F9");
-        for (int i = 0; i < 500 && !IconTops.Any(); i++)
-        {
-            Thread.Sleep(5);
-            Play("wait 1");
-        }
+        Until(() => IconTops.Any());
         Play("wait 200");
         Assert.Empty(IconTops);
     }

@@ -14,35 +14,21 @@ public sealed class TeammateMarkTests : GameTest
     {
         // The kill counter's icons are textures too; off, every texture drawn is a mark.
         Plugin.KillCounterEnabled.Value = false;
-        // The icons load on the thread pool, one job at a time, and the runner keeps the pool's
-        // few threads busy: more threads, and Settle's pauses, let the loads land between frames.
-        ThreadPool.SetMinThreads(8, 8);
     }
 
     private List<string> Marks => Drawn.Where(l => l.StartsWith("texture ")).ToList();
 
     private string Texture => Assert.Single(Marks).Split(' ')[1];
 
-    /// <summary>Frames with short pauses, so the icon loads on the thread pool land (0.75 s of game time).</summary>
-    private void Settle()
-    {
-        for (int i = 0; i < 45; i++)
-        {
-            Play("wait 1");
-            Thread.Sleep(5);
-        }
-    }
-
     [Fact]
     public void DownedHumanAndBotAreMarkedAndARevivedOneLosesIt()
     {
         Play("teammate bob at=0,0,8", "teammate rob bot at=2,0,10", "down bob", "down rob");
-        Settle();
+        Until(() => Marks.Count == 2);
         Assert.Contains(Marks, l => l.Contains(Bob));
         Assert.Contains(Marks, l => l.Contains(Rob));
         Assert.DoesNotContain(Log, l => l.Contains("[TEAMMARK]"));
-        Play("revive bob");
-        Settle();
+        Play("revive bob", "wait 45");
         Assert.Contains(Rob, Assert.Single(Marks));
     }
 
@@ -51,8 +37,7 @@ public sealed class TeammateMarkTests : GameTest
     {
         // The local head is right over the camera and would not be drawn anyway: the log shows it never enters.
         Plugin.TeammateMarkLogMarks.Value = true;
-        Play("teammate bob at=0,0,8", "down me");
-        Settle();
+        Play("teammate bob at=0,0,8", "down me", "wait 45");
         Assert.Empty(Marks);
         Assert.DoesNotContain(Log, l => l.Contains("[TEAMMARK] roster-downed;"));
     }
@@ -61,10 +46,10 @@ public sealed class TeammateMarkTests : GameTest
     public void IconSettingChangesTheTexture()
     {
         Play("teammate bob at=0,0,8", "down bob");
-        Settle();
+        Until(() => Marks.Count == 1);
         string cai = Texture;
         Plugin.TeammateMarkIcon.Value = "Sha";
-        Settle();
+        Until(() => Marks.Count == 1 && Texture != cai);
         Assert.StartsWith("64x64#", Texture);
         Assert.NotEqual(cai, Texture);
     }
@@ -75,14 +60,14 @@ public sealed class TeammateMarkTests : GameTest
         try
         {
             Play("icon marks-test.png 48", "teammate bob at=0,0,8", "down bob");
-            Settle();
+            Until(() => Marks.Count == 1);
             string bundled = Texture;
             Plugin.TeammateMarkCustomIcon.Value = "marks-test.png";
-            Settle();
+            Until(() => Marks.Count == 1 && Texture != bundled);
             Assert.StartsWith("48x48#", Texture);
             Assert.Contains(Bob, Marks[0]);
             Plugin.TeammateMarkCustomIcon.Value = "marks-missing.png";
-            Settle();
+            Play("wait 45");
             Assert.Equal(bundled, Texture);
         }
         finally { File.Delete(Path.Combine(Host.IconDirectory, "marks-test.png")); }
@@ -93,7 +78,7 @@ public sealed class TeammateMarkTests : GameTest
     {
         Plugin.TeammateMarkMaxDistance.Value = 20f;
         Play("teammate bob at=0,0,8", "teammate far at=0,0,30", "down bob", "down far");
-        Settle();
+        Until(() => Marks.Count > 0);
         Assert.Contains(Bob, Assert.Single(Marks));
     }
 
@@ -103,13 +88,12 @@ public sealed class TeammateMarkTests : GameTest
         try
         {
             Play("teammate bob at=0,0,8", "down bob", "emp on");
-            Settle();
+            Until(() => Marks.Count > 0);
             Assert.Single(Marks);
             Plugin.TeammateMarkHideDuringEmp.Value = true;
-            Settle();
+            Play("wait 45");
             Assert.Empty(Marks);
-            Play("emp off");
-            Settle();
+            Play("emp off", "wait 45");
             Assert.Contains(Bob, Assert.Single(Marks));
         }
         finally { EMPPlayerHudHandler.SetEMP(false); }
@@ -120,11 +104,10 @@ public sealed class TeammateMarkTests : GameTest
     {
         Plugin.TeammateMarkLogMarks.Value = true;
         for (int i = 0; i < 9; i++) Play($"teammate t{i} at={i},0,8", $"down t{i}");
-        Settle();
+        Play("wait 45");
         Assert.Contains(Log, l => l.Contains("[TEAMMARK] anchor;") && l.Contains(";bot=False;source=head-bone;point=0.00,1.75,8.00;clearance=0.05"));
         Assert.Equal(8, Log.Count(l => l.Contains("[TEAMMARK] roster-downed;")));
-        Play("revive t0");
-        Settle();
+        Play("revive t0", "wait 45");
         Assert.Contains(Log, l => l.Contains("[TEAMMARK] roster-left;key="));
     }
 
