@@ -526,8 +526,7 @@ internal sealed class CorpseFadeDiagnostics {
 /// A pooled fade instance as the coordinator drives it. Any member may throw; the coordinator
 /// catches, and a Probe that throws reads as Unknown.
 /// </summary>
-internal interface ICorpseFadeTarget
-{
+internal interface ICorpseFadeTarget {
     CorpseFadeBorrow TryBorrow(out object handle);
     CorpseFadeState Probe(object handle);
     CorpseFadeArm Ready(object handle, object? renderer);

@@ -106,7 +106,6 @@ internal static class EnemyNames
     {
         _rules = rules;
         _revision++;
-        Plugin.Instance?.Log.LogInfo($"[NAMES] file={HotReloadPolicy.SafeFileName(_path)};rules={rules.Length};revision={_revision}");
     }
 
     private static void Warn(string detail)

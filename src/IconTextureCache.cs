@@ -180,14 +180,12 @@ internal sealed class UnityIconSink : IIconSink {
     }
 }
 
-internal interface IIconIo
-{
+internal interface IIconIo {
     bool TryProbe(string path, out DateTime writeUtc, out long length, out string error);
     byte[] TryRead(string path, long maximumBytes, out string error);
 }
 
-internal interface IIconSink
-{
+internal interface IIconSink {
     object Create(byte[] bytes);
     void Release(object texture);
 }

@@ -16,12 +16,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 }
 
@@ -89,7 +87,7 @@ namespace BepInEx.Core.Logging.Interpolation
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public enum LogLevel { Warning = 4, Info = 16 }
 
     public class ManualLogSource
     {
@@ -108,12 +106,8 @@ namespace BepInEx.Logging
             Console.Out.WriteLine(line);
         }
 
-        public void LogFatal(object? data) => Log(LogLevel.Fatal, data);
-        public void LogError(object? data) => Log(LogLevel.Error, data);
         public void LogWarning(object? data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object? data) => Log(LogLevel.Message, data);
         public void LogInfo(object? data) => Log(LogLevel.Info, data);
-        public void LogDebug(object? data) => Log(LogLevel.Debug, data);
     }
 }
 

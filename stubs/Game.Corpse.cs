@@ -13,7 +13,7 @@ namespace IRF
     public class InstancedRenderFeature : Il2CppObjectBase { }
 }
 
-public enum DecayStopAction { None = 0, Deactivate = 1, Destroy = 2 }
+public enum DecayStopAction { Deactivate = 1, Destroy = 2 }
 
 /// <summary>Dissolves a target renderer through a copy renderer ("&lt;name&gt;_DecayRenderer") beside it.</summary>
 public class Decay : MonoBehaviour
@@ -167,20 +167,17 @@ namespace CharacterDestruction
 {
     public enum CD_BodypartType
     {
-        Unspecified, Head, ArmUpperRight, ArmLowerRight, ArmUpperLeft, ArmLowerLeft, Chest, Stomach, Hips,
-        LegUpperRight, LegLowerRight, LegUpperLeft, LegLowerLeft,
+        Unspecified, Head, ArmUpperRight, ArmUpperLeft = 4, Chest = 6, Stomach, LegLowerRight = 10,
     }
 
-    public enum CD_DestructionSeverity { None, Tear, Gib }
+    public enum CD_DestructionSeverity { Tear = 1, Gib }
 
-    public enum ImpactDirection { Front, Back, Left, Right }
+    public enum ImpactDirection { Front }
 
     public struct sDestructionEventData
     {
         public byte m_destructionID;
         public CD_DestructionSeverity m_severity;
-        public Vector3 m_direction;
-        public Vector3 m_position;
     }
 
     public class CD_DestructionSetup : Il2CppObjectBase
@@ -223,8 +220,6 @@ namespace CharacterDestruction
                 if (setup == null || setup.m_severity > severity) continue;
                 data.m_destructionID = setup.m_id;
                 data.m_severity = severity;
-                data.m_direction = direction;
-                data.m_position = position;
                 m_destroyed = true;
                 return true;
             }
@@ -298,7 +293,7 @@ namespace CharacterDestruction
 
 namespace FX_EffectSystem
 {
-    public enum FX_GroupName { None, enemyDecimate, bloodSquirt }
+    public enum FX_GroupName { enemyDecimate = 1 }
 
     public static class FX_Manager
     {

@@ -16,23 +16,13 @@ namespace Agents
         public bool Alive { get; set; } = true;
     }
 
-    public enum AgentModifier { None, ReceivedBulletDamage, ReceivedMeleeDamage, ReceivedFireDamage }
+    public enum AgentModifier { ReceivedBulletDamage = 1, ReceivedMeleeDamage }
 
     /// <summary>Per-agent additive modifier values: a value v turns damage d into d * (1 + v).</summary>
     public static class AgentModifierManager
     {
-        private static readonly Dictionary<(IntPtr, AgentModifier), float> Values = new();
-
-        public static void AddModifierValue(Agent agent, AgentModifier modifier, float value)
-        {
-            var key = (agent.Pointer, modifier);
-            Values[key] = Values.GetValueOrDefault(key) + value;
-        }
-
-        public static void Clear() => Values.Clear();
-
-        public static float ApplyModifier(Agent agent, AgentModifier modifier, float value) =>
-            agent == null ? value : value * MathF.Max(0f, 1f + Values.GetValueOrDefault((agent.Pointer, modifier)));
+        /// <summary>No agent carries a damage modifier in the stand-in, so the value passes unchanged.</summary>
+        public static float ApplyModifier(Agent agent, AgentModifier modifier, float value) => value;
     }
 }
 

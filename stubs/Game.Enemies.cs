@@ -7,10 +7,10 @@ using UnityEngine;
 
 namespace Enemies
 {
-    public enum ES_StateEnum { None, PathMove, Sleeping, Hitreact, Dead }
+    public enum ES_StateEnum { PathMove = 1, Sleeping, Dead = 4 }
 
     /// <summary>Also the type of ES_HitreactBase.CurrentReactionType (0 and 1 are idle).</summary>
-    public enum ES_HitreactType { Unspecified = 0, None = 1, Micro = 2, Light = 3, Heavy = 4, ToDeath = 5, InstantRagdollDeath = 6 }
+    public enum ES_HitreactType { None = 1, Light = 3, Heavy = 4 }
 
     public class ES_HitreactBase : Il2CppObjectBase
     {
@@ -188,7 +188,6 @@ namespace SNetwork
     public static class SNet
     {
         public static bool IsMaster { get; set; } = true;
-        public static SNet_Player? LocalPlayer { get; set; }
     }
 
     public class SNet_Player : Il2CppObjectBase
@@ -196,7 +195,6 @@ namespace SNetwork
         public bool IsLocal;
         public bool IsBot;
         public ulong Lookup;
-        public string NickName = "";
     }
 }
 
@@ -206,7 +204,7 @@ namespace StateMachines
     public class StateMachine { }
 }
 
-public enum eGameStateName { NoLobby, Lobby, Generating, ReadyToStartLevel, InLevel, ExpeditionFail, ExpeditionSuccess, AfterLevel }
+public enum eGameStateName { NoLobby, Lobby, InLevel = 4 }
 
 public class GameStateManager
 {

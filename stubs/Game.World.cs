@@ -35,7 +35,6 @@ namespace Stubs
         public static float Clock { get; private set; }
         public static PlayerAgent LocalPlayer { get; private set; } = null!;
         public static BulletWeapon Rifle => Guns[LocalPlayer.Pointer].Rifle;
-        public static Shotgun Shotgun => Guns[LocalPlayer.Pointer].Shotgun;
         public static GlueGun GlueGun { get; private set; } = null!;
         public static IReadOnlyList<EnemyAgent> Enemies => _enemies;
 
@@ -53,7 +52,6 @@ namespace Stubs
             GameDataBlockBase<EnemyDataBlock>.RemoveAllBlocks();
             GameDataBlockBase<EnemyBehaviorDataBlock>.RemoveAllBlocks();
             GameDataBlockBase<GearCategoryDataBlock>.RemoveAllBlocks();
-            AgentModifierManager.Clear();
             SNet.IsMaster = true;
             Build();
         }
@@ -126,7 +124,7 @@ namespace Stubs
             var go = Track(new GameObject(name));
             go.transform.position = position;
             var player = go.AddComponent<PlayerAgent>();
-            player.Owner = new SNet_Player { IsLocal = local, IsBot = bot, Lookup = ++_nextLookup, NickName = name };
+            player.Owner = new SNet_Player { IsLocal = local, IsBot = bot, Lookup = ++_nextLookup };
             player.HeadBone = Child(go, "Head", position + new Vector3(0f, 1.7f, 0f)).transform;
             var eye = Child(go, local ? "PlayerCamera" : "Eye", position + new Vector3(0f, 1.6f, 0f));
             player.EyeTransform = eye.transform;
@@ -135,7 +133,6 @@ namespace Stubs
                 var camera = eye.AddComponent<Camera>();
                 camera.cullingMask = ~(1 << UiLayer);
                 CameraManager.Current = camera;
-                SNet.LocalPlayer = player.Owner;
             }
             BulletWeapon rifle = local ? new BulletWeapon() : new BulletWeaponSynced();
             Shotgun shotgun = local ? new Shotgun() : new ShotgunSynced();
@@ -269,8 +266,6 @@ namespace Stubs
 
         /// <summary>Unarms the enemy's own Decay (the game's Cleanup), so its corpse can only fade through a pooled one.</summary>
         public static void UnarmDecay(EnemyAgent enemy) => enemy.Locomotion.Dead.m_decay?.Cleanup();
-
-        public static void Sleep(EnemyAgent enemy) => enemy.Locomotion.CurrentStateEnum = ES_StateEnum.Sleeping;
 
         /// <summary>A bullet straight into one limb (its BulletDamage), by the local player unless a teammate is given.</summary>
         public static void Shoot(EnemyAgent enemy, int limbIndex, float damage, PlayerAgent? by = null)

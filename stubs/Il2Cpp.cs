@@ -20,23 +20,13 @@ namespace Il2CppInterop.Runtime.InteropTypes
         /// <summary>Unique and non-zero for the object's life; zero once destroyed.</summary>
         public IntPtr Pointer => _pointer;
 
-        public bool WasCollected => _pointer == IntPtr.Zero;
-
         public static IntPtr NewPointer() => new IntPtr(Interlocked.Add(ref _next, 16));
 
         /// <summary>Marks the object destroyed: its pointer reads zero from now on.</summary>
         protected internal void Invalidate() => _pointer = IntPtr.Zero;
 
         public T? TryCast<T>() where T : Il2CppObjectBase => this as T;
-
-        public T Cast<T>() where T : Il2CppObjectBase => (T)this;
     }
-}
-
-namespace Il2CppInterop.Runtime
-{
-    /// <summary>Placeholder so the namespace exists; the plugin imports it but uses nothing from it directly.</summary>
-    public static class IL2CPP { }
 }
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
@@ -49,12 +39,10 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected Il2CppArrayBase(T[] items) { Items = items ?? throw new ArgumentNullException(nameof(items)); }
 
         public int Length => Items.Length;
-        public int Count => Items.Length;
 
         public T this[int index]
         {
             get => Items[index];
-            set => Items[index] = value;
         }
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
@@ -66,14 +54,11 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base((T[])items.Clone()) { }
-        public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null! : new Il2CppReferenceArray<T>(items);
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] items) : base((T[])items.Clone()) { }
         public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null! : new Il2CppStructArray<T>(items);
     }
@@ -147,23 +132,18 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.List<T> _items = new();
 
         public List() { }
-        public List(IntPtr pointer) : base(pointer) { }
 
         public int Count => _items.Count;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] { get => _items[index]; }
         public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
-        public bool Contains(T item) => _items.Contains(item);
-        public void Clear() => _items.Clear();
         public System.Collections.Generic.IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class LinkedListNode<T> : Il2CppObjectBase
     {
-        internal LinkedListNode(T value, LinkedList<T> list) { Value = value; List = list; }
+        internal LinkedListNode(T value) { Value = value; }
         public T Value { get; }
-        public LinkedList<T>? List { get; internal set; }
     }
 
     /// <summary>Nodes are interop objects with their own stable Pointer while they stay in the list.</summary>
@@ -172,12 +152,11 @@ namespace Il2CppSystem.Collections.Generic
         private readonly System.Collections.Generic.List<LinkedListNode<T>> _nodes = new();
 
         public LinkedList() { }
-        public LinkedList(IntPtr pointer) : base(pointer) { }
 
         public int Count => _nodes.Count;
         public LinkedListNode<T>? First => _nodes.Count > 0 ? _nodes[0] : null;
 
-        public LinkedListNode<T> AddLast(T value) { var node = new LinkedListNode<T>(value, this); _nodes.Add(node); return node; }
+        public LinkedListNode<T> AddLast(T value) { var node = new LinkedListNode<T>(value); _nodes.Add(node); return node; }
 
         public LinkedListNode<T>? Find(T value) => _nodes.FirstOrDefault(n => EqualityComparer<T>.Default.Equals(n.Value, value));
         public bool Contains(T value) => Find(value) != null;
@@ -192,7 +171,7 @@ namespace Il2CppSystem.Collections.Generic
 
         public void Remove(LinkedListNode<T> node)
         {
-            if (_nodes.Remove(node)) node.List = null;
+            _nodes.Remove(node);
         }
 
         public System.Collections.Generic.IEnumerator<T> GetEnumerator() => _nodes.Select(n => n.Value).ToList().GetEnumerator();

@@ -1,22 +1,17 @@
 // Stand-in for UnityEngine's asset side (AudioClip, AudioSource, Resources): plain replacement so the
-// plugin runs; not the real UnityEngine. Clips keep their samples; playing one is recorded in Stubs.Trace.Sounds.
+// plugin runs; not the real UnityEngine. Playing a clip is recorded in Stubs.Trace.Sounds.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
     public class AudioClip : Object
     {
-        private float[] _data = Array.Empty<float>();
-
         public AudioClip() { }
-        public AudioClip(IntPtr pointer) : base(pointer) { }
 
         /// <summary>Frames per channel.</summary>
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        /// <summary>Interleaved samples, samples * channels long.</summary>
-        public float[] Data => _data;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -28,26 +23,20 @@ namespace UnityEngine
                 samples = lengthSamples,
                 channels = channels,
                 frequency = frequency,
-                _data = new float[(long)lengthSamples * channels],
             };
         }
 
-        /// <summary>Copies numsamples frames (numsamples * channels values) into the clip at frame samplesOffset.</summary>
+        /// <summary>Accepts numsamples frames (numsamples * channels values) at frame samplesOffset when they fit the clip.</summary>
         public static bool SetData(AudioClip clip, Il2CppStructArray<float> data, int numsamples, int samplesOffset)
         {
             if (clip == null || data == null || numsamples < 0 || samplesOffset < 0) return false;
             long count = (long)numsamples * clip.channels;
-            if (data.Length < count || samplesOffset + (long)numsamples > clip.samples) return false;
-            for (int i = 0; i < count; i++) clip._data[(long)samplesOffset * clip.channels + i] = data[i];
-            return true;
+            return data.Length >= count && samplesOffset + (long)numsamples <= clip.samples;
         }
     }
 
     public class AudioSource : Behaviour
     {
-        public AudioSource() { }
-        public AudioSource(IntPtr pointer) : base(pointer) { }
-
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
             if (clip == null) return;

@@ -5,7 +5,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object : Il2CppObjectBase
     {
@@ -40,7 +40,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object? a, Object? b) => !(a == b);
-        public static implicit operator bool(Object? o) => !(o is null || o.IsDestroyed);
         public override bool Equals(object? other) => other is Object o ? this == o : other is null && IsDestroyed;
         public override int GetHashCode() => _instanceId;
         public override string ToString() => name;
@@ -64,7 +63,6 @@ namespace UnityEngine
         }
         internal static void Add(GameObject go) => _objects.Add(go);
         internal static void Remove(GameObject go) => _objects.Remove(go);
-        public static void Clear() { foreach (var go in _objects.ToArray()) Object.Destroy(go); _objects.Clear(); }
     }
 
     public class GameObject : Object
@@ -82,7 +80,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !IsDestroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -215,11 +212,11 @@ namespace UnityEngine
             get => _parent == null ? position : position - _parent.position;
             set => position = _parent == null ? value : _parent.position + value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public Transform? parent { get => _parent; set => SetParent(value); }
+        public Transform? parent { get => _parent; }
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
 

@@ -5,23 +5,19 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
+    public enum FontStyle { Normal = 0, Bold = 1 }
 
     public enum TextAnchor
     {
         UpperLeft = 0, UpperCenter = 1, UpperRight = 2,
         MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5,
-        LowerLeft = 6, LowerCenter = 7, LowerRight = 8,
+        LowerCenter = 7, LowerRight = 8,
     }
 
     public enum TextClipping { Overflow = 0, Clip = 1 }
-    public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
+    public enum ScaleMode { StretchToFill = 0, ScaleToFit = 2 }
 
-    public enum EventType
-    {
-        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5,
-        ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12,
-    }
+    public enum EventType { Repaint = 7 }
 
     public class Event
     {
@@ -108,8 +104,6 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static GUISkin skin { get; set; } = new GUISkin();
 
-        public static void Label(Rect position, string? text) => Label(position, text, skin.label);
-        public static void Label(Rect position, GUIContent? content) => Label(position, content, skin.label);
         public static void Label(Rect position, GUIContent? content, GUIStyle style) => Label(position, content?.text, style);
 
         public static void Label(Rect position, string? text, GUIStyle style)

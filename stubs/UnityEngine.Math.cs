@@ -7,13 +7,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 one => new(1, 1);
-        public float sqrMagnitude => x * x + y * y;
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-        public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2})");
     }
 
@@ -21,7 +14,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0) { }
 
         public static Vector3 zero => new(0, 0, 0);
         public static Vector3 one => new(1, 1, 1);
@@ -41,12 +33,8 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object? o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2}, {z:F2})");
@@ -69,7 +57,6 @@ namespace UnityEngine
         /// <summary>Unity order: rotate about z, then x, then y (extrinsic).</summary>
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         public Vector3 eulerAngles
         {
@@ -156,7 +143,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white => new(1, 1, 1, 1);
-        public static Color red => new(1, 0, 0, 1);
         public override string ToString() => FormattableString.Invariant($"({r:0.###},{g:0.###},{b:0.###},{a:0.###})");
     }
 
@@ -175,20 +161,15 @@ namespace UnityEngine
         private Vector3 _center, _extents;
         public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
 
-        public Vector3 center { get => _center; set => _center = value; }
-        public Vector3 extents { get => _extents; set => _extents = value; }
-        public Vector3 size { get => _extents * 2f; set => _extents = value * 0.5f; }
+        public Vector3 center { get => _center; }
+        public Vector3 extents { get => _extents; }
+        public Vector3 size { get => _extents * 2f; }
         public Vector3 min => _center - _extents;
         public Vector3 max => _center + _extents;
 
         public void SetMinMax(Vector3 min, Vector3 max) { _extents = (max - min) * 0.5f; _center = min + _extents; }
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-
-        public bool Contains(Vector3 p) =>
-            p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
-
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
 
         /// <summary>Slab test; distance is 0 when the origin is inside.</summary>
         public bool IntersectRay(Ray ray, out float distance)
@@ -223,7 +204,7 @@ namespace UnityEngine
         private Vector3 _direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _direction = direction.normalized; }
         public Vector3 origin { get; set; }
-        public Vector3 direction { get => _direction; set => _direction = value.normalized; }
+        public Vector3 direction { get => _direction; }
         public Vector3 GetPoint(float distance) => origin + _direction * distance;
     }
 
@@ -232,16 +213,12 @@ namespace UnityEngine
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-        public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Cos(float f) => MathF.Cos(f);
         public static float Sin(float f) => MathF.Sin(f);
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Max(params float[] values) => values.Max();
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Min(float a, float b) => a < b ? a : b;
-        public static float Min(params float[] values) => values.Min();
-        public static int Min(int a, int b) => a < b ? a : b;
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Round(float f) => MathF.Round(f, MidpointRounding.ToEven);
         public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);

@@ -2,11 +2,10 @@
 // plain replacement so the plugin runs; not the real UnityEngine. Rays are tested against collider AABBs.
 namespace UnityEngine
 {
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum CollisionDetectionMode { Discrete = 0, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
 
     public class Rigidbody : Component
     {
-        public Rigidbody() { }
         public Rigidbody(IntPtr pointer) : base(pointer) { }
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
@@ -49,7 +48,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public Collider() { }
         public Collider(IntPtr pointer) : base(pointer) { }
 
         public bool enabled { get; set; } = true;
@@ -59,13 +57,11 @@ namespace UnityEngine
         public Bounds bounds
         {
             get => LocalBox.ToWorld(transform, localBounds);
-            set => localBounds = LocalBox.FromWorld(transform, value);
         }
     }
 
     public class BoxCollider : Collider
     {
-        public BoxCollider() { }
         public BoxCollider(IntPtr pointer) : base(pointer) { }
     }
 
@@ -85,12 +81,6 @@ namespace UnityEngine
             ["PlayerMover"] = 8, ["PlayerSynced"] = 9, ["Dynamic"] = 10, ["EnemyDead"] = 11, ["Enemy"] = 12,
             ["EnemyDamagable"] = 13, ["Interaction"] = 14, ["Debris"] = 15, ["UI_World"] = 16,
         };
-
-        public int value;
-        public LayerMask(int value) { this.value = value; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new(value);
 
         public static int NameToLayer(string layerName) => layerName != null && Layers.TryGetValue(layerName, out int l) ? l : -1;
 

@@ -2,10 +2,10 @@
 // plain replacement so the plugin runs; not the real UnityEngine. Nothing is drawn; cameras project for real.
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum SpriteDrawMode { Simple = 0 }
 
     public static class Screen
     {
@@ -15,7 +15,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public Camera() { }
         public Camera(IntPtr pointer) : base(pointer) { }
 
         public float fieldOfView { get; set; } = 60f;
@@ -53,13 +52,11 @@ namespace UnityEngine
     public class Mesh : Object
     {
         public Mesh() { }
-        public Mesh(IntPtr pointer) : base(pointer) { }
         public int vertexCount { get; set; }
     }
 
     public class MeshFilter : Component
     {
-        public MeshFilter() { }
         public MeshFilter(IntPtr pointer) : base(pointer) { }
         public Mesh? sharedMesh { get; set; }
     }
@@ -81,20 +78,10 @@ namespace UnityEngine
             }
             return world;
         }
-
-        /// <summary>Inverse of ToWorld for an unrotated transform.</summary>
-        public static Bounds FromWorld(Transform t, Bounds world)
-        {
-            var s = t.localScale;
-            var c = world.center - t.position;
-            Vector3 Div(Vector3 v) => new(s.x != 0 ? v.x / s.x : v.x, s.y != 0 ? v.y / s.y : v.y, s.z != 0 ? v.z / s.z : v.z);
-            return new Bounds(Div(c), Div(world.size));
-        }
     }
 
     public class Renderer : Component
     {
-        public Renderer() { }
         public Renderer(IntPtr pointer) : base(pointer) { }
 
         public bool enabled { get; set; } = true;
@@ -105,19 +92,16 @@ namespace UnityEngine
         public Bounds bounds
         {
             get => LocalBox.ToWorld(transform, localBounds);
-            set => localBounds = LocalBox.FromWorld(transform, value);
         }
     }
 
     public class MeshRenderer : Renderer
     {
-        public MeshRenderer() { }
         public MeshRenderer(IntPtr pointer) : base(pointer) { }
     }
 
     public class SkinnedMeshRenderer : Renderer
     {
-        public SkinnedMeshRenderer() { }
         public SkinnedMeshRenderer(IntPtr pointer) : base(pointer) { }
         public Mesh? sharedMesh { get; set; }
     }
@@ -125,13 +109,11 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Sprite() { }
-        public Sprite(IntPtr pointer) : base(pointer) { }
         public Bounds bounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
     }
 
     public class SpriteRenderer : Renderer
     {
-        public SpriteRenderer() { }
         public SpriteRenderer(IntPtr pointer) : base(pointer) { }
         public Sprite? sprite { get; set; }
         public SpriteDrawMode drawMode { get; set; } = SpriteDrawMode.Simple;
@@ -141,7 +123,6 @@ namespace UnityEngine
     public class Texture : Object
     {
         public Texture() { }
-        public Texture(IntPtr pointer) : base(pointer) { }
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public TextureWrapMode wrapMode { get; set; }
@@ -170,14 +151,7 @@ namespace UnityEngine
         }
     }
 
-    public class RenderTexture : Texture
-    {
-        public RenderTexture(int width, int height, int depth)
-        {
-            this.width = width;
-            this.height = height;
-        }
-    }
+    public class RenderTexture : Texture { }
 
     public static class ImageConversion
     {

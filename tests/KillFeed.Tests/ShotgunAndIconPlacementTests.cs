@@ -73,6 +73,7 @@ public sealed class ShotgunAndIconPlacementTests : GameTest
         Play(Victim, "spawn b Shooter data=2 health=60 at=0,0,5 limb=body:normal:Chest:1 limb=head:weakspot:Head:2.2",
             "wait 2", "shoot a head 100", "wait 2");
         float lifted = Assert.Single(IconTops);
+        Assert.Contains(Log, l => l.Contains("[KILLICON] placement=Lifted;") && l.EndsWith(";occluders=1"));
         // b dies without an icon of its own; only its death takes it out of the occluders.
         Plugin.KillIconHeadEnabled.Value = false;
         Play("shoot b body 100", "aim 0,1.6,10", "wait 1");
@@ -90,6 +91,7 @@ public sealed class ShotgunAndIconPlacementTests : GameTest
             "wait 2", "shoot a head 100", "wait 2");
         Assert.Empty(IconTops);
         Assert.Equal(1, KillIconHud.ActiveCount);
+        Assert.Contains(Log, l => l.Contains("[KILLICON] placement=HiddenNoRoom;"));
         Play("despawn b", "wait 2");
         Assert.Single(IconTops);
     }
