@@ -59,7 +59,7 @@ namespace Stubs
         private static void Build()
         {
             Clock = 0f;
-            foreach (var (id, name) in new[] { (RifleCategoryId, "Assault Rifle"), (ShotgunCategoryId, "Shotgun"), (MeleeCategoryId, "Hammer"), (GlueCategoryId, "C-Foam Launcher") })
+            foreach (var (id, name) in new[] { (RifleCategoryId, "Assault Rifle"), (ShotgunCategoryId, "Shotgun"), (MeleeCategoryId, "Hammer"), (GlueCategoryId, "Glue Gun") })
                 GameDataBlockBase<GearCategoryDataBlock>.AddBlock(new GearCategoryDataBlock { persistentID = id, name = name });
 
             var flyerDeath = Track(new GameObject("FXC_FlyerDeath"));
