@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Enemies;
-using GameData;
 using Player;
 using UnityEngine;
 
@@ -106,31 +105,10 @@ internal static class EnemyFocus
     }
 
     /// <summary>
-    /// The data-block name, then the agent name, then "Unknown".
+    /// The data-block name, then the agent name, as the kill card reads it; the name policy turns a
+    /// blank one into "Unknown".
     /// </summary>
-    internal static string RawNameOf(EnemyAgent enemy)
-    {
-        try
-        {
-            var block = GameDataBlockBase<EnemyDataBlock>.GetBlock(enemy.EnemyDataID);
-            if (block != null && !string.IsNullOrWhiteSpace(block.name))
-            {
-                return block.name;
-            }
-        }
-        catch
-        {
-        }
-        try
-        {
-            var name = enemy.name;
-            return string.IsNullOrWhiteSpace(name) ? "Unknown" : name;
-        }
-        catch
-        {
-            return "Unknown";
-        }
-    }
+    internal static string RawNameOf(EnemyAgent enemy) => KillTracker.ResolveEnemyName(enemy);
 
     /// <summary>
     /// NaN when the tolerance cannot be read.

@@ -613,7 +613,7 @@ namespace SelroTra.GTFOKillFeed
             return false;
         }
 
-        private static string ResolveEnemyName(EnemyAgent agent)
+        internal static string ResolveEnemyName(EnemyAgent agent)
         {
             try
             {

@@ -290,22 +290,14 @@ namespace Stubs
         public static void ShotgunVolley(EnemyAgent enemy, int pellets, float damagePerPellet, int limbIndex = 0, PlayerAgent? by = null)
         {
             var shooter = by ?? LocalPlayer;
-            var gun = Guns[shooter.Pointer].Shotgun;
-            gun.m_archeType!.m_archetypeData!.ShotgunBulletCount = pellets;
-            gun.m_archeType.m_archetypeData.Damage = damagePerPellet;
-            Aim(shooter, enemy.Damage.DamageLimbs[limbIndex].transform.position);
-            gun.Fire(true);
+            FireAt(Guns[shooter.Pointer].Shotgun, shooter, enemy, limbIndex, pellets, damagePerPellet);
         }
 
         /// <summary>Aims at the limb and fires the shooter's rifle (BulletWeapon.Fire, one bullet).</summary>
         public static void RifleShot(EnemyAgent enemy, float damage, int limbIndex = 0, PlayerAgent? by = null)
         {
             var shooter = by ?? LocalPlayer;
-            var gun = Guns[shooter.Pointer].Rifle;
-            gun.m_archeType!.m_archetypeData!.ShotgunBulletCount = 1;
-            gun.m_archeType.m_archetypeData.Damage = damage;
-            Aim(shooter, enemy.Damage.DamageLimbs[limbIndex].transform.position);
-            gun.Fire(true);
+            FireAt(Guns[shooter.Pointer].Rifle, shooter, enemy, limbIndex, 1, damage);
         }
 
         public static void FireDamage(EnemyAgent enemy, float damage, PlayerAgent? by = null)
@@ -376,6 +368,14 @@ namespace Stubs
                 if (speed > 0f) velocity *= MathF.Max(0f, speed - FloorFriction * -Physics.gravity.y * dt) / speed;
                 body.velocity = velocity;
             }
+        }
+
+        private static void FireAt(BulletWeapon gun, PlayerAgent shooter, EnemyAgent enemy, int limbIndex, int bullets, float damagePerBullet)
+        {
+            gun.m_archeType!.m_archetypeData!.ShotgunBulletCount = bullets;
+            gun.m_archeType.m_archetypeData.Damage = damagePerBullet;
+            Aim(shooter, enemy.Damage.DamageLimbs[limbIndex].transform.position);
+            gun.Fire(true);
         }
 
         private static void Aim(PlayerAgent player, Vector3 point)

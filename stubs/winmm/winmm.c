@@ -63,6 +63,15 @@ static int slot_of(intptr_t handle)
     return (int)slot;
 }
 
+/* slot_of under the gate, for the calls that only check the handle. */
+static int open_slot(intptr_t handle)
+{
+    pthread_mutex_lock(&gate);
+    int slot = slot_of(handle);
+    pthread_mutex_unlock(&gate);
+    return slot;
+}
+
 static void add_record(const char *line, size_t length)
 {
     if (records_length + length > records_capacity) {
@@ -106,9 +115,7 @@ EXPORT uint32_t waveOutOpen(intptr_t *handle, uint32_t device_id, const WAVEFORM
 
 EXPORT uint32_t waveOutPrepareHeader(intptr_t handle, WAVEHDR *header, uint32_t size)
 {
-    pthread_mutex_lock(&gate);
-    int slot = slot_of(handle);
-    pthread_mutex_unlock(&gate);
+    int slot = open_slot(handle);
     if (slot < 0)
         return MMSYSERR_INVALHANDLE;
     if (!header || size < sizeof(WAVEHDR) || !header->lpData)
@@ -154,17 +161,13 @@ EXPORT uint32_t waveOutWrite(intptr_t handle, WAVEHDR *header, uint32_t size)
 
 EXPORT uint32_t waveOutReset(intptr_t handle)
 {
-    pthread_mutex_lock(&gate);
-    int slot = slot_of(handle);
-    pthread_mutex_unlock(&gate);
+    int slot = open_slot(handle);
     return slot < 0 ? MMSYSERR_INVALHANDLE : MMSYSERR_NOERROR;
 }
 
 EXPORT uint32_t waveOutUnprepareHeader(intptr_t handle, WAVEHDR *header, uint32_t size)
 {
-    pthread_mutex_lock(&gate);
-    int slot = slot_of(handle);
-    pthread_mutex_unlock(&gate);
+    int slot = open_slot(handle);
     if (slot < 0)
         return MMSYSERR_INVALHANDLE;
     if (!header || size < sizeof(WAVEHDR))
