@@ -416,7 +416,7 @@ internal struct CorpseFadeRetry {
     /// </summary>
     internal bool CanPrepare(float age, float endAt) =>
         !Resolved && !_deadlineOnly
-        && Attempts < CorpseFadePolicy.MaxConcurrentFades
+        && Attempts < MaxAttempts
         && KillPolicy.IsFinite(age) && KillPolicy.IsFinite(endAt)
         && age >= endAt - LeadSeconds
         && age < endAt

@@ -378,9 +378,9 @@ namespace SelroTra.GTFOKillFeed
             {
                 FocusOutlinePolicy.FoilFrameColor(i, cycle, phase, out var fr, out var fg, out var fb);
                 Fill(new Rect(left + i * cellWidth, top, cellWidth + 0.5f, thickness), WithAlpha(new Color(fr, fg, fb), opacity));
-                FocusOutlinePolicy.FoilFrameColor(foilCells + i, cycle, phase, out var br, out var bg, out var bb);
+                FocusOutlinePolicy.FoilFrameColor(2 * foilCells + i, cycle, phase, out var br, out var bg, out var bb);
                 Fill(new Rect(left + totalW - (i + 1) * cellWidth, top + totalH - thickness, cellWidth + 0.5f, thickness), WithAlpha(new Color(br, bg, bb), opacity));
-                FocusOutlinePolicy.FoilFrameColor(2 * foilCells + i, cycle, phase, out var rr, out var rg, out var rb);
+                FocusOutlinePolicy.FoilFrameColor(foilCells + i, cycle, phase, out var rr, out var rg, out var rb);
                 Fill(new Rect(left + totalW - thickness, top + i * cellHeight, thickness, cellHeight + 0.5f), WithAlpha(new Color(rr, rg, rb), opacity));
                 FocusOutlinePolicy.FoilFrameColor(3 * foilCells + i, cycle, phase, out var lr2, out var lg2, out var lb2);
                 Fill(new Rect(left, top + totalH - (i + 1) * cellHeight, thickness, cellHeight + 0.5f), WithAlpha(new Color(lr2, lg2, lb2), opacity));

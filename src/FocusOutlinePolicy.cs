@@ -79,7 +79,7 @@ internal static class FocusOutlinePolicy
         int count = total <= 0 ? 1 : total;
         float offset = (index % count) / (float)count;
         DamageFxPolicy.HueColor(DamageFxPolicy.WrapPhase(phase + offset),
-            FoilThicknessPerBarHeight, 1f, out red, out green, out blue);
+            DamageFxPolicy.FoilSaturation, 1f, out red, out green, out blue);
     }
 
     internal static void OutlineColor(FocusOutlineKind kind, float phase,

@@ -323,13 +323,15 @@ namespace SelroTra.GTFOKillFeed
             // With a legacy mode token, every present switch must parse and agree with the token's
             // kind. ViewMode=Legacy:Card with HeadEnabled=true fails this check; the explicit
             // result keeps head on and fills the absent card from Card, so both overlays show.
+            // Without a Display value (no key, or the blank one Bind writes) the token's own kind is
+            // the legacy state.
             if (mode == ViewMode.Legacy)
             {
                 bool modeHead = modeSynced == KillDisplayLegacy.Head;
                 bool headCoherent = !headPresent || (headValid && headRaw == modeHead);
                 bool cardCoherent = !cardPresent || (cardValid && cardRaw == !modeHead);
                 return headCoherent && cardCoherent
-                    ? LegacyResult(legacyKind, headPresent, headValid, headRaw, cardPresent, cardValid, cardRaw, modePresent, modeRaw)
+                    ? LegacyResult(string.IsNullOrWhiteSpace(file.Raw(SectionIcon, KeyLegacyDisplay)) ? modeSynced : legacyKind, headPresent, headValid, headRaw, cardPresent, cardValid, cardRaw, modePresent, modeRaw)
                     : ExplicitResult(headPresent, headValid, headRaw, cardPresent, cardValid, cardRaw, true, modeSynced, legacyKind, modePresent, modeRaw);
             }
 

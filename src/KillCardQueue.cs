@@ -21,7 +21,8 @@ internal sealed class KillCard
 
     internal KillCard(KillKind kind, KillTier tier, string enemyName, float distanceMeters, float healthMax,
         float createdAt, float maxDistance = 999f,
-        uint enemyDataId = 0, KillFlight flight = KillFlight.None, int iconToken = 0, float iconExpiresAt = 0f)
+        uint enemyDataId = 0, KillFlight flight = KillFlight.None, int iconToken = 0, float iconExpiresAt = 0f,
+        string rawName = null)
     {
         Kind = kind;
         Tier = tier;
@@ -33,7 +34,7 @@ internal sealed class KillCard
         HealthText = KillPolicy.FormatHealth(healthMax);
         CreatedAt = createdAt;
         EnemyDataId = enemyDataId;
-        RawName = string.IsNullOrWhiteSpace(enemyName) ? null : enemyName.Trim();
+        RawName = rawName ?? (string.IsNullOrWhiteSpace(enemyName) ? null : enemyName.Trim());
         DistanceMeters = distanceMeters;
         HealthMax = healthMax;
         IconToken = iconToken;
@@ -41,12 +42,12 @@ internal sealed class KillCard
     }
 
     /// <summary>
-    /// CreatedAt and icon expiry carry over, so the fade timing is unchanged. Only the name and
-    /// distance text are rebuilt.
+    /// CreatedAt, icon expiry and RawName carry over, so the fade timing and the localization key
+    /// are unchanged. Only the name and distance text are rebuilt.
     /// </summary>
     internal KillCard WithPresentation(string displayName, float maxDistance)
         => new KillCard(Kind, Tier, displayName, DistanceMeters, HealthMax, CreatedAt,
-            maxDistance, EnemyDataId, Flight, IconToken, IconExpiresAt);
+            maxDistance, EnemyDataId, Flight, IconToken, IconExpiresAt, RawName);
 }
 
 internal readonly struct VisibleKillCard

@@ -92,6 +92,18 @@ public sealed class ConfigRuleTests
     }
 
     [Fact]
+    public void ALegacyModeTokenWithoutADisplayValueKeepsItsOwnKind()
+    {
+        // No Display key, and the blank one Bind writes on the next start.
+        foreach (var text in new[] { "[KillIcon]\nViewMode = Legacy:Card\n", "[KillIcon]\nViewMode = Legacy:Card\nDisplay = \n" })
+        {
+            var view = Resolve(text);
+            Assert.Equal((false, true, ViewMode.Legacy, "Legacy:Card"), (view.HeadEnabled, view.CardEnabled, view.Mode, view.ModeToken));
+            Assert.False(view.WriteMode);
+        }
+    }
+
+    [Fact]
     public void UnderExplicitModeTheLegacyKeyOnlyFillsAMalformedSwitch()
     {
         var view = Resolve("[Card]\nEnabled = yes\n[KillIcon]\nViewMode = explicit \nDisplay = Card\nHeadEnabled = false\n");
