@@ -655,8 +655,8 @@ internal static class BarPolicy
 
     // Micro, light and heavy hitreacts count as a limb-break hitreact.
     internal static bool LimbBreakIsHitreact(int hitreactOnLimbDestruction)
-        => hitreactOnLimbDestruction == 2 || hitreactOnLimbDestruction == 3
-            || hitreactOnLimbDestruction == 4;
+        => hitreactOnLimbDestruction == HitreactMicro || hitreactOnLimbDestruction == HitreactLight
+            || hitreactOnLimbDestruction == HitreactHeavy;
 
     internal enum StaggerBodyGroup
     {
@@ -853,10 +853,10 @@ internal static class BarPolicy
     {
         int number = (int)System.Math.Round(
             NumberSize(configured, screenHeight), System.MidpointRounding.AwayFromZero);
-        int staggerCeiling = StaggerMinFontPixels(screenHeight);
+        int staggerFloor = StaggerMinFontPixels(screenHeight);
         // Examples: at 720 rows a configured 12 gives 9, above the floor of 7. A configured 8
         // gives 6 and is raised to 7.
-        return number >= staggerCeiling ? number : staggerCeiling;
+        return number >= staggerFloor ? number : staggerFloor;
     }
 
     // Lowest readable floor for the stagger row.

@@ -122,7 +122,7 @@ namespace SelroTra.GTFOKillFeed
                         _haveTarget = false;
                         _lostFor = 0f;
                     }
-                    else if (_lostFor < 0.35000002f)
+                    else if (_lostFor < BarPolicy.DroppedLostSeconds)
                     {
                         _lostFor += delta;
                     }
@@ -287,8 +287,8 @@ namespace SelroTra.GTFOKillFeed
                 // non-finite or max is not positive. Width still comes from FillFraction.
                 var trueHealthFraction = KillPolicy.IsFinite(_health) && KillPolicy.IsFinite(_maxHealth) && _maxHealth > 0f ? Mathf.Clamp01(_health / _maxHealth) : float.NaN;
                 // When an option is absent, 66 % and 33 % are used as the band thresholds.
-                var yellowThreshold = Plugin.EnemyBarYellowThresholdPercent != null ? Plugin.EnemyBarYellowThresholdPercent.Value : 66f;
-                var redThreshold = Plugin.EnemyBarRedThresholdPercent != null ? Plugin.EnemyBarRedThresholdPercent.Value : 33f;
+                var yellowThreshold = Plugin.EnemyBarYellowThresholdPercent != null ? Plugin.EnemyBarYellowThresholdPercent.Value : BarPolicy.DefaultYellowThresholdPercent;
+                var redThreshold = Plugin.EnemyBarRedThresholdPercent != null ? Plugin.EnemyBarRedThresholdPercent.Value : BarPolicy.DefaultRedThresholdPercent;
                 var healthBand = BarPolicy.HealthColorBand(trueHealthFraction, yellowThreshold, redThreshold);
                 var activeFill = healthBand == BarPolicy.HealthBand.Red ? redFill : healthBand == BarPolicy.HealthBand.Yellow ? yellowFill : normalFill;
                 // The ghost is clamped to the range [fraction, 1], so it never shows below the
@@ -301,27 +301,27 @@ namespace SelroTra.GTFOKillFeed
 
                 // The border rect extends edge pixels past the bar on every side. The ghost and
                 // fill are then painted over the track in that order.
-                Fill(new Rect(bar.x - edge, bar.y - edge, bar.width + edge * 2f, bar.height + edge * 2f), WithAlpha(border, 0.45f * opacity));
-                Fill(bar, WithAlpha(track, 0.28f * opacity));
+                Fill(new Rect(bar.x - edge, bar.y - edge, bar.width + edge * 2f, bar.height + edge * 2f), WithAlpha(border, BarPolicy.BorderAlpha * opacity));
+                Fill(bar, WithAlpha(track, BarPolicy.TrackAlpha * opacity));
                 if (ghostFraction > fraction)
                 {
-                    Fill(new Rect(bar.x, bar.y, bar.width * ghostFraction, bar.height), WithAlpha(ghost, 0.22f * opacity));
+                    Fill(new Rect(bar.x, bar.y, bar.width * ghostFraction, bar.height), WithAlpha(ghost, BarPolicy.GhostAlpha * opacity));
                 }
                 if (fraction > 0f)
                 {
-                    Fill(new Rect(bar.x, bar.y, bar.width * fraction, bar.height), WithAlpha(activeFill, 0.9f * opacity));
+                    Fill(new Rect(bar.x, bar.y, bar.width * fraction, bar.height), WithAlpha(activeFill, BarPolicy.FillAlpha * opacity));
                 }
 
                 // These are divider marks at the quarter points (i = 1..3 of 4); a negative
                 // fraction from TickFraction is skipped.
-                for (var i = 1; i < 4; i++)
+                for (var i = 1; i < BarPolicy.Segments; i++)
                 {
-                    var tick = BarPolicy.TickFraction(i, 4);
+                    var tick = BarPolicy.TickFraction(i, BarPolicy.Segments);
                     if (tick < 0f)
                     {
                         continue;
                     }
-                    Fill(new Rect(bar.x + bar.width * tick, bar.y, edge, bar.height), WithAlpha(border, 0.35f * opacity));
+                    Fill(new Rect(bar.x + bar.width * tick, bar.y, edge, bar.height), WithAlpha(border, BarPolicy.TickAlpha * opacity));
                 }
 
                 DrawFocusOutline(bar, edge, height, opacity);
@@ -376,14 +376,14 @@ namespace SelroTra.GTFOKillFeed
             var cellHeight = totalH / foilCells;
             for (var i = 0; i < foilCells; i++)
             {
-                FocusOutlinePolicy.FoilFrameColor(i, cycle, phase, out var fr, out var fg, out var fb);
-                Fill(new Rect(left + i * cellWidth, top, cellWidth + 0.5f, thickness), WithAlpha(new Color(fr, fg, fb), opacity));
+                FocusOutlinePolicy.FoilFrameColor(i, cycle, phase, out var tr, out var tg, out var tb);
+                Fill(new Rect(left + i * cellWidth, top, cellWidth + 0.5f, thickness), WithAlpha(new Color(tr, tg, tb), opacity));
                 FocusOutlinePolicy.FoilFrameColor(2 * foilCells + i, cycle, phase, out var br, out var bg, out var bb);
                 Fill(new Rect(left + totalW - (i + 1) * cellWidth, top + totalH - thickness, cellWidth + 0.5f, thickness), WithAlpha(new Color(br, bg, bb), opacity));
                 FocusOutlinePolicy.FoilFrameColor(foilCells + i, cycle, phase, out var rr, out var rg, out var rb);
                 Fill(new Rect(left + totalW - thickness, top + i * cellHeight, thickness, cellHeight + 0.5f), WithAlpha(new Color(rr, rg, rb), opacity));
-                FocusOutlinePolicy.FoilFrameColor(3 * foilCells + i, cycle, phase, out var lr2, out var lg2, out var lb2);
-                Fill(new Rect(left, top + totalH - (i + 1) * cellHeight, thickness, cellHeight + 0.5f), WithAlpha(new Color(lr2, lg2, lb2), opacity));
+                FocusOutlinePolicy.FoilFrameColor(3 * foilCells + i, cycle, phase, out var lr, out var lg, out var lb);
+                Fill(new Rect(left, top + totalH - (i + 1) * cellHeight, thickness, cellHeight + 0.5f), WithAlpha(new Color(lr, lg, lb), opacity));
             }
         }
 
@@ -574,13 +574,13 @@ namespace SelroTra.GTFOKillFeed
                 case TextAnchor.UpperCenter:
                 case TextAnchor.MiddleCenter:
                 case TextAnchor.LowerCenter:
-                    return 1;
+                    return BarPolicy.TextAlignCenter;
                 case TextAnchor.UpperRight:
                 case TextAnchor.MiddleRight:
                 case TextAnchor.LowerRight:
-                    return 2;
+                    return BarPolicy.TextAlignRight;
                 default:
-                    return 0;
+                    return BarPolicy.TextAlignLeft;
             }
         }
 
@@ -734,27 +734,27 @@ namespace SelroTra.GTFOKillFeed
 
             var scale = BarPolicy.ResolutionScale(screenHeight);
             // The row starts under the name text when it is shown, otherwise at the bar's left edge.
-            var recipientLeft = (Plugin.EnemyBarShowName == null || Plugin.EnemyBarShowName.Value) && _nameOriginValid
+            var desiredLeft = (Plugin.EnemyBarShowName == null || Plugin.EnemyBarShowName.Value) && _nameOriginValid
                                 ? _nameOriginX : bar.x;
-            var available = BarPolicy.StaggerAvailableWidth(recipientLeft, screenWidth, screenHeight);
+            var available = BarPolicy.StaggerAvailableWidth(desiredLeft, screenWidth, screenHeight);
             if (available <= 0f)
             {
                 // No room from that origin: fall back to the row margin.
-                recipientLeft = BarPolicy.StaggerRowMargin(screenHeight);
-                available = BarPolicy.StaggerAvailableWidth(recipientLeft, screenWidth, screenHeight);
+                desiredLeft = BarPolicy.StaggerRowMargin(screenHeight);
+                available = BarPolicy.StaggerAvailableWidth(desiredLeft, screenWidth, screenHeight);
                 if (available <= 0f)
                 {
                     return;
                 }
             }
 
-            // One line per present category, in order: skill, data, modification.
+            // One line per present category, in order: limb, torso, normal hitreact.
             var language = _partLanguage ?? "zh";
-            BarPolicy.StaggerTokens(_stagger, language, out var skillLabel, out var dataLabel, out var modificationLabel);
+            BarPolicy.StaggerTokens(_stagger, language, out var limbLabel, out var torsoLabel, out var normalLabel);
             var lineCount = 0;
-            if (skillLabel.Length > 0) { StaggerLines[lineCount++] = skillLabel; }
-            if (dataLabel.Length > 0) { StaggerLines[lineCount++] = dataLabel; }
-            if (modificationLabel.Length > 0) { StaggerLines[lineCount++] = modificationLabel; }
+            if (limbLabel.Length > 0) { StaggerLines[lineCount++] = limbLabel; }
+            if (torsoLabel.Length > 0) { StaggerLines[lineCount++] = torsoLabel; }
+            if (normalLabel.Length > 0) { StaggerLines[lineCount++] = normalLabel; }
             if (lineCount == 0)
             {
                 return;
@@ -764,7 +764,7 @@ namespace SelroTra.GTFOKillFeed
             var combined = _labelStagger;
 
             // Shrink until the combined line fits (down to the minimum), then decide how many rows are needed.
-            var size = BarPolicy.StaggerFontPixels(Plugin.EnemyBarNumberSize != null ? Plugin.EnemyBarNumberSize.Value : 12f, screenHeight);
+            var size = BarPolicy.StaggerFontPixels(Plugin.EnemyBarNumberSize != null ? Plugin.EnemyBarNumberSize.Value : BarPolicy.DefaultNumberSize, screenHeight);
             var minimumPixels = BarPolicy.StaggerMinFontPixels(screenHeight);
             while (size > minimumPixels && MeasureAt(combined, size) > available)
             {
@@ -789,8 +789,7 @@ namespace SelroTra.GTFOKillFeed
             }
             else if (rows == 2 && lineCount > 2)
             {
-                var firstPair = StaggerLines[0] + StaggerLines[1];
-                StaggerLines[0] = firstPair; StaggerLines[1] = StaggerLines[2]; lineCount = 2;
+                StaggerLines[0] = StaggerLines[0] + StaggerLines[1]; StaggerLines[1] = StaggerLines[2]; lineCount = 2;
             }
             var maximumWidth = 0f;
             for (var i = 0; i < lineCount; i++)
@@ -817,7 +816,7 @@ namespace SelroTra.GTFOKillFeed
             }
             // The style padding and content offset are subtracted so the glyphs, not the rect,
             // start at the chosen left edge.
-            var rowX = BarPolicy.StaggerRowLeft(recipientLeft, maximumWidth, screenWidth, screenHeight)
+            var rowX = BarPolicy.StaggerRowLeft(desiredLeft, maximumWidth, screenWidth, screenHeight)
                        - (_staggerStyle.padding.left + _staggerStyle.contentOffset.x);
             if (rowX < 0f) { rowX = 0f; }
             BarPolicy.StaggerInk(out var inkR, out var inkG, out var inkB);
@@ -831,19 +830,19 @@ namespace SelroTra.GTFOKillFeed
         }
 
         // Width of one candidate string at one size, with the plain stagger style.
-        private static float MeasureAt(string text, int font)
+        private static float MeasureAt(string text, int fontSize)
         {
             if (string.IsNullOrEmpty(text)) { return 0f; }
-            _staggerStyle.fontSize = font;
+            _staggerStyle.fontSize = fontSize;
             StaggerContent.text = text;
             return _staggerStyle.CalcSize(StaggerContent).x;
         }
 
         // Ellipsis for a line still wider than the available width. Binary-searches the longest fitting prefix.
-        private static string ClampToWidth(string text, int font, float maxWidth)
+        private static string ClampToWidth(string text, int fontSize, float maxWidth)
         {
             if (string.IsNullOrEmpty(text) || !KillPolicy.IsFinite(maxWidth) || maxWidth <= 0f) { return string.Empty; }
-            if (MeasureAt(text, font) <= maxWidth) { return text; }
+            if (MeasureAt(text, fontSize) <= maxWidth) { return text; }
             // low is the longest prefix known to fit with an ellipsis. mid rounds up so the loop
             // always narrows when high is low + 1. For 10 characters the first probe is 5.
             int low = 0, high = text.Length;
@@ -1023,7 +1022,7 @@ namespace SelroTra.GTFOKillFeed
         private static readonly Color DefaultGhost = new Color(0.660f, 0.690f, 0.700f, 1f);
         private static readonly Color DefaultText = new Color(0.910f, 0.925f, 0.920f, 1f);
         private static readonly Color DefaultWeakspot = new Color(0.937f, 0.298f, 0.298f, 1f);
-        private static readonly Color DefaultCfoamTag = new Color(0.9490196f, 0.6509804f, 0.3529412f, 1f);
+        private static readonly Color DefaultCfoamTag = new Color(BarPolicy.CfoamTagRed, BarPolicy.CfoamTagGreen, BarPolicy.CfoamTagBlue, 1f);
         private static readonly Color DefaultFillYellow = new Color(0.902f, 0.722f, 0.298f, 1f);
         private static readonly Color DefaultFillRed = new Color(0.937f, 0.298f, 0.298f, 1f);
         private static Color _nameColor = DefaultText;
@@ -1041,7 +1040,7 @@ namespace SelroTra.GTFOKillFeed
         private static readonly GUIContent StaggerContent = new GUIContent();
 
         // Fixed three-slot scratch for the rendered stagger lines, reused every frame.
-        private static readonly string[] StaggerLines = new string[3];
+        private static readonly string[] StaggerLines = new string[BarPolicy.MaxStaggerTokens];
         private static BarPolicy.StaggerValues _stagger = BarPolicy.StaggerValues.None;
         private static string _labelStagger = string.Empty;
         private static int _staggerTargetId = int.MinValue;

@@ -261,23 +261,23 @@ internal static class StaggerHitPolicy
 
         // Both values are rounded to two decimals before they are compared, so a trigger of 9.996
         // against a total of 10 puts the whole number in green.
-        double rawTotal = System.Math.Round((double)total, 2, MidpointRounding.AwayFromZero);
-        double rawTrigger = System.Math.Round((double)trigger, 2, MidpointRounding.AwayFromZero);
-        if (rawTrigger >= rawTotal)
+        double roundedTotal = System.Math.Round(total, 2, MidpointRounding.AwayFromZero);
+        double roundedTrigger = System.Math.Round(trigger, 2, MidpointRounding.AwayFromZero);
+        if (roundedTrigger >= roundedTotal)
         {
             return new DamageNumberParts(string.Empty, whole, true);
         }
 
         // Example: a total of 30 with a trigger of 12.5 gives a main of "17.5" and a green of
         // "+12.5". A weakspot hit gives "+12.5!", and an armor hit gives "[17.5" and "+12.5]".
-        string main = Number((float)(rawTotal - rawTrigger));
+        string main = Number((float)(roundedTotal - roundedTrigger));
         if (kind == HitKind.Armor)
         {
             main = "[" + main;
         }
 
         string suffix = kind == HitKind.Weakspot ? "!" : (kind == HitKind.Armor ? "]" : string.Empty);
-        string green = "+" + Number((float)rawTrigger) + suffix;
+        string green = "+" + Number((float)roundedTrigger) + suffix;
         return new DamageNumberParts(main, green, true);
     }
 
