@@ -1,5 +1,4 @@
 using System;
-using SelroTra.GTFOKillFeed;
 
 namespace SelroTra.GTFOKillFeed
 {

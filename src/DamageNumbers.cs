@@ -43,7 +43,7 @@ namespace SelroTra.GTFOKillFeed
         /// Oldest first, because numbers are only appended. The capacity matches the 64-number
         /// ceiling in AddImmediate.
         /// </summary>
-        private static readonly List<Number> Active = new List<Number>(64);
+        private static readonly List<Number> Active = new List<Number>(FeedbackPolicy.MaxNumbers);
         /// <summary>
         /// Advanced only for numbers that are actually stored, so refused hits never consume a side
         /// or seed.
@@ -80,26 +80,26 @@ namespace SelroTra.GTFOKillFeed
             bool numbersOn = Plugin.ShowDamageNumbers != null && Plugin.ShowDamageNumbers.Value
                              && Plugin.Enabled != null && Plugin.Enabled.Value;
             // An absent shotgun setting counts as on.
-            bool shotgunFeedback = Plugin.ShowShotgunDamageNumbers?.Value ?? true;
+            bool showShotgunNumbers = Plugin.ShowShotgunDamageNumbers?.Value ?? true;
             int frame = Time.frameCount;
             bool nested = ShotgunDamageNumberCapture.IsNestedPelletHit();
-            ShotgunVolleyState slot = ShotgunDamageNumberCapture.VolleyState;
-            DamageNumberDecision route = DamageNumberRouter.Decide(
-                numbersOn, shotgunFeedback, preview, origin, gearCategoryId,
+            ShotgunVolleyState volley = ShotgunDamageNumberCapture.VolleyState;
+            DamageNumberDecision decision = DamageNumberRouter.Decide(
+                numbersOn, showShotgunNumbers, preview, origin, gearCategoryId,
                 ShotgunDamageNumberCapture.IsShotgunCategory(gearCategoryId),
                 ShotgunDamageNumberCapture.IsActiveFireCategory(gearCategoryId, origin, shooterLookup, nested),
-                shooterLookup, nested, slot, ShotgunDamageNumberCapture.CurrentTarget,
+                shooterLookup, nested, volley, ShotgunDamageNumberCapture.CurrentTarget,
                 world.x, world.y, world.z, damage, kind, Time.unscaledTime, frame, staggerDamage);
             // A refused pellet is reported to the capture before the route is acted on, even when
             // nothing is drawn.
-            if (route.NeedsReport)
+            if (decision.NeedsReport)
             {
-                ShotgunDamageNumberCapture.ReportRefusedPellet(route.Capture, frame);
+                ShotgunDamageNumberCapture.ReportRefusedPellet(decision.Capture, frame);
             }
             // Non-immediate routes are left to the volley capture, and nothing is stored here.
-            if (route.Route != DamageNumberRoute.Immediate)
+            if (decision.Route != DamageNumberRoute.Immediate)
             {
-                return route.Route;
+                return decision.Route;
             }
             // Decide can approve a hit that still fails here (empty text, non-finite point), which
             // is reported as Dropped.
@@ -133,25 +133,25 @@ namespace SelroTra.GTFOKillFeed
             }
 
             // Hard ceiling so an event storm can never allocate unbounded; oldest leaves first.
-            while (Active.Count >= 64)
+            while (Active.Count >= FeedbackPolicy.MaxNumbers)
             {
                 Active.RemoveAt(0);
             }
             // Taken only after every refusal check.
             int sequence = _sequence++;
             StaggerHitPolicy.DamageNumberParts parts = StaggerHitPolicy.Parts(damage, staggerDamage, kind);
-            string text1 = parts.Main;
-            string text2 = parts.Green;
+            string mainText = parts.Main;
+            string greenText = parts.Green;
             // If Parts yields neither part, the plain DamageText is shown alone with no stagger
             // share.
-            if (text1.Length == 0 && text2.Length == 0)
+            if (mainText.Length == 0 && greenText.Length == 0)
             {
-                text1 = text;
-                text2 = string.Empty;
+                mainText = text;
+                greenText = string.Empty;
             }
             // Stagger share only when 0 < stagger <= damage.
             Active.Add(new Number { World = world, At = Time.unscaledTime, Side = FeedbackPolicy.NumberSide(sequence),
-                                    Kind = kind, Text = text1, GreenText = text2,
+                                    Kind = kind, Text = mainText, GreenText = greenText,
                                     Trigger = staggerDamage > 0f && staggerDamage <= damage ? staggerDamage : 0f,
                                     Preview = preview, Damage = damage,
                                     FlySeed = sequence });
@@ -166,7 +166,7 @@ namespace SelroTra.GTFOKillFeed
         {
             ShotgunDamageNumberCapture.Tick(now);
             // Lifetime is clamped to 0.35–1.2 s. An absent setting gives 0.72 s.
-            float lifetime = Plugin.DamageNumberLifetime != null ? FeedbackPolicy.Clamp(Plugin.DamageNumberLifetime.Value, 0.35f, 1.2f, 0.72f) : 0.72f;
+            float lifetime = Plugin.DamageNumberLifetime != null ? FeedbackPolicy.Clamp(Plugin.DamageNumberLifetime.Value, 0.35f, 1.2f, FeedbackPolicy.NumberLifetime) : FeedbackPolicy.NumberLifetime;
             for (int i = Active.Count - 1; i >= 0; i--)
             {
                 if (now - Active[i].At >= lifetime)
@@ -221,7 +221,7 @@ namespace SelroTra.GTFOKillFeed
             // Scales against a 1080-pixel height, e.g. 1440 gives 1.33, 720 gives 0.75 (clamped),
             // 2160 gives 1.6 (clamped).
             float dpiScale = Mathf.Clamp(Screen.height / 1080f, 0.75f, 1.6f);
-            float lifetime = FeedbackPolicy.Clamp(Plugin.DamageNumberLifetime.Value, 0.35f, 1.2f, 0.72f);
+            float lifetime = FeedbackPolicy.Clamp(Plugin.DamageNumberLifetime.Value, 0.35f, 1.2f, FeedbackPolicy.NumberLifetime);
             Color previous = GUI.color;
             try
             {
@@ -278,7 +278,6 @@ namespace SelroTra.GTFOKillFeed
                     // Side shifts each number's foil phase by a hundredth per unit, wrapped by
                     // WrapPhase.
                     float foilPhase = paint.Foil ? DamageFxPolicy.WrapPhase(DamageFx.Phase() + number.Side * 0.01f) : 0f;
-                    int rings = paint.Rings;
                     string damageText = number.Text;
                     string triggerText = number.GreenText;
                     bool hasDamage = !string.IsNullOrEmpty(damageText);
@@ -314,8 +313,8 @@ namespace SelroTra.GTFOKillFeed
                         MainText = hasDamage ? damageText : null, GreenText = hasTrigger ? triggerText : null,
                         MainWidth = hasDamage ? Measure(damageText) : 0f, GreenWidth = hasTrigger ? Measure(triggerText) : 0f,
                         SplitGap = DamageNumberPaint.SplitGap(dpiScale),
-                        Foil = paint.Foil, FoilRim = paint.FoilRim, Rings = rings,
-                        OutlineRadius = outlineRadius, HaloRadius = 3.1f * dpiScale, RimAlpha = 0.95f, HaloAlpha = 0.42f,
+                        Foil = paint.Foil, FoilRim = paint.FoilRim, Rings = paint.Rings,
+                        OutlineRadius = outlineRadius, HaloRadius = DamageFxPolicy.FoilRimHaloRadius * dpiScale, RimAlpha = DamageFxPolicy.FoilRimAlpha, HaloAlpha = DamageFxPolicy.FoilRimHaloAlpha,
                         FoilPhase = foilPhase,
                         PlainRed = outline.r, PlainGreen = outline.g, PlainBlue = outline.b, PlainAlpha = outline.a,
                         Alpha = alpha,
@@ -328,7 +327,7 @@ namespace SelroTra.GTFOKillFeed
                     DamageFxPolicy.FoilEmbossOffset(foilPhase, out float lightX, out float lightY);
                     paintPlan.EmbossX = lightX * dpiScale;
                     paintPlan.EmbossY = lightY * dpiScale;
-                    paintPlan.EmbossAlpha = 0.45f;
+                    paintPlan.EmbossAlpha = DamageFxPolicy.FoilEmbossAlpha;
                     paintPlan.ThickenPasses = FeedbackPolicy.NumberThickenPasses(weight);
                     paintPlan.ThickenRadius = FeedbackPolicy.NumberThickenRadius(weight) * dpiScale;
                     // Emit calls SubmitPass once per pass, in paint order.

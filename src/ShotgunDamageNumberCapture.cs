@@ -2,7 +2,6 @@ using Gear;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using GameData;
 using Player;
@@ -111,8 +110,8 @@ namespace SelroTra.GTFOKillFeed
                 // [ThreadStatic] fields have no initializer, so each thread builds its own stack
                 // on first use.
                 _scopeStack ??= new ShotgunDamageNumberScopeStack();
-                ShotgunDamageNumberScope active, next;
-                int supersededPellets;
+                ShotgunDamageNumberScope active, settled;
+                int settledFrames;
                 ShotOpenResult decision = Volley.BeginShot(
                     owner,
                     frame,
@@ -126,11 +125,11 @@ namespace SelroTra.GTFOKillFeed
                     shooter,
                     _scopeStack,
                     out active,
-                    out next,
-                    out supersededPellets);
+                    out settled,
+                    out settledFrames);
                 // The volley handed back by BeginShot is drawn before the decision is checked, so
                 // its pellets are still shown when the new shot is refused.
-                DrawSettled(next, supersededPellets, frame, foreign ? "foreign-fire" : "drained");
+                DrawSettled(settled, settledFrames, frame, foreign ? "foreign-fire" : "drained");
                 if (decision == ShotOpenResult.Unattributable)
                 {
                     _lastSettle = "owner-unavailable";

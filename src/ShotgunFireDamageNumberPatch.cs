@@ -85,7 +85,7 @@ namespace SelroTra.GTFOKillFeed
         private static void Prefix(Dam_EnemyDamageBase __0, out long __state)
         {
             // 0 stands for no target when the damage base is null.
-            __state = ShotgunDamageNumberCapture.EnterTarget(__0 != null ? ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)__0).Pointer.ToInt64() : 0L);
+            __state = ShotgunDamageNumberCapture.EnterTarget(__0 != null ? __0.Pointer.ToInt64() : 0L);
         }
         [HarmonyFinalizer]
         private static Exception Finalizer(long __state, Exception __exception)
