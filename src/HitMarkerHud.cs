@@ -104,7 +104,7 @@ namespace SelroTra.GTFOKillFeed
             // Finds a scope at this point without claiming it. The scope id lets the kill replace
             // the hit marker drawn from the same scope instead of adding a second marker. Id 0
             // means nothing matched, and Resolve then always adds.
-            int armorId = instance._impacts.TryIdentify(
+            int identity = instance._impacts.TryIdentify(
                 Time.frameCount,
                 world.x,
                 world.y,
@@ -112,7 +112,7 @@ namespace SelroTra.GTFOKillFeed
                 out int id)
                 ? id
                 : 0;
-            return instance.Submit(world, HitMarkerKind.Kill, armorId);
+            return instance.Submit(world, HitMarkerKind.Kill, identity);
         }
 
         /// <summary>
@@ -551,7 +551,7 @@ namespace SelroTra.GTFOKillFeed
                     out int scopeId);
                 // TryIdentify ignores the claimed flag, so it can return the scope that was just
                 // claimed. Its id is what lets a later kill merge with this marker.
-                int armorId = instance._impacts.TryIdentify(
+                int identity = instance._impacts.TryIdentify(
                     Time.frameCount,
                     worldPos.x,
                     worldPos.y,
@@ -570,7 +570,7 @@ namespace SelroTra.GTFOKillFeed
                 {
                     return true;
                 }
-                return !TryShow(worldPos, kind, armorId);
+                return !TryShow(worldPos, kind, identity);
             }
             catch (Exception e)
             {

@@ -211,7 +211,7 @@ namespace SelroTra.GTFOKillFeed
             {
                 margin = 0f;
             }
-            if (z <= MinDurationSeconds)
+            if (z <= 0.05f)
             {
                 return false;
             }

@@ -34,7 +34,7 @@ internal static class HitSound
 
     internal static int Played => State.Played;
     internal static int MutedIdCount => State.MutedIds.Length;
-    internal static int UnresolvedEventIds => State.ResolveFailures;
+    internal static int UnresolvedEventIdCount => State.ResolveFailures;
 
     static void ResolveMutedIds()
     {
@@ -54,10 +54,9 @@ internal static class HitSound
                 return;
             }
 
-            var names = HitSoundPolicy.MutedEventNames;
             // A name whose member is absent or not a uint comes back null and is counted as
             // unresolved. It is never given a made-up id.
-            var res = HitSoundPolicy.ResolveIndicators(names, name =>
+            var res = HitSoundPolicy.ResolveIndicators(HitSoundPolicy.MutedEventNames, name =>
             {
                 if (!TryReadEventId(eventsType, name, out uint id)) return null;
                 return id;
@@ -238,7 +237,7 @@ internal static class HitSound
         if (dataOffset < 0 || dataLen < 2) return null;
         // Only uncompressed 16-bit mono at 48000 Hz is accepted. Any other format is treated as a
         // missing cue.
-        if (!(audioFormat == 1 && channels == 1 && bits == 16 && sampleRate == 48000)) return null;
+        if (!(audioFormat == 1 && channels == CueWavePlayer.Channels && bits == CueWavePlayer.BitsPerSample && sampleRate == CueWavePlayer.SampleRate)) return null;
         // An odd trailing byte is dropped, so 9601 data bytes give 4800 samples. The bytes are
         // copied in host byte order.
         int samples = dataLen / 2;

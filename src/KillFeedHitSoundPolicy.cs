@@ -261,8 +261,8 @@ internal static class HitSoundPolicy
         // NaN or infinity falls back to 0.8 rather than to silence; other values are clamped to
         // 0–1.
         if (float.IsNaN(configured) || float.IsInfinity(configured)) return DefaultVolume;
-        if (configured < 0f) return 0f;
-        if (configured > 1f) return 1f;
+        if (configured < MinVolume) return MinVolume;
+        if (configured > MaxVolume) return MaxVolume;
         return configured;
     }
 
@@ -297,8 +297,7 @@ internal static class HitSoundPolicy
         if (double.IsNaN(lastPlayed) || double.IsInfinity(lastPlayed) || lastPlayed < 0) return true;
         // Unlike HitSoundState, this version clamps the interval, so a configured 0 still needs
         // 0.02 s between plays.
-        var min = MinInterval(interval);
-        return (now - lastPlayed) >= min;
+        return now - lastPlayed >= MinInterval(interval);
     }
 
     /// <summary>

@@ -45,7 +45,7 @@ namespace SelroTra.GTFOKillFeed
                 KillEnabled != null ? KillEnabled.Value : true,
                 HitVolume != null ? HitVolume.Value : fallback,
                 KillVolume != null ? KillVolume.Value : fallback,
-                LegacyVolume != null ? LegacyVolume.Value : 0.8f,
+                LegacyVolume != null ? LegacyVolume.Value : SoundConfigPlan.LegacyVolumeDefault,
                 fallback);
         }
     }

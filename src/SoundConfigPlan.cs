@@ -139,7 +139,6 @@ internal sealed class SoundConfigPlan
 
         // The master and legacy volume always bind their explicit defaults, not the active
         // values. Channels without own keys follow the legacy block when it exists.
-        bool master2 = legacy;
         // With no legacy keys the seed is 0.4. With a legacy block and Volume=0.4, the seed is 0.8
         // and the gain is 0.5, so an unset channel plays at 0.8 × 0.5 = 0.4, which is the old
         // loudness.
@@ -153,8 +152,8 @@ internal sealed class SoundConfigPlan
         // A missing toggle follows legacy presence. It is off when no legacy key exists and on
         // when a legacy block exists, even one whose Enabled is false, because the master gates
         // separately.
-        plan.BindHitEnabled = CfgPresence.TryBool(map, Section, KeyHitEnabled, out bool hit) ? hit : master2;
-        plan.BindKillEnabled = CfgPresence.TryBool(map, Section, KeyKillEnabled, out bool kill) ? kill : master2;
+        plan.BindHitEnabled = CfgPresence.TryBool(map, Section, KeyHitEnabled, out bool hit) ? hit : legacy;
+        plan.BindKillEnabled = CfgPresence.TryBool(map, Section, KeyKillEnabled, out bool kill) ? kill : legacy;
         // An explicit volume is clamped against the seed: 0.25 stays 0.25, NaN becomes the seed,
         // and 3 becomes 1.
         plan.BindHitVolume = CfgPresence.TryFloat(map, Section, KeyHitVolume, out float hv) ? SoundSettings.Volume(hv, seed) : seed;
