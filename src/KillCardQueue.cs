@@ -20,7 +20,7 @@ internal sealed class KillCard
     internal readonly float IconExpiresAt;
 
     internal KillCard(KillKind kind, KillTier tier, string enemyName, float distanceMeters, float healthMax,
-        float createdAt, float maxDistance = 999f,
+        float createdAt, float maxDistance = KillDefaults.MaxDistance,
         uint enemyDataId = 0, KillFlight flight = KillFlight.None, int iconToken = 0, float iconExpiresAt = 0f,
         string rawName = null)
     {
@@ -75,7 +75,7 @@ internal static class KillCardPolicy
     /// Fade is clamped to [0, lifetime]. Non-finite input gives 0.45s.
     /// </summary>
     internal static float Fade(float configured, float lifetime)
-        => KillPolicy.IsFinite(configured) ? Math.Max(0f, Math.Min(configured, Lifetime(lifetime))) : 0.45f;
+        => KillPolicy.IsFinite(configured) ? Math.Max(0f, Math.Min(configured, Lifetime(lifetime))) : KillDefaults.FadeSeconds;
 
     /// <summary>
     /// A card lives to the later of text end and icon expiry plus fade. For example, created 10

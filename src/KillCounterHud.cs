@@ -125,7 +125,7 @@ internal static class KillCounterHud {
         float local = bounds.min.y / bounds.size.y * height * health.transform.localScale.y;
         Vector3 a = parent.TransformPoint(new Vector3(start.x - width * (1 - pivot), start.y + local, z));
         Vector3 b = parent.TransformPoint(new Vector3(start.x + width * pivot, start.y + local, z));
-        float right, top;
+        float right, bottom;
         if (_scaled) {
             // Viewport coordinates (0-1) of the render texture map straight onto the screen
             // because CanScale required the same aspect.
@@ -136,14 +136,14 @@ internal static class KillCounterHud {
             right = Math.Max(pa.x, pb.x) * _screenWidth;
             // GUI y grows downward, so this is the distance from the screen top to the lower
             // projected point.
-            top = _screenHeight - Math.Min(pa.y, pb.y) * _screenHeight;
+            bottom = _screenHeight - Math.Min(pa.y, pb.y) * _screenHeight;
         } else {
             Vector3 pa = camera.WorldToScreenPoint(a), pb = camera.WorldToScreenPoint(b);
             if (pa.z <= 0 || pb.z <= 0 || !KillPolicy.IsFinite(pa.x) || !KillPolicy.IsFinite(pb.x)
                 || !KillPolicy.IsFinite(pa.y) || !KillPolicy.IsFinite(pb.y)) { Note("health-projection-invalid"); return; }
-            right = Math.Max(pa.x, pb.x); top = _screenHeight - Math.Min(pa.y, pb.y);
+            right = Math.Max(pa.x, pb.x); bottom = _screenHeight - Math.Min(pa.y, pb.y);
         }
-        _right = right; _bottom = top;
+        _right = right; _bottom = bottom;
         // The anchor must lie on screen: right may equal the width, but bottom must stay below the
         // height.
         _measured = _right > 0 && _bottom > 0 && _right <= _screenWidth && _bottom < _screenHeight;
@@ -161,18 +161,18 @@ internal static class KillCounterHud {
             Camera manual = canvas.m_UICamera; RectTransform root = canvas.m_rectTransform;
             if (manual != null && root != null) {
                 Rect viewport = manual.rect; RenderTexture target = manual.targetTexture;
-                bool inside = health.transform.IsChildOf(root); int mask = manual.cullingMask; int sLayer = health.gameObject.layer;
+                bool inside = health.transform.IsChildOf(root); int mask = manual.cullingMask; int healthLayer = health.gameObject.layer;
                 // A camera without a target texture is measured by its own pixel size.
                 int targetWidth = target != null ? target.width : manual.pixelWidth;
                 int targetHeight = target != null ? target.height : manual.pixelHeight;
                 float canvasW = canvas.m_pixelWidth, canvasH = canvas.m_pixelHeight;
                 // Exact screen-size target: unscaled screen projection.
-                string refusal = KillCounterAnchorPolicy.ManualRefusal(inside, mask, sLayer, targetWidth, targetHeight,
+                string refusal = KillCounterAnchorPolicy.ManualRefusal(inside, mask, healthLayer, targetWidth, targetHeight,
                     canvasW, canvasH, viewport.x, viewport.y, viewport.width, viewport.height, _screenWidth, _screenHeight);
                 if (refusal == null) { camera = manual; source = "cellui-manual-verified"; return true; }
                 // A render texture of the screen's aspect with a matching whole-target layout is
                 // projected through the viewport and scaled to the screen.
-                if (target != null && KillCounterAnchorPolicy.CanScale(inside, mask, sLayer, targetWidth, targetHeight,
+                if (target != null && KillCounterAnchorPolicy.CanScale(inside, mask, healthLayer, targetWidth, targetHeight,
                     canvasW, canvasH, viewport.x, viewport.y, viewport.width, viewport.height, _screenWidth, _screenHeight)) {
                     camera = manual; source = ManualScaled; scaled = true;
                     _scaleEvidence = targetWidth + "x" + targetHeight + "->" + _screenWidth + "x" + _screenHeight;
@@ -181,7 +181,7 @@ internal static class KillCounterHud {
                 // Logs the manual refusal even when the world camera fallback then succeeds.
                 Note(refusal, "target=" + targetWidth + "x" + targetHeight + ";canvas=" + canvasW.ToString("0.##")
                     + "x" + canvasH.ToString("0.##") + ";screen=" + _screenWidth + "x" + _screenHeight
-                    + ";mask=0x" + mask.ToString("X8") + ";layer=" + sLayer
+                    + ";mask=0x" + mask.ToString("X8") + ";layer=" + healthLayer
                     + ";viewport=" + viewport.x.ToString("0.####") + "," + viewport.y.ToString("0.####")
                     + "," + viewport.width.ToString("0.####") + "," + viewport.height.ToString("0.####"));
             } else Note(manual == null ? "manual-canvas-camera-unavailable" : "manual-canvas-root-unavailable");

@@ -24,7 +24,7 @@ internal static class KillCounterPolicy {
         // Shrinks so the content fits left of the anchor with an 8 px margin: right 100 and
         // content 184 give 0.5.
         scale = Math.Min(scale, (right - 8) / contentWidth);
-        float top = bottom + 6 * scale;
+        float top = bottom + BelowGap * scale;
         // Refuses below 0.35 scale, or when the icon row would come within 4 px of the screen
         // bottom.
         if (scale < 0.35f || top + Icon * scale > screenHeight - 4) return false;

@@ -18,7 +18,7 @@ internal sealed class KillCounterTotals {
     internal const long ClientWindowMs = 750;
 
     private struct ClientLife {
-        internal long Damage;
+        internal long DamagePointer;
         internal long HitAt;
         internal ushort NetworkId;
         internal object Volley;
@@ -44,18 +44,18 @@ internal sealed class KillCounterTotals {
     }
 
     // Tracks damage dealt to one life; a hit with a different damage id or network id starts a new life.
-    internal bool ObserveClientHit(long agent, long damage, ushort networkId, long now, float health, float dealt, object volley) {
-        if (agent == 0 || damage == 0 || !float.IsFinite(health) || health <= 0 || !float.IsFinite(dealt) || dealt <= 0) return false;
+    internal bool ObserveClientHit(long agent, long damagePointer, ushort networkId, long now, float health, float dealt, object volley) {
+        if (agent == 0 || damagePointer == 0 || !float.IsFinite(health) || health <= 0 || !float.IsFinite(dealt) || dealt <= 0) return false;
         lock (_gate) {
             if (!_inLevel) return false;
             bool existing = _client.TryGetValue(agent, out ClientLife life);
-            bool reused = existing && life.Damage == damage && life.NetworkId == networkId;
+            bool reused = existing && life.DamagePointer == damagePointer && life.NetworkId == networkId;
             if (reused && life.Closed) return false;
             // Hits merge only for the same volley object and starting health, within the window,
             // with time not running backwards.
             bool sameVolley = reused && volley != null && life.Volley == volley && life.Health == health
                 && now >= life.HitAt && now - life.HitAt <= ClientWindowMs;
-            if (!sameVolley) life = new ClientLife { Damage = damage, NetworkId = networkId, Health = health, Volley = volley };
+            if (!sameVolley) life = new ClientLife { DamagePointer = damagePointer, NetworkId = networkId, Health = health, Volley = volley };
             // HitAt stops moving once the volley has dealt lethal damage.
             if (life.Dealt < life.Health) life.HitAt = now;
             // Summed in double to limit float rounding, then capped at health. Returns true once
@@ -67,11 +67,11 @@ internal sealed class KillCounterTotals {
     }
 
     // One life enters the optional estimate only once, and only when its lethal hit lies within the client window.
-    internal bool ConfirmClientDeath(long agent, long damage, ushort networkId, long now, KillTier tier, bool competingSource) {
+    internal bool ConfirmClientDeath(long agent, long damagePointer, ushort networkId, long now, KillTier tier, bool competingSource) {
         int index = (int)tier;
         lock (_gate) {
             if (!_inLevel || (uint)index >= 3 || !_client.TryGetValue(agent, out ClientLife life)
-                || life.Closed || life.Damage != damage || life.NetworkId != networkId) return false;
+                || life.Closed || life.DamagePointer != damagePointer || life.NetworkId != networkId) return false;
             long age = now - life.HitAt;
             // An estimate needs no competing source, lethal damage recorded, and a lethal hit
             // 0-750 ms old.

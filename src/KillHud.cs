@@ -96,14 +96,13 @@ public sealed class KillHud : MonoBehaviour
         // At 1440p the scale is 1440/1080 = 1.33. At 720p it would be 0.67 but is clamped to 0.75,
         // and at 2160p it would be 2.0 but is clamped to 1.6.
         float resolutionScale = Mathf.Clamp(Screen.height / 1080f, 0.75f, 1.6f);
-        float iconSize = FeedbackPolicy.Clamp(Plugin.IconSize.Value, 26f, 76f, 46f) * resolutionScale;
-        float rowHeight = 0f;
-        for (int i = 0; i < paintedCount; i++) rowHeight = Mathf.Max(rowHeight, CardHeight(iconSize, resolutionScale));
+        float iconSize = FeedbackPolicy.Clamp(Plugin.IconSize.Value, KillIconPolicy.MinIconSize, KillIconPolicy.MaxIconSize, KillDefaults.IconSize) * resolutionScale;
+        float rowHeight = CardHeight(iconSize, resolutionScale);
         float maxWidth = Mathf.Max(0f, Mathf.Min(Screen.width - 32f, 430f * resolutionScale));
         // The lower bound leaves room above the anchor for the whole stack. The upper bound keeps
         // the bottom card at least 12px above the screen edge.
         float anchor = Mathf.Clamp(Screen.height * 0.78f + Plugin.VerticalOffset.Value, rowHeight * paintedCount, Screen.height - rowHeight - 12f);
-        float maxDistance = Plugin.MaxDistance?.Value ?? 999f;
+        float maxDistance = Plugin.MaxDistance?.Value ?? KillDefaults.MaxDistance;
         for (int i = 0; i < paintedCount; i++)
         {
             VisibleKillCard cardSource = new(

@@ -20,7 +20,7 @@ namespace SelroTra.GTFOKillFeed
         /// drawn separately.
         /// </summary>
         private static readonly KillIconQueue Queue =
-            new KillIconQueue(12);
+            new KillIconQueue(KillIconPolicy.MaxIconsCeiling);
         private static readonly IconTextureCache Icons = new IconTextureCache();
         private static readonly HexColorCache WingColor = new HexColorCache();
         private static readonly HexColorCache PlateColor = new HexColorCache();
@@ -28,7 +28,7 @@ namespace SelroTra.GTFOKillFeed
         /// Sized to KillIconOccluders.MaxCandidates (96), so every registered enemy can add one
         /// box.
         /// </summary>
-        private static readonly ScreenBox[] Occluders = new ScreenBox[96];
+        private static readonly ScreenBox[] Occluders = new ScreenBox[KillIconOccluders.MaxCandidates];
         /// <summary>
         /// Tokens hidden in the latest draw pass. Once 32 are recorded, later hides are not stored,
         /// so IsPresenting cannot report those icons as hidden.
@@ -141,7 +141,7 @@ namespace SelroTra.GTFOKillFeed
         {
             // A blank source is reported as the head source.
             string safeSource = string.IsNullOrWhiteSpace(source)
-                ? "head-world"
+                ? KillIconPolicy.AnchorSourceHead
                 : source;
             var plugin = Plugin.Instance;
             if (!_frozenLogged)
@@ -156,7 +156,7 @@ namespace SelroTra.GTFOKillFeed
                     ";clearance=" + clearance.ToString("0.00") +
                     "m;follow=none;projection=per-frame;budget=once");
             }
-            else if (safeSource != "head-world" && !_fallbackLogged)
+            else if (safeSource != KillIconPolicy.AnchorSourceHead && !_fallbackLogged)
             {
                 _fallbackLogged = true;
                 plugin?.Log.LogInfo(
@@ -274,7 +274,7 @@ namespace SelroTra.GTFOKillFeed
                 return false;
             }
             float lifetime = KillIconPolicy.Lifetime(
-                Plugin.KillIconLifetime != null ? Plugin.KillIconLifetime.Value : 2.2f);
+                Plugin.KillIconLifetime != null ? Plugin.KillIconLifetime.Value : KillIconPolicy.DefaultLifetimeSeconds);
             return KillIconPolicy.Alpha(
                 Time.unscaledTime - slot.At, lifetime) > 0f;
         }
@@ -283,7 +283,7 @@ namespace SelroTra.GTFOKillFeed
         {
             TickIcons(now);
             float life = Plugin.KillIconLifetime != null
-                ? Plugin.KillIconLifetime.Value : 2.2f;
+                ? Plugin.KillIconLifetime.Value : KillIconPolicy.DefaultLifetimeSeconds;
             Queue.TickReal(now, life);
             Queue.TickPreview(now, life);
         }
@@ -372,7 +372,7 @@ namespace SelroTra.GTFOKillFeed
                 camera, Occluders, out _occludersComplete);
             float now = Time.unscaledTime;
             float life = KillIconPolicy.Lifetime(
-                Plugin.KillIconLifetime != null ? Plugin.KillIconLifetime.Value : 2.2f);
+                Plugin.KillIconLifetime != null ? Plugin.KillIconLifetime.Value : KillIconPolicy.DefaultLifetimeSeconds);
             // Scales with screen height against 1080. A 720 px screen gives 0.667, which is raised
             // to 0.75. A 2160 px screen gives 2, which is lowered to 1.6.
             float resolution = Mathf.Clamp(
@@ -385,8 +385,8 @@ namespace SelroTra.GTFOKillFeed
                     ? Plugin.IconSize.Value
                     : 46f) * resolution;
             // At 46 px the badge is 13.8 px with a 4.6 px gap.
-            float mark = KillIconPolicy.BadgeSize(size);
-            float markGap = KillIconPolicy.BadgeGap(size);
+            float badge = KillIconPolicy.BadgeSize(size);
+            float badgeGap = KillIconPolicy.BadgeGap(size);
             // GUI.color is global IMGUI state. The finally restores it for later drawing even if a
             // slot throws.
             var previous = GUI.color;
@@ -397,7 +397,7 @@ namespace SelroTra.GTFOKillFeed
                     KillIconSlot slot = Queue.RealAt(i);
                     DrawSlot(
                         in slot, camera, now, life,
-                        size, mark, markGap);
+                        size, badge, badgeGap);
                 }
                 // Previews draw after real icons, so they land on top.
                 for (int i = 0; i < Queue.PreviewCount; i++)
@@ -405,7 +405,7 @@ namespace SelroTra.GTFOKillFeed
                     KillIconSlot slot = Queue.PreviewAt(i);
                     DrawSlot(
                         in slot, camera, now, life,
-                        size, mark, markGap);
+                        size, badge, badgeGap);
                 }
             }
             finally
@@ -431,7 +431,7 @@ namespace SelroTra.GTFOKillFeed
                 KillIconPolicy.Alpha(now - slot.At, lifetime),
                 Plugin.KillIconHeadOpacity != null
                     ? Plugin.KillIconHeadOpacity.Value
-                    : 0.5f);
+                    : KillViewPolicy.DefaultOpacity);
             if (fade <= 0f)
             {
                 return;

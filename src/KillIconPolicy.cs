@@ -107,7 +107,7 @@ namespace SelroTra.GTFOKillFeed
                 configured,
                 KillIconPolicy.MinIconSize,
                 KillIconPolicy.MaxIconSize,
-                46f);
+                KillDefaults.IconSize);
         }
 
         // With the bar enabled in head mode, the icon sits above the bar's
@@ -126,9 +126,9 @@ namespace SelroTra.GTFOKillFeed
             // A bar offset of 0.12 m with a 0.3 m gap gives 0.42 m.
             return FeedbackPolicy.Clamp(
                        barHeadOffsetMetres,
-                       0f,
-                       2f,
-                       0.12f) + gap;
+                       BarPolicy.MinHeadOffsetMetres,
+                       BarPolicy.MaxHeadOffsetMetres,
+                       BarPolicy.DefaultHeadOffsetMetres) + gap;
         }
 
         // The shared asset names mean normal, weakspot/elite and heavy-boss.
@@ -173,7 +173,7 @@ namespace SelroTra.GTFOKillFeed
         {
             return KillPolicy.IsFinite(iconSize) && iconSize > 0f
                 ? System.Math.Min(iconSize, 152f)
-                : 46f;
+                : KillDefaults.IconSize;
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace SelroTra.GTFOKillFeed
         /// </summary>
         internal static float BadgeSize(float iconSize)
         {
-            return PixelSize(iconSize) * KillIconPolicy.DefaultGapMetres;
+            return PixelSize(iconSize) * 0.3f;
         }
 
         /// <summary>
@@ -189,7 +189,7 @@ namespace SelroTra.GTFOKillFeed
         /// </summary>
         internal static float BadgeGap(float iconSize)
         {
-            return PixelSize(iconSize) * KillIconPolicy.FadeInSeconds;
+            return PixelSize(iconSize) * 0.1f;
         }
 
         // 100 ms fade-in, full hold, 350 ms fade-out.

@@ -14,7 +14,7 @@ internal readonly struct KillTierBoundaries
         Minor = minor;
         Boss = boss;
     }
-    internal static KillTierBoundaries Default => new KillTierBoundaries(120f, KillPolicy.DefaultHeavyHealthThreshold);
+    internal static KillTierBoundaries Default => new KillTierBoundaries(KillDefaults.MinorHealthThreshold, KillPolicy.DefaultHeavyHealthThreshold);
     /// <summary>
     /// ClassifyTier tests Boss first, so when Boss &lt;= Minor no health value lands in Elite.
     /// </summary>
@@ -111,7 +111,7 @@ internal static class KillPolicy
     // capture.
     internal static KillTierBoundaries ResolveTierBoundaries(float minorThreshold, float bossThreshold)
     {
-        float minor = TierHealthThreshold(minorThreshold, 120f);
+        float minor = TierHealthThreshold(minorThreshold, KillDefaults.MinorHealthThreshold);
         // The Boss floor clamps differently: zero or negative becomes 1, not the default. Only NaN
         // or infinity give 1000.
         float boss = HeavyHealthThreshold(bossThreshold);
@@ -133,14 +133,14 @@ internal static class KillPolicy
     /// <summary>
     /// The third argument becomes the Boss floor.
     /// </summary>
-    internal static KillTier ClassifyTier(float healthMax, float minorThreshold = 120f,
-        float eliteThreshold = DefaultHeavyHealthThreshold)
-        => ClassifyTier(healthMax, ResolveTierBoundaries(minorThreshold, eliteThreshold));
+    internal static KillTier ClassifyTier(float healthMax, float minorThreshold = KillDefaults.MinorHealthThreshold,
+        float bossThreshold = DefaultHeavyHealthThreshold)
+        => ClassifyTier(healthMax, ResolveTierBoundaries(minorThreshold, bossThreshold));
 
-    internal static string FormatDistance(float meters, float maximum = 999f)
+    internal static string FormatDistance(float meters, float maximum = KillDefaults.MaxDistance)
     {
         if (!IsFinite(meters) || meters < 0f) return "—";
-        if (!IsFinite(maximum) || maximum < 1f) maximum = 999f;
+        if (!IsFinite(maximum) || maximum < 1f) maximum = KillDefaults.MaxDistance;
         // Half-up rounding, not Math.Round's half-to-even.
         if (meters > maximum)
             return ((int)Math.Floor(maximum + 0.5f)).ToString(System.Globalization.CultureInfo.InvariantCulture) + "m+";

@@ -227,24 +227,24 @@ namespace SelroTra.GTFOKillFeed
             uint gearCategoryId = 0)
         {
             // A null limb still opens a scope. Begin accepts a null enemy and gets limb id -1.
-            var block = limb != null ? limb.m_base : null!;
+            var enemy = limb != null ? limb.m_base : null!;
             var entry = melee ? DamageOrigin.Melee : DamageOrigin.Bullet;
-            var scope = Begin(block, source, limb != null ? limb.m_limbID : -1, position, direction, entry);
+            var scope = Begin(enemy, source, limb != null ? limb.m_limbID : -1, position, direction, entry);
             var root = scope.Root;
             if (gearCategoryId != 0) root.GearCategoryId = gearCategoryId;
             if (root.LocalSource && root.LimbObserved)
                 scope.ImpactId = HitMarkerHud.BeginImpact(position, root.Kind, true);
             // Only a local hit on a living enemy predicts damage. For other hits HasValue stays
             // false and RecordHit falls back to the health delta.
-            if (!root.LocalSource || root.HealthBefore <= 0f || block == null || limb == null) return scope;
+            if (!root.LocalSource || root.HealthBefore <= 0f || enemy == null || limb == null) return scope;
             try
             {
                 // Modifiers are applied in this order: the agent's received-damage modifier, the
                 // sleeping melee multiplier, weakspot and armor with precision, the behind bonus,
                 // then rounding last.
-                float after = AgentModifierManager.ApplyModifier(block.Owner, melee
+                float after = AgentModifierManager.ApplyModifier(enemy.Owner, melee
                     ? AgentModifier.ReceivedMeleeDamage : AgentModifier.ReceivedBulletDamage, damage);
-                if (melee && block.Owner.Locomotion.CurrentStateEnum == ES_StateEnum.Sleeping)
+                if (melee && enemy.Owner.Locomotion.CurrentStateEnum == ES_StateEnum.Sleeping)
                     after *= sleeper;
                 after = limb.ApplyWeakspotAndArmorModifiers(after, precision);
                 if (behind) after = limb.ApplyDamageFromBehindBonus(after, position, direction, backstabber);
@@ -311,7 +311,7 @@ namespace SelroTra.GTFOKillFeed
 					bool reactionKnown = StaggerHitCapture.TryReadReaction(live, out bool forbidden, out int type);
 					// The stagger check only runs for damage above zero. When the result is Green,
 					// the whole number is also reported as stagger damage.
-					var v = StaggerHitPolicy.Decide(new(
+					var verdict = StaggerHitPolicy.Decide(new(
 						root.LocalSource, enemy!.Health > 0f, number,
 						root.StaggerSeen, root.StaggerDecidedType,
 						root.StaggerForbidden | forbidden,
@@ -319,8 +319,8 @@ namespace SelroTra.GTFOKillFeed
 						root.StaggerAccumulatorBefore, after,
 						root.StaggerReactionKnown && reactionKnown,
 						root.StaggerReactionBefore, type));
-					if (v.Green) stagger = number;
-					StaggerHitCapture.Report(in v, number, UnityEngine.Time.frameCount);
+					if (verdict.Green) stagger = number;
+					StaggerHitCapture.Report(in verdict, number, UnityEngine.Time.frameCount);
 				}
 				catch (Exception ex) { Note("stagger receipt skipped: " + ex.GetType().Name); }
 			}
@@ -342,8 +342,8 @@ namespace SelroTra.GTFOKillFeed
         /// Missing config entries fall back to 120 and 1000 as the tier health thresholds.
         /// </summary>
         private static KillTierBoundaries CounterTierBoundaries() => KillPolicy.ResolveTierBoundaries(
-            Plugin.KillMinorHealthThreshold?.Value ?? 120f,
-            Plugin.KillHeavyHealthThreshold?.Value ?? 1000f);
+            Plugin.KillMinorHealthThreshold?.Value ?? KillDefaults.MinorHealthThreshold,
+            Plugin.KillHeavyHealthThreshold?.Value ?? KillPolicy.DefaultHeavyHealthThreshold);
 
         /// <summary>
         /// Runs for every completion of a root (nested calls, death postfixes, the finalizer), so
@@ -376,9 +376,9 @@ namespace SelroTra.GTFOKillFeed
             if (Plugin.KillCardEnabled == null || Plugin.KillCardEnabled.Value)
             {
                 Cards.Enqueue(new KillCard(decision.Kind, presentation.Tier, ResolveEnemyName(owner!),
-                    distance, enemy.HealthMax, now, Plugin.MaxDistance?.Value ?? 999f, owner?.EnemyDataID ?? 0,
+                    distance, enemy.HealthMax, now, Plugin.MaxDistance?.Value ?? KillDefaults.MaxDistance, owner?.EnemyDataID ?? 0,
                     presentation.Flight, token, token > 0
-                        ? now + KillIconPolicy.Lifetime(Plugin.KillIconLifetime?.Value ?? 2.2f) : 0f),
+                        ? now + KillIconPolicy.Lifetime(Plugin.KillIconLifetime?.Value ?? KillIconPolicy.DefaultLifetimeSeconds) : 0f),
                     now, Plugin.CardLifetime.Value, Plugin.FadeSeconds.Value, ClampCards(Plugin.MaxCards.Value));
             }
             // General/Enabled off promises no kill sound.
@@ -503,7 +503,7 @@ namespace SelroTra.GTFOKillFeed
                     // Preview wears the same tiered composition as a real kill.
                     KillPresentationPolicy.PreviewTier(weakspot),
                     weakspot ? "大壮" : "小白", weakspot ? 13 : 27, weakspot ? 120 : 80,
-                    now, 999, 0, KillFlight.None, -1, 0f),
+                    now, KillDefaults.MaxDistance, 0, KillFlight.None, -1, 0f),
                     now, Plugin.CardLifetime.Value, Plugin.FadeSeconds.Value, ClampCards(Plugin.MaxCards.Value));
             }
             if (Plugin.KillIconHeadEnabled != null && Plugin.KillIconHeadEnabled.Value) KillIconHud.AddPreview(now);
@@ -515,17 +515,17 @@ namespace SelroTra.GTFOKillFeed
             if (agent == null) return 0;
             try
             {
-                float gap = KillIconPolicy.Gap(Plugin.KillIconGap?.Value ?? 0.30f);
+                float gap = KillIconPolicy.Gap(Plugin.KillIconGap?.Value ?? KillIconPolicy.DefaultGapMetres);
                 bool barsOn = Plugin.EnemyBarEnabled == null || Plugin.EnemyBarEnabled.Value;
                 bool headMode = BarPolicy.IsHeadMode(Plugin.EnemyBarAnchor?.Value);
-                float headOffset = BarPolicy.HeadOffset(Plugin.EnemyBarHeadOffset?.Value ?? 0.12f);
+                float headOffset = BarPolicy.HeadOffset(Plugin.EnemyBarHeadOffset?.Value ?? BarPolicy.DefaultHeadOffsetMetres);
                 // The icon offset depends on whether enemy bars are shown at the head, so the icon
                 // and the bar do not overlap.
                 float offset = KillIconPolicy.HeadAnchorOffset(barsOn, headMode, headOffset, gap);
                 // Prefer the current head position over the lethal hit position.
                 if (EnemyFocus.TryGetHeadWorld(agent, offset, out var head))
                     return KillIconHud.Add(agent, head, presentation, offset, now,
-                        "head-world");
+                        KillIconPolicy.AnchorSourceHead);
                 var anchor = lethalPosition + UnityEngine.Vector3.up * offset;
                 // The fallback anchor is dropped when any coordinate is not finite, and 0 is
                 // returned to mean no icon.
@@ -533,7 +533,7 @@ namespace SelroTra.GTFOKillFeed
                     || !KillPolicy.IsFinite(anchor.y)
                     || !KillPolicy.IsFinite(anchor.z)) return 0;
                 return KillIconHud.Add(agent, anchor, presentation, offset, now,
-                    "lethal-position");
+                    KillIconPolicy.AnchorSourceLethal);
             }
             catch (Exception ex) { Note("kill-icon snapshot skipped: " + ex.GetType().Name); return 0; }
         }
