@@ -32,7 +32,7 @@ internal sealed class CorpseSoundThrottle
         }
 
         _pending = false;
-        _nextAllowedAt = now + 0.12f;
+        _nextAllowedAt = now + FeedbackPolicy.CorpseSoundInterval;
         return true;
     }
 
@@ -40,7 +40,7 @@ internal sealed class CorpseSoundThrottle
     {
         if (!_pending || !KillPolicy.IsFinite(now) || now < _nextAllowedAt) return false;
         _pending = false;
-        _nextAllowedAt = now + 0.12f;
+        _nextAllowedAt = now + FeedbackPolicy.CorpseSoundInterval;
         return true;
     }
 
@@ -142,7 +142,7 @@ internal sealed class BurstHistory
             queue = new Queue<(float, float)>();
             _entries[id] = queue;
         }
-        while (queue.Count > 0 && now - queue.Peek().At > 0.65f) queue.Dequeue();
+        while (queue.Count > 0 && now - queue.Peek().At > FeedbackPolicy.BurstWindow) queue.Dequeue();
         if (queue.Count >= 96) queue.Dequeue();
         queue.Enqueue((now, damage));
     }
@@ -154,7 +154,7 @@ internal sealed class BurstHistory
     internal float Sum(long id, float now)
     {
         if (!_entries.TryGetValue(id, out var queue)) return 0f;
-        while (queue.Count > 0 && now - queue.Peek().At > 0.65f) queue.Dequeue();
+        while (queue.Count > 0 && now - queue.Peek().At > FeedbackPolicy.BurstWindow) queue.Dequeue();
         float total = 0f;
         foreach (var entry in queue) total += entry.Damage;
         return total;
@@ -166,7 +166,7 @@ internal sealed class BurstHistory
         foreach (var pair in _entries)
         {
             var queue = pair.Value;
-            while (queue.Count > 0 && now - queue.Peek().At > 0.65f) queue.Dequeue();
+            while (queue.Count > 0 && now - queue.Peek().At > FeedbackPolicy.BurstWindow) queue.Dequeue();
             if (queue.Count == 0) stale.Add(pair.Key);
         }
         foreach (long id in stale) _entries.Remove(id);

@@ -50,7 +50,7 @@ internal static partial class CorpseFeedback
         internal float RagdollWaitStart = -1f;
         internal float FirstLookupAge = -1f;
         internal string RagdollSource;
-        internal string Ladder;
+        internal string LastRung;
         internal string LadderTried;
         internal string LadderHit;
         internal int RagdollLookupAttempts;
@@ -183,7 +183,7 @@ internal static partial class CorpseFeedback
         {
         // A zero-length push vector has no usable impulse; face the camera
         // instead of launching into the floor.
-        var launchPitch = FeedbackPolicy.TryLaunchPitchDegrees(
+        var hasLaunchPitch = FeedbackPolicy.TryLaunchPitchDegrees(
             direction.x, direction.y, direction.z, out var launchPitchDegrees);
         if (direction.sqrMagnitude < 0.01f)
         {
@@ -217,7 +217,7 @@ internal static partial class CorpseFeedback
         // The burst delay is held to 0.1–1.5 s, and the corpse ends 0.75 s later. A 0.4 s delay
         // ends at 1.15 s after scheduling.
         var burstAt = FeedbackPolicy.Clamp(
-            Plugin.CorpseExplosionDelay.Value, 0.1f, 1.5f, 0.1f);
+            Plugin.CorpseExplosionDelay.Value, FeedbackPolicy.MinCorpseBurstDelay, FeedbackPolicy.MaxCorpseBurstDelay, FeedbackPolicy.CorpseBurstDelay);
         var size = MeasureSize(enemy, out var rawVolume);
         var sequence = NextSequence();
         // Ages use unscaled time, so time scale changes do not stretch the burst or end timing.
@@ -243,7 +243,7 @@ internal static partial class CorpseFeedback
             Origin = enemy.transform.position,
             BurstOrigin = Chest(enemy),
             BurstAt = burstAt,
-            EndAt = burstAt + 0.75f,
+            EndAt = burstAt + FeedbackPolicy.CorpsePostBurstHold,
             Travel = travel,
             EnemyRoot = SafeTransform(enemy),
         };
@@ -275,7 +275,7 @@ internal static partial class CorpseFeedback
             $"lookupWindow=" +
             $"{FeedbackPolicy.RagdollLookupDeadline(burstAt):0.00}s;" +
             $"heading={FeedbackPolicy.HeadingText(headingSource)};" +
-            $"pitch={FeedbackPolicy.PitchText(launchPitch, launchPitchDegrees)};" +
+            $"pitch={FeedbackPolicy.PitchText(hasLaunchPitch, launchPitchDegrees)};" +
             $"dir={direction.x:0.##},{direction.z:0.##};active={Active.Count}");
         }
         catch
@@ -482,11 +482,11 @@ internal static partial class CorpseFeedback
                     // Falls back to the position captured at death when the body has been recycled
                     // off-scene, or when the policy judges the live center too far from the
                     // origin.
-                    var useHiddenOrigin = item.OffSceneCleanupApplied ||
+                    var useCapturedOrigin = item.OffSceneCleanupApplied ||
                         FeedbackPolicy.ShouldUseCapturedBurstOrigin(
                             distanceSquared,
                             (center - item.Origin).sqrMagnitude);
-                    if (useHiddenOrigin) center = item.BurstOrigin;
+                    if (useCapturedOrigin) center = item.BurstOrigin;
                     var plan = FeedbackPolicy.BurstPlan(switches, item.BodySize, item.Strength);
                     var bursts = plan.Bursts;
                     var spawned = 0;
@@ -519,7 +519,7 @@ internal static partial class CorpseFeedback
                         $"enemyId={item.EnemyDataId};burstAge={age:0.00}s;" +
                         $"burstAt={item.BurstAt:0.00}s;" +
                         $"spreadM={ring:0.00};" +
-                        $"anchor={(useHiddenOrigin ? "captured" : "live")};" +
+                        $"anchor={(useCapturedOrigin ? "captured" : "live")};" +
                         $"fx={spawned}/{bursts};" +
                         $"sound={soundStatus};" +
                         $"ragdollBodies={item.Ragdoll?.BodyCount ?? 0};" +
@@ -763,9 +763,9 @@ internal static partial class CorpseFeedback
                 "KillFeed.Audio.corpse-burst.wav");
             if (stream is null) throw new InvalidOperationException(
                 "Embedded corpse burst WAV is missing.");
-            using var source = new MemoryStream();
-            stream.CopyTo(source);
-            var wav = source.ToArray();
+            using var buffer = new MemoryStream();
+            stream.CopyTo(buffer);
+            var wav = buffer.ToArray();
             // Needs at least the 12-byte RIFF/size/WAVE header before chunks are walked from
             // offset 12.
             if (wav.Length < 12 ||
@@ -902,8 +902,8 @@ internal static partial class CorpseFeedback
             {
                 item.Ragdoll = lease;
                 item.RagdollGeneration = lease.Generation;
-                item.LadderHit = item.Ladder;
-                item.RagdollSource = (atDeath ? "at-death:" : "late-lookup:") + item.Ladder;
+                item.LadderHit = item.LastRung;
+                item.RagdollSource = (atDeath ? "at-death:" : "late-lookup:") + item.LastRung;
                 item.RagdollInactive = false;
                 item.RagdollWaitStart = -1f;
                 return true;
@@ -1324,7 +1324,7 @@ internal static partial class CorpseFeedback
                     $"age={age:0.00}s;note=coroutine-spawned-ragdoll");
             state = LeaseState(item);
             // After more than 16 failed attempts, each further attempt logs a final-point marker.
-            if (item.Ragdoll == null && item.RagdollLookupAttempts > 16)
+            if (item.Ragdoll == null && item.RagdollLookupAttempts > FeedbackPolicy.MaxRagdollLookupAttempts)
                 Log(
                     $"ragdoll=final-probe;scheduleId={item.Sequence};enemyId={item.EnemyDataId};" +
                     $"attempts={item.RagdollLookupAttempts};" +
@@ -1414,7 +1414,7 @@ internal static partial class CorpseFeedback
 
     private static string LadderTried(Corpse item)
     {
-        return FeedbackPolicy.LadderText(item.LadderTried, item.Ladder);
+        return FeedbackPolicy.LadderText(item.LadderTried, item.LastRung);
     }
 
     private static string LadderHit(Corpse item)
@@ -1423,12 +1423,12 @@ internal static partial class CorpseFeedback
     }
 
     /// <summary>
-    /// Ladder holds the latest rung. LadderTried accumulates the rungs reached, "|"-separated,
+    /// LastRung holds the latest rung. LadderTried accumulates the rungs reached, "|"-separated,
     /// adding each only if its text is not already present.
     /// </summary>
     private static void NoteRung(Corpse item, string rung)
     {
-        item.Ladder = rung;
+        item.LastRung = rung;
         if (string.IsNullOrEmpty(item.LadderTried))
             item.LadderTried = rung;
         else if (item.LadderTried.IndexOf(rung, StringComparison.Ordinal) < 0)

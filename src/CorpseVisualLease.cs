@@ -111,7 +111,7 @@ public sealed class CorpseVisualLease : MonoBehaviour
             if (body == null) continue;
             body.isKinematic = false;
             body.useGravity = true;
-            body.drag = 0.8f;
+            body.drag = FeedbackPolicy.CorpseDrag;
             // Continuous detection applies only at speeds the policy flags; otherwise each body
             // keeps the mode captured for it.
             body.collisionDetectionMode = continuous
@@ -147,7 +147,7 @@ public sealed class CorpseVisualLease : MonoBehaviour
         if (_bodies is null) return;
         // A non-positive maxSpeed falls back to a 9-unit cap, so speeds above 9 are scaled down to
         // 9.
-        var speedCap = maxSpeed > 0f ? maxSpeed : 9f;
+        var speedCap = maxSpeed > 0f ? maxSpeed : FeedbackPolicy.LegacyVelocityCap;
         for (int i = 0; i < _bodies.Length; i++)
         {
             var body = _bodies[i];

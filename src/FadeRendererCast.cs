@@ -78,30 +78,30 @@ internal static partial class FadeRendererCast
         {
             if (renderer.Pointer == IntPtr.Zero)
                 return CorpseFadeInput.Opaque;
-            var copy = renderer.gameObject;
-            if (copy == null)
+            var rendererObject = renderer.gameObject;
+            if (rendererObject == null)
                 return CorpseFadeInput.Opaque;
 
-            var cursor = copy.transform;
-            var name = copy.name ?? string.Empty;
+            var rendererTransform = rendererObject.transform;
+            var name = rendererObject.name ?? string.Empty;
 
             var isDecayCopy = IsDecayCopy(name);
-            var isShadowCopy = HasShadowRegistration(copy);
+            var isShadowRegistered = HasShadowRegistration(rendererObject);
             var hasDissolveOwner = false;
-            var structural = false;
+            var shadowInSubtree = false;
             var truncated = false;
             var visited = 0;
             var clonePresent = false;
-            // Searches descendants for a ShadowEnemyRenderer (structural) and for children
+            // Searches descendants for a ShadowEnemyRenderer (shadowInSubtree) and for children
             // carrying the decay suffix.
-            ScanForRegistrations(cursor, 0, ref visited, ref structural, ref truncated, ref clonePresent);
+            ScanForRegistrations(rendererTransform, 0, ref visited, ref shadowInSubtree, ref truncated, ref clonePresent);
 
             var markerScanTruncated = false;
-            var owner = cursor;
+            var owner = rendererTransform;
             // Checks the renderer's object plus up to seven ancestors. The own name is skipped at
             // depth 0 because it was checked above. The walk stops at the first decay-copy
             // ancestor or dissolve owner.
-            for (var depth = 0; depth < 8; depth++)
+            for (var depth = 0; depth < CorpseFadePolicy.AncestorMaxDepth; depth++)
             {
                 if (owner == null)
                     break;
@@ -127,7 +127,7 @@ internal static partial class FadeRendererCast
             if (CorpseFadePolicy.AncestryTruncated(markerScanTruncated, owner != null))
                 truncated = true;
 
-            var parent = cursor.parent;
+            var parent = rendererTransform.parent;
             if (parent != null)
             {
                 var count = 0;
@@ -148,7 +148,7 @@ internal static partial class FadeRendererCast
                 var targetName = name + DecayCopySuffix;
                 // At most 32 siblings are checked. If childCount could not be read, the loop is
                 // skipped and the result is already marked truncated.
-                for (var i = 0; safeCount && i < count && i < 32; i++)
+                for (var i = 0; safeCount && i < count && i < CorpseFadePolicy.SiblingMaxScan; i++)
                 {
                     scanned++;
                     Transform? sibling;
@@ -163,7 +163,7 @@ internal static partial class FadeRendererCast
                         continue;
                     }
 
-                    if (sibling == null || sibling == cursor)
+                    if (sibling == null || sibling == rendererTransform)
                         continue;
                     if (string.Equals(sibling.name, targetName, StringComparison.Ordinal))
                     {
@@ -177,7 +177,7 @@ internal static partial class FadeRendererCast
                     truncated = true;
             }
 
-            return new CorpseFadeInput(isDecayCopy, isShadowCopy, hasDissolveOwner, clonePresent, structural, truncated);
+            return new CorpseFadeInput(isDecayCopy, isShadowRegistered, hasDissolveOwner, clonePresent, shadowInSubtree, truncated);
         }
         catch (Exception ex)
         {
@@ -209,7 +209,7 @@ internal static partial class FadeRendererCast
         ref bool found, ref bool truncated, ref bool clonePresent)
     {
         // Once one registration is found, all remaining recursion stops.
-        if (node == null | found)
+        if (node == null || found)
             return;
         int children;
         try
@@ -239,7 +239,7 @@ internal static partial class FadeRendererCast
                 return;
             // visited is shared by reference across the whole recursion, so 64 nodes is the total
             // cap, not a per-level one.
-            if (visited >= 64)
+            if (visited >= CorpseFadePolicy.ScanMaxNodes)
             {
                 truncated = true;
                 return;
