@@ -1,5 +1,5 @@
 // ============================================================================
-// CorpseFade.cs - QOL-06: corpse dissolve through the game's own Decay effect.
+// CorpseFade.cs - corpse dissolve through the game's own Decay effect.
 //
 // This module (off unless the feature flag is set):
 //   1. reads public m_playing, m_stopAction, m_autoCleanup, m_decayRenderer, pool counters, and prefab defaults;
@@ -281,11 +281,11 @@ namespace SelroTra.GTFOKillFeed
         private static int _gameRetimed;
         private static int _gameCoroutines;
 
-        // Game-owned path (QOL-06A): ES_Dead.DecayDelayed, resolved by reflection.
+        // Game-owned path: ES_Dead.DecayDelayed, resolved by reflection.
         private static MethodInfo _decayDelayed;
         private const float GameCoroutineDelay = 0.1f;
 
-        // Pool-starvation backoff (QOL-06B-POOL-SATURATION).
+        // Pool-starvation backoff.
         private static CorpseFadeBackoff _backoff;
         private static int _backedOff;
         private static CorpseFadePoolFacts? _lastPoolFacts;
@@ -300,12 +300,12 @@ namespace SelroTra.GTFOKillFeed
         {
             // The cached pool state is checked first; a fresh sample is taken only
             // when the cache already reports zero instances.
-            bool backedOff = _lastPoolFacts.HasValue
+            bool lastSampleZero = _lastPoolFacts.HasValue
                 && _lastPoolFacts.Value.State == CorpseFadePoolState.ZeroInstances;
-            if (!backedOff) return false;
+            if (!lastSampleZero) return false;
             if (!_patchChecked) return false;
             if (_playPatched) return false;
-            if (Plugin.CorpseFade?.Value != true) return false;       // QOL-06 is opt-in
+            if (Plugin.CorpseFade?.Value != true) return false;       // the corpse fade is opt-in
             if (Plugin.CorpseEffects?.Value == false) return false;
             if (Paused()) return false;
             // SamplePool overwrites _lastPoolFacts, so a non-zero result here also ends the zero
@@ -356,7 +356,7 @@ namespace SelroTra.GTFOKillFeed
             }
             catch (Exception)
             {
-                // On any error, skip rather than run QOL-06.
+                // On any error, skip rather than run the fade.
                 return true;
             }
         }
@@ -421,8 +421,8 @@ namespace SelroTra.GTFOKillFeed
                         scheduleId);
                     return CorpseFadeAttempt.Finished;
                 }
-                CorpseFadeInput abi = FadeRendererCast.Observe(renderer);
-                CorpseFadeHazard hazard = CorpseFadePolicy.Hazard(in abi);
+                CorpseFadeInput input = FadeRendererCast.Observe(renderer);
+                CorpseFadeHazard hazard = CorpseFadePolicy.Hazard(in input);
                 var plan = new CorpseFadePlan(enabled, effects, inLevel, paused,
                     _playPatched, prefabSafe, pool.State,
                     renderer != null && (object)renderer != null,
@@ -501,12 +501,12 @@ namespace SelroTra.GTFOKillFeed
             _deferred++;
             if (Diagnostics.AllowLine("waiting:" + reason))
                 Plugin.Instance?.Log.LogInfo(
-                    $"[CORPSE] fade={"waiting"};reason={reason};note=bounded-pre-cleanup-retry");
+                    $"[CORPSE] fade=waiting;reason={reason};note=bounded-pre-cleanup-retry");
             return CorpseFadeAttempt.Retry;
         }
 
         /// <summary>
-        /// Game-owned delayed fade (QOL-06A): starts ES_Dead.DecayDelayed(0.1f, 0.5f)
+        /// Game-owned delayed fade: starts ES_Dead.DecayDelayed(0.1f, 0.5f)
         /// as a coroutine on the enemy when the pooled path is not ready and
         /// the corpse's own component is not already playing.
         /// </summary>
@@ -525,8 +525,8 @@ namespace SelroTra.GTFOKillFeed
                 if (dead == null || enemy == null) return false;
                 var existing = dead.m_decay;
                 if (existing != null && existing.m_playing) return false;      // native already running
-                MethodInfo migrated = ResolveDecayDelayed();
-                if (migrated == null)
+                MethodInfo decayDelayed = ResolveDecayDelayed();
+                if (decayDelayed == null)
                 {
                     LogFallback("game-coroutine-unavailable", scheduleId);
                     return false;
@@ -534,7 +534,7 @@ namespace SelroTra.GTFOKillFeed
                 // DecayDelayed returns an interop object. Its native pointer is rewrapped as an
                 // Il2Cpp IEnumerator so Unity's StartCoroutine can run it on the enemy.
                 Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase ienumerator =
-                    migrated.Invoke(dead, new object[] { GameCoroutineDelay, 0.5f })
+                    decayDelayed.Invoke(dead, new object[] { GameCoroutineDelay, CorpseFadePolicy.FadeSeconds })
                         as Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase;
                 if (ienumerator == null || ienumerator.Pointer == IntPtr.Zero)
                 {
@@ -556,7 +556,7 @@ namespace SelroTra.GTFOKillFeed
                 _gameCoroutines++;
                 if (Diagnostics.ClaimTerminal(scheduleId))
                     Plugin.Instance?.Log.LogInfo(
-                        $"[CORPSE] fade=begun;path=game-coroutine;seconds={0.5f:0.00};delay={GameCoroutineDelay:0.00};scheduleId={scheduleId};note=game-owned-decaydelayed-no-patch");
+                        $"[CORPSE] fade=begun;path=game-coroutine;seconds={CorpseFadePolicy.FadeSeconds:0.00};delay={GameCoroutineDelay:0.00};scheduleId={scheduleId};note=game-owned-decaydelayed-no-patch");
             }
             catch (Exception error) { Warn(error); }
             return true;
@@ -678,7 +678,7 @@ namespace SelroTra.GTFOKillFeed
                     LogFallback("native-bad-clone", scheduleId);
                     return false;
                 }
-                native.Play(0.5f);
+                native.Play(CorpseFadePolicy.FadeSeconds);
             }
             catch (Exception error)
             {
@@ -697,7 +697,7 @@ namespace SelroTra.GTFOKillFeed
             }
             if (Diagnostics.ClaimTerminal(scheduleId))
                 Plugin.Instance?.Log.LogInfo(
-                    $"[CORPSE] fade=begun;path=native-decay;seconds={0.5f:0.00};renderer={FadeRendererCast.Describe(renderer)};stopAction={stopAction};autoCleanup={autoCleanup};scheduleId={scheduleId};note=corpse-own-component-no-borrow");
+                    $"[CORPSE] fade=begun;path=native-decay;seconds={CorpseFadePolicy.FadeSeconds:0.00};renderer={FadeRendererCast.Describe(renderer)};stopAction={stopAction};autoCleanup={autoCleanup};scheduleId={scheduleId};note=corpse-own-component-no-borrow");
             return true;
         }
 
@@ -748,13 +748,13 @@ namespace SelroTra.GTFOKillFeed
             int suppressed = Diagnostics.TerminalSuppressed;
             if (suppressed > 0)
                 Plugin.Instance?.Log.LogInfo(
-                    $"[CORPSE] fade=summary;terminal-suppressed={suppressed};cap={8};note=more-corpuses-than-the-terminal-allowance-this-level");
+                    $"[CORPSE] fade=summary;terminal-suppressed={suppressed};cap={CorpseFadeDiagnostics.MaxTerminalPerLevel};note=more-corpuses-than-the-terminal-allowance-this-level");
             Diagnostics.Reset();
             if (_gameReused + _gameCoroutines > 0)
                 Plugin.Instance?.Log.LogInfo(
                     $"[CORPSE] fade=game-reuse-totals;reused={_gameReused};retimed={_gameRetimed};coroutines={_gameCoroutines};note=starts-only-not-completions-or-pool-returns");
             _gameCoroutines = _gameRetimed = _gameReused = 0;
-            if (_started + _deferred + _skipped + _failed + _backedOff + _deadlineWaits + _gameReused + _gameCoroutines + Coordinator.UnknownStates > 0)
+            if (_started + _deferred + _skipped + _failed + _backedOff + _deadlineWaits + Coordinator.UnknownStates > 0)
                 Plugin.Instance?.Log.LogInfo(
                     $"[CORPSE] fade=totals;started={_started};deferredAttempts={_deferred};skipped={_skipped};failed={_failed};"
                     + $"backedOff={_backedOff};zeroAtDeadline={_zeroSkipped};deadlineWaits={_deadlineWaits};compatSkipped={_compatSkipped};compatBeforeScan={_compatBeforeScan};active={Coordinator.Active};idleObserved={Coordinator.GameReleases};playUnconfirmed={Coordinator.UnknownStates};manualReleases={Coordinator.ManualReleases};returnUnconfirmed={Coordinator.ReleaseUnconfirmed};arms={Target.ArmsAttempted};initSkinned={Target.SkinnedCalls};initMesh={Target.MeshCalls};armThrew={Target.ArmsThrew};armIncomplete={Target.ArmsIncomplete};{CorpseFadePoolFacts.DescribeLast(_lastPoolFacts)};note=full-counts-not-log-samples");
@@ -793,11 +793,11 @@ namespace SelroTra.GTFOKillFeed
         {
             try
             {
-                var noGrace = typeof(Decay).GetMethod("Play", new[] { typeof(float) });
-                var zero = typeof(Decay).GetMethod("Play", Type.EmptyTypes);
+                var playWithSeconds = typeof(Decay).GetMethod("Play", new[] { typeof(float) });
+                var playWithoutArgs = typeof(Decay).GetMethod("Play", Type.EmptyTypes);
                 // Both Play overloads are checked. An overload that cannot be found counts as
                 // patched, because HasPatches treats a null method as patched.
-                return HasPatches(noGrace) || HasPatches(zero);
+                return HasPatches(playWithSeconds) || HasPatches(playWithoutArgs);
             }
             catch
             {
@@ -906,7 +906,7 @@ namespace SelroTra.GTFOKillFeed
             {
                 var pool = Decay.pool;
                 // -1 fills every count when the pool is missing.
-                if (pool == null) return new CorpseFadePoolFacts(CorpseFadePoolState.Missing, -1, -1, -1, -1, false, false);
+                if (pool == null) return CorpseFadePoolFacts.Missing;
                 int free = pool.freeInstanceCount, used = pool.usedInstanceCount, count = pool.count;
                 return new CorpseFadePoolFacts(
                     CorpseFadePoolFacts.Classify(free, used, count), free, used, count,
@@ -928,7 +928,7 @@ namespace SelroTra.GTFOKillFeed
             if (!Diagnostics.AllowLine("backoff:" + state)) return;
             Plugin.Instance?.Log.LogInfo(
                 $"[CORPSE] fade=backoff;state={state};reason={CorpseFadePolicy.Reason(CorpseFadeSkip.PoolStarved)};"
-                + $"{facts.Describe()};active={Coordinator.Active};misses={_backoff.Misses};cooldown={8f:0.0};note=pooled-path-not-asked-per-corpse");
+                + $"{facts.Describe()};active={Coordinator.Active};misses={_backoff.Misses};cooldown={CorpseFadeBackoff.CooldownSeconds:0.0};note=pooled-path-not-asked-per-corpse");
         }
 
         private static void LogSkip(CorpseFadeSkip skip, CorpseFadeHazard hazard, int scheduleId,
@@ -969,7 +969,7 @@ namespace SelroTra.GTFOKillFeed
         {
             if (!Diagnostics.ClaimTerminal(scheduleId)) return;
             Plugin.Instance?.Log.LogInfo(
-                $"[CORPSE] fade=begun;path=pooled-arm;seconds={0.5f:0.00};renderer={FadeRendererCast.Describe(renderer)};concurrent={Coordinator.Active};scheduleId={scheduleId}");
+                $"[CORPSE] fade=begun;path=pooled-arm;seconds={CorpseFadePolicy.FadeSeconds:0.00};renderer={FadeRendererCast.Describe(renderer)};concurrent={Coordinator.Active};scheduleId={scheduleId}");
         }
 
         private static void LogStartedUnknown(int scheduleId, Renderer renderer)

@@ -58,10 +58,10 @@ internal sealed class RepeatedLogBudget
     {
         // The key is the text before the first ';' or '@', plus any ";reason=" or ";error="
         // segment. Example: "hit@12;reason=late;x=1" counts as "hit;reason=late".
-        int data = message.IndexOf(';');
+        int keyEnd = message.IndexOf(';');
         int separator = message.IndexOf('@');
-        if (separator >= 0 && (data < 0 || separator < data)) data = separator;
-        string key = data < 0 ? message : message.Substring(0, data);
+        if (separator >= 0 && (keyEnd < 0 || separator < keyEnd)) keyEnd = separator;
+        string key = keyEnd < 0 ? message : message.Substring(0, keyEnd);
         int reason = message.IndexOf(";reason=", StringComparison.Ordinal);
         if (reason < 0) reason = message.IndexOf(";error=", StringComparison.Ordinal);
         if (reason >= 0)

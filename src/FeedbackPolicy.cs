@@ -79,11 +79,11 @@ namespace SelroTra.GTFOKillFeed
             ? 1f : Clamp((float)Math.Pow(volume / SizeBaselineVolume, 1 / 3f), SizeFactorMin, SizeFactorMax, 1f);
         static float BodySize(float sizeFactor) => Clamp(sizeFactor, SizeFactorMin, SizeFactorMax, 1f);
         internal static float PanelAlpha(float opacity) => Clamp(opacity, 0f, .9f, 0f);
-        internal static float RuleAlpha(float panelAlpha) => Clamp(panelAlpha * PrismaticSwingFloor, .05f, SlideRecovery, .22f);
+        internal static float RuleAlpha(float panelAlpha) => Clamp(panelAlpha * .55f, .05f, .35f, .22f);
         /// <summary>
         /// The bias runs from 0.925 at size 0.7 to 1.35 at size 2.4, and is exactly 1 at size 1.
         /// </summary>
-        internal static float TravelBias(float sizeFactor) => CorpsePostBurstHold + .25f * BodySize(sizeFactor);
+        internal static float TravelBias(float sizeFactor) => .75f + .25f * BodySize(sizeFactor);
         /// <summary>
         /// Max is clamped to at least min, so the range never inverts. The defaults 12 to 18 m at
         /// strength 0.375 give 14.25 m.
@@ -117,7 +117,7 @@ namespace SelroTra.GTFOKillFeed
             return 3 + (int)Math.Round(t * 2, MidpointRounding.AwayFromZero)
                    + (int)Math.Round(Unit(strength) * 2, MidpointRounding.AwayFromZero);
         }
-        internal static float BurstSpread(float strength, float sizeFactor) => CorpseBurstSpreadBase * GibScatter(sizeFactor) * (CorpseDrag + .4f * Unit(strength));
+        internal static float BurstSpread(float strength, float sizeFactor) => CorpseBurstSpreadBase * GibScatter(sizeFactor) * (.8f + .4f * Unit(strength));
         internal static float GibLaunchSpeed(float strength) => 5.5f + 6.5f * Unit(strength);
         internal static bool ShouldWaitForRagdoll(float age, float burstAt) => KillPolicy.IsFinite(age) && KillPolicy.IsFinite(burstAt) && age < Math.Max(0f, burstAt);
         /// <summary>
@@ -401,7 +401,7 @@ namespace SelroTra.GTFOKillFeed
             float length = (float)Math.Sqrt(dirX * dirX + dirY * dirY + dirZ * dirZ);
             if (length <= .0001f) return false;
             // Rounding can push y just past ±1, and Asin would then return NaN.
-            float y = (float)Math.Max(-1, Math.Min(1, dirY / length));
+            float y = Math.Max(-1, Math.Min(1, dirY / length));
             pitch = (float)(Math.Asin(y) * (180 / Math.PI));
             return true;
         }
@@ -414,8 +414,8 @@ namespace SelroTra.GTFOKillFeed
         /// At the 50 Hz step, a speed above 12.5 m/s moves a body more than 0.25 m per step, which
         /// is the point where continuous collision is requested.
         /// </summary>
-        internal static bool NeedsContinuousCollision(float speed) => KillPolicy.IsFinite(speed) && speed * (1 / 50f) > .25f;
-        internal static float LaunchUpSpeed(float strength) => CorpseBurstSpreadBase + Unit(strength);
+        internal static bool NeedsContinuousCollision(float speed) => KillPolicy.IsFinite(speed) && speed * CorpseFixedTimeStep > MaxDiscreteTravelPerStep;
+        internal static float LaunchUpSpeed(float strength) => 1.6f + Unit(strength);
         internal static float LaunchAirTime(float strength)
         { float up = LaunchUpSpeed(strength); return (up + (float)Math.Sqrt(up*up + 2f*CorpseGravity*CorpseLaunchHeightMetres))/CorpseGravity; }
         internal static float LaunchTravelFraction(float strength)
@@ -429,7 +429,7 @@ namespace SelroTra.GTFOKillFeed
         internal static float LaunchSpeedRaw(float travel, float strength)
         {
             float fraction=LaunchTravelFraction(strength);
-            if(!KillPolicy.IsFinite(fraction)||fraction<=MinTravelBudgetMetres)fraction=MinTravelBudgetMetres;
+            if(!KillPolicy.IsFinite(fraction)||fraction<=.05f)fraction=.05f;
             float safeTravel=KillPolicy.IsFinite(travel)?Math.Max(travel,MinTravelBudgetMetres):MinTravelBudgetMetres;
             if(safeTravel>AbsoluteDistanceCeiling)safeTravel=AbsoluteDistanceCeiling;
             return safeTravel*CorpseDrag/fraction;
@@ -446,7 +446,7 @@ namespace SelroTra.GTFOKillFeed
         /// Fragments ranges from 2 to 6. Only full strength reaches 6.
         /// </summary>
         internal static int Fragments(float strength) => 2 + (int)Math.Floor(4 * Unit(strength));
-        internal static float FragmentRadius(float strength) => BurstWindow + 1.35f * Unit(strength);
+        internal static float FragmentRadius(float strength) => .65f + 1.35f * Unit(strength);
         internal static float FragmentRadius(float strength, float sizeFactor) => FragmentRadius(strength) * GibScatter(sizeFactor);
         internal static string DamageText(float value, HitKind kind)
         {
@@ -484,9 +484,9 @@ namespace SelroTra.GTFOKillFeed
         /// Weight 1 gives a 1.6 outline radius. Thickening passes start only above weight 1, and
         /// reach a 0.55 radius at weight 2.
         /// </summary>
-        internal static float NumberOutlineRadius(float configured) => .9f + SizeFactorMin * NumberWeight(configured);
+        internal static float NumberOutlineRadius(float configured) => .9f + .7f * NumberWeight(configured);
         internal static int NumberThickenPasses(float configured) => NumberWeight(configured) <= 1f ? 0 : NumberThickenPassesMax;
-        internal static float NumberThickenRadius(float configured) => (NumberWeight(configured) - 1f)*PrismaticSwingFloor;
+        internal static float NumberThickenRadius(float configured) => (NumberWeight(configured) - 1f)*.55f;
         /// <summary>
         /// FlyJitter is a deterministic per-seed hash. Arithmetic wraps inside unchecked, and the
         /// low 16 bits are mapped to [-1, 1], so the same seed always flies the same way.
@@ -495,7 +495,7 @@ namespace SelroTra.GTFOKillFeed
         {
             unchecked
             {
-                int z = (seed * (int)0x9E3779B1 ^ (int)((uint)(seed * (int)0x9E3779B1) >> 15)) * unchecked((int)0x85EBCA77);
+                int z = (seed * (int)0x9E3779B1 ^ (int)((uint)(seed * (int)0x9E3779B1) >> 15)) * (int)0x85EBCA77;
                 z = (z ^ (int)((uint)z >> 13)) & 0xFFFF;
                 return (z / 65535f) * 2f - 1f;
             }
@@ -549,7 +549,7 @@ namespace SelroTra.GTFOKillFeed
             float height=Math.Max(1f,screenHeight);
             bodyY = centreY + BodyDropFraction * height;
             float direction = NumberFlyRadians(seed);
-            float dx = (float)Math.Cos(direction), dy = Math.Max(.05f, PrismaticSwingFloor + (float)Math.Sin(direction) * .65f);
+            float dx = (float)Math.Cos(direction), dy = Math.Max(.05f, .55f + (float)Math.Sin(direction) * .65f);
             float overshoot = ExitOvershootFraction * height;
             exitX = bodyX + dx * overshoot; exitY = bodyY + dy * overshoot;
         }
@@ -601,7 +601,7 @@ namespace SelroTra.GTFOKillFeed
             if (t <= 0f || t >= 1f) return 0f;
             if (!KillPolicy.IsFinite(resolution) || resolution <= 0f) return 0f;
             float direction = FlyJitter(seed);
-            var magnitude = PrismaticSwingFloor + ApproachGrowth * Math.Abs(direction);
+            var magnitude = PrismaticSwingFloor + .45f * Math.Abs(direction);
             return (direction < 0f ? -1f : 1f) * magnitude * PrismaticSwingPixels * resolution * (float)Math.Sin(Math.PI * t);
         }
         internal static float ApproachTargetX(float centreX, float side, float resolution, bool prismatic = false)
@@ -622,7 +622,7 @@ namespace SelroTra.GTFOKillFeed
         /// sequences give −99 to −33.
         /// </summary>
         internal static float NumberSide(int sequence) => ((sequence % 7) - 3) * 11f;
-        internal static float NumberDriftX(float hitX, float side, float age, float resolution) => hitX + side * (SlideRecovery + age * 1.7f) * resolution;
+        internal static float NumberDriftX(float hitX, float side, float age, float resolution) => hitX + side * (.35f + age * 1.7f) * resolution;
         /// <summary>
         /// The vertical drift is −95a + 105a² px. It rises to ≈ −21.5 px at 0.45 s, then falls
         /// back, and is ≈ −14 px at the 0.72 s lifetime.
@@ -659,9 +659,9 @@ namespace SelroTra.GTFOKillFeed
                 return;
             }
             FlightTarget(width*.5f,height*.5f,height,seed,out float bodyX,out float bodyY,out float exitX,out float exitY);
-            float flightAge = FlightProgress(age, lifetime);
-            x = SegmentedAxis(driftX, bodyX, exitX, flightAge);
-            y = SegmentedAxis(driftY, bodyY, exitY, flightAge);
+            float flightProgress = FlightProgress(age, lifetime);
+            x = SegmentedAxis(driftX, bodyX, exitX, flightProgress);
+            y = SegmentedAxis(driftY, bodyY, exitY, flightProgress);
             straightX = bodyX;
             straightY = bodyY;
         }
@@ -672,7 +672,7 @@ namespace SelroTra.GTFOKillFeed
         internal static float CardWidth(float iconWidth, float textWidth, float scale, float maximumWidth)
         {
             float safeMaximum = Clamp(maximumWidth, 0f, 10000f, 0f);
-            float preferred = Math.Max(0f, iconWidth) + MaxLaunchDistanceMetres * Clamp(scale, .5f, 2f, 1f) + Math.Max(0f, Clamp(textWidth, 0f, 10000f, 0f));
+            float preferred = Math.Max(0f, iconWidth) + 30f * Clamp(scale, .5f, 2f, 1f) + Math.Max(0f, Clamp(textWidth, 0f, 10000f, 0f));
             return Math.Max(0f, Math.Min(safeMaximum, preferred));
         }
         /// <summary>
