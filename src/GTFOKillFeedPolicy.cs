@@ -221,13 +221,11 @@ namespace SelroTra.GTFOKillFeed
         /// </summary>
         internal static bool TryParseBool(string raw, out bool value)
         {
-            value = DefaultHeadEnabled;
+            value = false;
             if (raw == null) return false;
             string trimmed = raw.Trim();
             if (trimmed.Length == 0) return false;
-            if (bool.TryParse(trimmed, out value)) return true;
-            value = DefaultHeadEnabled;
-            return false;
+            return bool.TryParse(trimmed, out value);
         }
 
         /// <summary>
@@ -311,7 +309,7 @@ namespace SelroTra.GTFOKillFeed
             bool headPresent = file != null && file.Has(SectionIcon, KeyHeadEnabled);
             bool cardPresent = file != null && file.Has(SectionCard, KeyCardEnabled);
             bool headRaw = DefaultHeadEnabled;
-            bool cardRaw = DefaultHeadEnabled;
+            bool cardRaw = false;
             bool headValid = headPresent && TryParseBool(file.Raw(SectionIcon, KeyHeadEnabled), out headRaw);
             bool cardValid = cardPresent && TryParseBool(file.Raw(SectionCard, KeyCardEnabled), out cardRaw);
 
@@ -457,9 +455,9 @@ namespace SelroTra.GTFOKillFeed
             // Count is clamped to the shortest of the three arrays.
             int limit = Math.Min(count, Math.Min(xs.Length, Math.Min(ys.Length, zs.Length)));
             float left = float.PositiveInfinity;
-            float bottom = float.PositiveInfinity;
+            float minY = float.PositiveInfinity;
             float right = float.NegativeInfinity;
-            float top = float.NegativeInfinity;
+            float maxY = float.NegativeInfinity;
             int contributed = 0;
             for (int i = 0; i < limit; ++i)
             {
@@ -471,8 +469,8 @@ namespace SelroTra.GTFOKillFeed
                 ++contributed;
                 if (x < left) left = x;
                 if (x > right) right = x;
-                if (y < bottom) bottom = y;
-                if (y > top) top = y;
+                if (y < minY) minY = y;
+                if (y > maxY) maxY = y;
             }
             if (contributed == 0) return false;
             // Clamping after accumulation keeps the visible part of a partly off-screen box. A box
@@ -480,12 +478,12 @@ namespace SelroTra.GTFOKillFeed
             // wide, xs of -50 and 30 give 0 to 30.
             left = Math.Max(0f, Math.Min(screenWidth, left));
             right = Math.Max(0f, Math.Min(screenWidth, right));
-            bottom = Math.Max(0f, Math.Min(screenHeight, bottom));
-            top = Math.Max(0f, Math.Min(screenHeight, top));
-            if (right <= left || top <= bottom) return false;
+            minY = Math.Max(0f, Math.Min(screenHeight, minY));
+            maxY = Math.Max(0f, Math.Min(screenHeight, maxY));
+            if (right <= left || maxY <= minY) return false;
             // The smallest y is stored as Top and the largest as Bottom, matching ScreenBox's rule
             // that Bottom exceeds Top.
-            box = new ScreenBox(left, bottom, right, top); return true;
+            box = new ScreenBox(left, minY, right, maxY); return true;
         }
     }
 

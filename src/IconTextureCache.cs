@@ -34,8 +34,8 @@ internal sealed class IconTextureCache {
         try {
             // If the assembly has no on-disk location, the directory is empty and the result is
             // the relative "Assets/icons" path. The catch falls back to the same relative form.
-            string asm = Path.GetDirectoryName(typeof(Plugin).Assembly.Location)!;
-            return Path.Combine(string.IsNullOrEmpty(asm) ? "" : asm, "Assets", "icons");
+            string assemblyDirectory = Path.GetDirectoryName(typeof(Plugin).Assembly.Location)!;
+            return Path.Combine(string.IsNullOrEmpty(assemblyDirectory) ? "" : assemblyDirectory, "Assets", "icons");
         } catch { return "Assets/icons"; }
     }
 
@@ -66,12 +66,12 @@ internal sealed class FileIconIo : IIconIo {
     private readonly long _fallbackMaximum;
 
     // Used when no positive maximum is supplied.
-    internal FileIconIo() : this(8L * 1024 * 1024) {
+    internal FileIconIo() : this(IconPipeline.MaxIconBytes) {
     }
 
     internal FileIconIo(long fallbackMaximum) {
         // A zero or negative maximum falls back to 8 MiB (8,388,608 bytes).
-        _fallbackMaximum = fallbackMaximum > 0 ? fallbackMaximum : 8L * 1024 * 1024;
+        _fallbackMaximum = fallbackMaximum > 0 ? fallbackMaximum : IconPipeline.MaxIconBytes;
     }
 
     public bool TryProbe(string path, out DateTime writeUtc, out long length, out string error) {

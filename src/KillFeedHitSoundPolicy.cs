@@ -57,7 +57,7 @@ internal static class HitSoundPolicy
     /// </summary>
     internal const string OptionalBusIndicatorName = "BULLETHITENEMYINDICATOR";
 
-    internal const int ShippedCueNames = 25;
+    internal const int ShippedCueCount = 25;
 
     internal const string MissingCueReason = "cue-missing";
 

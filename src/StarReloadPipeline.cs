@@ -121,7 +121,7 @@ internal sealed class IconPipeline
         // With no failures the cool-down is 0.5 s. After failures it is RetryDelay(failures), but
         // never less than 0.5 s.
         float retry = state.Failures <= 0 ? 0f : AssetReloadState.RetryDelay(state.Failures);
-        return retry > 0.5f ? retry : 0.5f;
+        return retry > HotReloadPolicy.FileProbeSeconds ? retry : HotReloadPolicy.FileProbeSeconds;
     }
 
     private Slot SlotFor(string key)
@@ -146,8 +146,8 @@ internal sealed class IconPipeline
             var job = new Job { Key = key, Path = path, Generation = generation };
             try
             {
-                job.Ok = _io.TryProbe(path, out var write, out var length, out var error);
-                job.WriteUtc = write;
+                job.Ok = _io.TryProbe(path, out var writeUtc, out var length, out var error);
+                job.WriteUtc = writeUtc;
                 job.Length = length;
                 job.Error = error;
             }

@@ -105,7 +105,7 @@ internal sealed class AssetReloadState
 internal sealed class HexColorCache
 {
     private string _source;
-    private bool _has;
+    private bool _hasResolved;
     private float _red;
     private float _green;
     private float _blue;
@@ -122,12 +122,12 @@ internal sealed class HexColorCache
     internal void Resolve(string value, float fallbackRed,
         float fallbackGreen, float fallbackBlue, float fallbackAlpha)
     {
-        // _has keeps a first Resolve(null) from matching the null left by Reset, so the fallback
+        // _hasResolved keeps a first Resolve(null) from matching the null left by Reset, so the fallback
         // is still applied once.
-        if (_has && string.Equals(value, _source, StringComparison.Ordinal))
+        if (_hasResolved && string.Equals(value, _source, StringComparison.Ordinal))
             return;
 
-        _has = true;
+        _hasResolved = true;
         _source = value;
         float red;
         float green;
@@ -154,7 +154,7 @@ internal sealed class HexColorCache
     internal void Reset()
     {
         _source = null;
-        _has = false;
+        _hasResolved = false;
         _parsed = false;
         // After Reset the colour reads white and IsFallback is true until the next Resolve.
         _red = _green = _blue = _alpha = 1f;

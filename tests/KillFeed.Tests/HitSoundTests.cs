@@ -160,7 +160,7 @@ public sealed class HitSoundTests : GameTest
                      from flight in Enum.GetValues<KillFlight>()
                      select HitSoundPolicy.CueChain(style, kind, tier, flight)[0]).Distinct().ToArray();
         Assert.All(first, name => Assert.Contains(name, shipped));
-        Assert.Equal(HitSoundPolicy.ShippedCueNames, first.Length);
+        Assert.Equal(HitSoundPolicy.ShippedCueCount, first.Length);
     }
 
     [Fact]
