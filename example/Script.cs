@@ -60,8 +60,8 @@ public sealed class Script
             case "wall": World.SpawnWall(Vec(a[1]), Vec(a[2])); break;
             case "aim": World.AimAt(_enemies.TryGetValue(a[1], out var e) ? e.transform.position + Vector3.up * Num(Opt(a, "up", "1")) : Vec(a[1])); break;
             case "turn": World.TurnAround(_enemies[a[1]]); break;
-            case "shoot": World.Shoot(_enemies[a[1]], Limb(a[1], a[2]), Num(a[3]), By(a)); break;
-            case "melee": World.Melee(_enemies[a[1]], Limb(a[1], a[2]), Num(a[3]), By(a)); break;
+            case "shoot": World.Shoot(_enemies[a[1]], LimbIndex(a[1], a[2]), Num(a[3]), By(a)); break;
+            case "melee": World.Melee(_enemies[a[1]], LimbIndex(a[1], a[2]), Num(a[3]), By(a)); break;
             case "shotgun": World.ShotgunVolley(_enemies[a[1]], int.Parse(a[2]), Num(a[3]), 0, By(a)); break;
             case "rifle": World.RifleShot(_enemies[a[1]], Num(a[2]), 0, By(a)); break;
             case "fire": World.FireDamage(_enemies[a[1]], Num(a[2]), By(a)); break;
@@ -96,7 +96,7 @@ public sealed class Script
             Vec(Opt(a, "at", "0,0,10")), a.Contains("flyer"), limbs);
     }
 
-    private int Limb(string enemy, string name)
+    private int LimbIndex(string enemy, string name)
     {
         var limbs = _enemies[enemy].Damage.DamageLimbs;
         for (int i = 0; i < limbs.Length; i++) if (limbs[i].name == name) return i;

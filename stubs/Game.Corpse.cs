@@ -188,14 +188,11 @@ namespace CharacterDestruction
         public Il2CppReferenceArray<CD_GibData>? m_gibDatas;
     }
 
-    /// <summary>The enemy's destruction state: which setups were applied.</summary>
+    /// <summary>The enemy's destruction state: each applied setup is recorded in Stubs.Trace.Effects.</summary>
     public class CD_CharacterDestruction : MonoBehaviour
     {
-        public readonly List<byte> m_applied = new();
-
         public void ApplyDestruction(EnemyAgent agent, sDestructionEventData data)
         {
-            m_applied.Add(data.m_destructionID);
             Stubs.Trace.Effect($"destruction {agent.name} id={data.m_destructionID} severity={data.m_severity}");
         }
     }

@@ -24,18 +24,16 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; set; }
         public static float unscaledTime { get; set; }
         public static float deltaTime { get; set; } = 1f / 60f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; set; }
 
-        /// <summary>Starts a new frame dt unscaled seconds after the last: advances both clocks and frameCount.</summary>
+        /// <summary>Starts a new frame dt unscaled seconds after the last: advances the unscaled clock and frameCount.</summary>
         public static void Advance(float dt)
         {
             deltaTime = dt * timeScale;
             unscaledTime += dt;
-            time += deltaTime;
             frameCount++;
         }
     }

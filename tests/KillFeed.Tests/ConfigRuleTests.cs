@@ -4,7 +4,7 @@ using Xunit;
 
 namespace KillFeed.Tests;
 
-/// <summary>The rules the config jobs rest on: the hot-reload gate, the kill-view switches from raw .cfg text, the sound migration.</summary>
+/// <summary>The config rules: the hot-reload gate, the kill-view switches from raw .cfg text, the sound migration.</summary>
 public sealed class ConfigRuleTests
 {
     private static readonly DateTime Saved = new(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);

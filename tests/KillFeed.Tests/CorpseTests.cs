@@ -53,7 +53,7 @@ public sealed class CorpseTests : GameTest
         return string.Join(' ', parts);
     }
 
-    // ---- jobs ----
+    // ---- through the host ----
 
     [Fact]
     public void LocalKillLaunchesTheBodyByTheConfiguredTravel()
@@ -211,7 +211,7 @@ public sealed class CorpseTests : GameTest
         Assert.DoesNotContain(Log.Skip(lines), l => l.Contains("[CORPSE] cleanup=") || l.Contains("[CORPSE] fade="));
     }
 
-    // ---- rules the jobs rest on ----
+    // ---- rules ----
 
     [Fact]
     public void AModelTheGameDisablesIsRestoredByItsLeaseAndItsCorpsePrunedAsStale()

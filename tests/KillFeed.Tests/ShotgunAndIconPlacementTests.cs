@@ -36,7 +36,7 @@ public sealed class ShotgunAndIconPlacementTests : GameTest
         Assert.Empty(IconTops);
     }
 
-    // ---- jobs, through the host ----
+    // ---- through the host ----
 
     [Fact]
     public void PelletsOfOneShotMergeIntoOneNumberAndTwoShotsDrawTwo()
@@ -96,7 +96,7 @@ public sealed class ShotgunAndIconPlacementTests : GameTest
         Assert.Single(IconTops);
     }
 
-    // ---- rules the jobs rest on ----
+    // ---- rules ----
 
     [Fact]
     public void OccluderRegistryMatchesEqualKeysAndFallsBackToTheWrapperOnlyForKeyZero()
@@ -158,7 +158,7 @@ public sealed class ShotgunAndIconPlacementTests : GameTest
         // None of the refusals is taken or counted; a nested pellet of an unknown category is merged and teaches it.
         Assert.Equal(0, scope.PelletHits);
         var merged = Pellet(state, category: 101, nested: true);
-        Assert.Equal((PelletDecision.Merged, PelletRefusal.None, 1u * 101), (merged.Decision, merged.Refusal, scope.PelletCategoryId));
+        Assert.Equal((PelletDecision.Merged, PelletRefusal.None, 101u), (merged.Decision, merged.Refusal, scope.PelletCategoryId));
         Assert.Equal(PelletRefusal.None, Pellet(state, category: 101).Refusal);
     }
 

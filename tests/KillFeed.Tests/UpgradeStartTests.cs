@@ -9,13 +9,13 @@ namespace KillFeed.Tests;
 /// </summary>
 public sealed class UpgradeStartTests
 {
-    private const string Kill = "spawn a Striker health=100 at=0,0,10 limb=body:normal:Chest:1 limb=head:weakspot:Head:1.6";
+    private const string Striker = "spawn a Striker health=100 at=0,0,10 limb=body:normal:Chest:1 limb=head:weakspot:Head:1.6";
 
     [Fact]
     public void OldHitSoundKeysAreMigratedAtLoadAndAKillPlaysTheirCues()
     {
         string output = RunExample("[HitSound]\nEnabled = true\nVolume = 0.4\nStyle = BF1\n",
-            "master on", "level enter", Kill, "aim a", "shoot a body 500", "wait 5", "sounds");
+            "master on", "level enter", Striker, "aim a", "shoot a body 500", "wait 5", "sounds");
         Assert.Contains("[HITSOUND] config migration: mode=LegacyPresent;fileExisted=True;legacyKeys=True;channelKeys=False", output);
         Assert.Contains("[HITSOUND] effective: master=True;gain=0.5;hit=True@0.4;kill=True@0.4", output);
         // hit-bf1-hit.wav and hit-bf1-kill-minor.wav, named by their lengths.

@@ -6,13 +6,13 @@ using Xunit;
 
 namespace KillFeed.Tests;
 
-/// <summary>The jobs through the host: preview, toggle, config and icon hot reload, kill-view migration, hit markers, level reset.</summary>
-public sealed class HostJobTests : GameTest
+/// <summary>Through the host: preview, toggle, config and icon hot reload, kill-view migration, hit markers, level reset.</summary>
+public sealed class HostTests : GameTest
 {
     private const string Striker = "spawn a Striker health=200 at=0,0,10 limb=body:normal:Chest:1 limb=head:weakspot:Head:1.6 limb=plate:armor:Stomach:0.4";
     private const string Normal = "1,1,1", Weakspot = "1,0.549,0", Armor = "0.286,0.678,0.788", Kill = "0.725,0.157,0.157";
 
-    public HostJobTests(GameFixture fixture) : base(fixture) { }
+    public HostTests(GameFixture fixture) : base(fixture) { }
 
     [Fact]
     public void F9PreviewDrawsTwoCardsNineHeadIconsAndThreeNumbers()
@@ -165,7 +165,7 @@ public sealed class HostJobTests : GameTest
         });
     }
 
-    /// <summary>The icons these jobs draw have landed: the kill counter draws its three, the hit markers hold their four.</summary>
+    /// <summary>The icons these tests draw have landed: the kill counter draws its three, the hit markers hold their four.</summary>
     private bool IconsLoaded() => Drawn.Count(l => l.StartsWith("texture ") && l.Contains(",1014,20,20)")) == 3
         && new[] { "_normal", "_weak", "_armor", "_kill" }.All(icon => typeof(HitMarkerHud).GetField(icon, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(HitMarkerHud.Instance) != null);
 }
