@@ -5,7 +5,7 @@ using UnityEngine;
 namespace SelroTra.GTFOKillFeed;
 
 /// <summary>
-/// Optional native kill counter placed above the native health bar, scaled from the native 1080p
+/// Optional native kill counter placed below the native health bar, scaled from the native 1080p
 /// baseline by screen height. Anchoring accepts a verified manual CellUI camera or an exact-size
 /// scaled manual target, then falls back to an enabled HUD layer camera only when its target texture is null.
 /// </summary>

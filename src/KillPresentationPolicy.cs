@@ -3,8 +3,8 @@ using System;
 namespace SelroTra.GTFOKillFeed;
 
 // Explicit tier boundaries.
-// BossHealth is the floor of the Boss band; MinorHealth is the floor of the
-// Elite band. Bands below MinorHealth classify as Minor.
+// Boss is the floor of the Boss band; Minor is the floor of the
+// Elite band. Bands below Minor classify as Minor.
 internal readonly struct KillTierBoundaries
 {
     internal readonly float Minor;
