@@ -96,7 +96,7 @@ public sealed class KillHud : MonoBehaviour
         // At 1440p the scale is 1440/1080 = 1.33. At 720p it would be 0.67 but is clamped to 0.75,
         // and at 2160p it would be 2.0 but is clamped to 1.6.
         float resolutionScale = Mathf.Clamp(Screen.height / 1080f, 0.75f, 1.6f);
-        float iconSize = FeedbackPolicy.Clamp(Plugin.IconSize.Value, KillIconPolicy.MinIconSize, KillIconPolicy.MaxIconSize, KillDefaults.IconSize) * resolutionScale;
+        float iconSize = KillIconPolicy.Size(Plugin.IconSize.Value) * resolutionScale;
         float rowHeight = CardHeight(iconSize, resolutionScale);
         float maxWidth = Mathf.Max(0f, Mathf.Min(Screen.width - 32f, 430f * resolutionScale));
         // The lower bound leaves room above the anchor for the whole stack. The upper bound keeps

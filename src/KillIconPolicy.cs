@@ -124,11 +124,7 @@ namespace SelroTra.GTFOKillFeed
                 return gap;
             }
             // A bar offset of 0.12 m with a 0.3 m gap gives 0.42 m.
-            return FeedbackPolicy.Clamp(
-                       barHeadOffsetMetres,
-                       BarPolicy.MinHeadOffsetMetres,
-                       BarPolicy.MaxHeadOffsetMetres,
-                       BarPolicy.DefaultHeadOffsetMetres) + gap;
+            return BarPolicy.HeadOffset(barHeadOffsetMetres) + gap;
         }
 
         // The shared asset names mean normal, weakspot/elite and heavy-boss.
